@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Threading;
 using NorriNix.controles;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using System.Threading;
 using Xceed.Wpf.AvalonDock;
 using Xceed.Wpf.AvalonDock.Layout;
@@ -113,7 +113,7 @@ namespace NorriNix
                 string contentID = Guid.NewGuid().ToString();
                 ld.ContentId = contentID;
 
-                Kankuru_Browser navUC = new Kankuru_Browser(contentID);
+                Dalbelor_Browser navUC = new Dalbelor_Browser(contentID);
                 ld.Content = navUC;
 
 

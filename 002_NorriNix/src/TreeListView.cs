@@ -10,7 +10,7 @@ namespace NorriNix
 {
     public class TreeListView : TreeView
     {
-        public static readonly DependencyProperty AllowsColumnReorderProperty = DependencyProperty.Register("AllowsColumnReorder", typeof(bool), typeof(TreeListView), new UIPropertyMetadata(null));
+        public static readonly DependencyProperty AllowsColumnReorderProperty = DependencyProperty.Register("AllowsColumnReorder", typeof(bool), typeof(TreeListView), new UIPropertyMetadata(false));
         /// <summary>
         /// The constructor gives each instance its own collection, so columns added to one list
         /// never appear in another.

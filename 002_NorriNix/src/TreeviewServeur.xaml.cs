@@ -9,9 +9,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using NorriNix.controles;
+using DalbelorLL = KankuruLL;
+using DalbelorHelper = NorriNix.KankuruHelper;
 using System.Threading;
 using Xceed.Wpf.AvalonDock.Layout;
-using KMO.Debug;
 
 namespace NorriNix
 {

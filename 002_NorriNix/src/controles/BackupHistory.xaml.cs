@@ -14,11 +14,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using De.TorstenMandelkow.MetroChart;
-using ExportToExcelTools;
 using KMO;
 using OxyPlot;
 using OxyPlot.Wpf;
-using NorriNix.popup;
 
 
 

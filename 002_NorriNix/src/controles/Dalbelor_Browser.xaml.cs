@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Navigation;
 
-using DalbelorLL;
+using KankuruLL;
 using System.Reflection;
 using System.Windows.Threading;
 using System.IO;

@@ -11,13 +11,10 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Kankuru;
 using KankuruChart;
 using KankuruLL;
 using NorriNix;
 using NorriNix.controles;
-using NorriNix.controles.dialog;
-using NorriNix.controles.update;
 using System.Windows.Threading;
 using System.Windows.Markup;
 
@@ -449,7 +446,6 @@ namespace NorriNix.controles
                 ManageError(ex);
             }
         }
-        private DispatcherTimer dispatcherTimerStatut;
         /// <summary>
         /// Each tick first checks that the sheet is still open and shuts everything down if it is
         /// not.
@@ -569,7 +565,6 @@ namespace NorriNix.controles
             }
         }
 
-        private DispatcherTimer dispatcherTimerError;
         private void dispatcherTimerError_Tick(object sender, EventArgs e)
         {
             if (!KankuruHelper.SheetStillOpen(_contentId))
@@ -773,7 +768,6 @@ namespace NorriNix.controles
             }
         }
 
-        private DispatcherTimer dispatcherTimerJobHistory;
 
         private void dispatcherTimerJobHistory_Tick(object sender, EventArgs e)
         {
@@ -977,7 +971,6 @@ namespace NorriNix.controles
             }
         }
 
-        private DispatcherTimer dispatcherTimerLock;
 
         private void dispatcherTimerLock_Tick(object sender, EventArgs e)
         {

@@ -1,7 +1,6 @@
 using KankuruLL;
 using KMO;
 using Microsoft.SqlServer.Management.Smo;
-using OxyPlot;
 using System;
 using System.Data;
 using System.Threading;

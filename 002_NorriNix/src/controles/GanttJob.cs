@@ -31,8 +31,8 @@ namespace NorriNix.controles
         public GanttJob()
         {
             InitializeComponent();
-            _contexteServer = MonContexte.GetServeur();
-            _contexteInstance = MonContexte.GetInstance();
+            _contexteServer = MyContext.GetServer();
+            _contexteInstance = MyContext.GetInstance();
         }
 
         public GanttJob(string pServer, string pInstance)

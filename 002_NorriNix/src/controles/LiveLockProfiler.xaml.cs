@@ -8,7 +8,6 @@ using System.Data;
 using System.Threading;
 using System.Windows.Input;
 using Xceed.Wpf.AvalonDock.Layout;
-using NorriNix.form;
 using System.Windows.Threading;
 using System.Windows.Media;
 using KankuruLL;

@@ -3,14 +3,13 @@ using System.Windows;
 using System.Windows.Controls;
 using KankuruLL;
 using KMO;
-using NorriNix.properties;
+using NorriNix.Properties;
 using Microsoft.SqlServer.Management.Common;
 using Xceed.Wpf.AvalonDock;
 using Xceed.Wpf.AvalonDock.Layout;
 using System.Threading;
 using System.Windows.Threading;
 using System.Data;
-using XKankuruControls;
 namespace  NorriNix.controles
 {
     /// <summary>

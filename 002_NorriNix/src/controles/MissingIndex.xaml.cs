@@ -4,12 +4,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using KankuruLL;
 using KMO;
-using NorriNix.properties;
+using NorriNix.Properties;
 using Microsoft.SqlServer.Management.Common;
 using System.Data;
 using System.Threading;
 using System.Windows.Threading;
-using XKankuruControls;
 
 namespace NorriNix.controles
 {

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Text.RegularExpressions;
-using XKankuruControls;
 namespace NorriNix.controles
 {
     /// <summary>

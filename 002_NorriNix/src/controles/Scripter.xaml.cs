@@ -23,10 +23,10 @@ namespace NorriNix.controles
         {
             InitializeComponent();
 
-            _server = MonContexte.GetServeur();
-            _instance = MonContexte.GetInstance();
-            _database = MonContexte.GetDatabase();
-            _tableSS = MonContexte.GetTableSansSchema();
+            _server = MyContext.GetServer();
+            _instance = MyContext.GetInstance();
+            _database = MyContext.GetDatabase();
+            _tableSS = MyContext.GetTableWithoutSchema();
             this.ChargerScriptTable();
 
             

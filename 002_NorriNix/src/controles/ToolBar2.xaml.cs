@@ -6,28 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using DalbelorLL;
-using NorriNix.controles.ActiveDirectory;
+using KankuruLL;
 using NorriNix.controles.Audit;
 using NorriNix.controles.Common;
-using NorriNix.controles.Dashboard;
-using NorriNix.controles.DBAutomation;
-using NorriNix.controles.Files;
-using NorriNix.controles.IndexManagement;
-using NorriNix.controles.Instance;
-using NorriNix.controles.JobAgent;
-using NorriNix.controles.LIVE;
-using NorriNix.controles.MigrationInstance;
-using NorriNix.controles.Optim;
-using NorriNix.controles.Replication;
-using NorriNix.controles.ServerTools;
-using NorriNix.controles.ServerTools.LiveProfilers;
-using NorriNix.controles.ServerTools.Protections;
-using NorriNix.controles.ServerTools.SQLAuditToolbox;
-using NorriNix.controles.SSRS;
-using NorriNix.controles.StatisticsMaintenanceTools;
-using NorriNix.controles.TimeLines;
-using NorriNix.controles.WebServices;
 using Microsoft.Win32;
 using Xceed.Wpf.AvalonDock.Layout;
 
@@ -1149,7 +1130,7 @@ namespace NorriNix.controles
                 documentlayout.IsActive = true;
                 string idqv = Guid.NewGuid().ToString();
                 documentlayout.ContentId = idqv;
-                var module = new DalbelorCompare(idqv);
+                var module = new KankuruCompare(idqv);
                 documentlayout.Content = module;
             }
         }
@@ -1570,7 +1551,7 @@ namespace NorriNix.controles
             //Create Custom Buttons loop queries
             foreach (var query in myQueries)
             {
-                var customButton = new Microsoft.Windows.Controls.Ribbon.RibbonButton()
+                var customButton = new System.Windows.Controls.Ribbon.RibbonButton()
                 {
                     LargeImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri(query.ImageUrl)),        
                     IsEnabled = true,           
@@ -1587,7 +1568,7 @@ namespace NorriNix.controles
 
         private void CustomButton_Click(object sender, RoutedEventArgs e)
         {
-            var button = sender as Microsoft.Windows.Controls.Ribbon.RibbonButton;
+            var button = sender as System.Windows.Controls.Ribbon.RibbonButton;
             if (button == null) return;
 
             // The custom query runs only with a server selected. Both the raw property and

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using KankuruLL;
-using NorriNix.dockcontrol;
 using System.Threading;
 
 namespace NorriNix.controles

@@ -1,6 +1,5 @@
 using KankuruChart;
 using KankuruLL;
-using KankuruWeb;
 using System;
 using System.Collections.Generic;
 using System.Data;

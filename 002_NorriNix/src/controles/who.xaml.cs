@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Data;
 using System.Data.SqlClient;
 using System.Threading;
-using KankuruWeb;
 using KankuruLL;
 
 namespace NorriNix.controles

@@ -3,7 +3,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using KankuruWeb;
 using System.Threading;
 using KankuruLL;
 using Xceed.Wpf.AvalonDock.Layout;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Data;
-using NorriNix.Win;
 
 using KankuruLL;
 using Microsoft.SqlServer.Management.Smo;
