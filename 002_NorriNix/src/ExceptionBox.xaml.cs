@@ -17,6 +17,10 @@ namespace NorriNix
         /// </summary>
         bool _isMaitrise;
 
+        public ExceptionBox(Exception ex) : this(ex, false)
+        {
+        }
+
         public ExceptionBox(Exception ex, bool isMaitrise)
         {
             InitializeComponent();
