@@ -398,9 +398,9 @@ namespace NorriNix.controles
                     // never touches it afterwards.
                     this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                     {
-                        // The items are projected to f<DateTime, int> as the chart's data source;
+                        // The items are projected to Tuple<DateTime, int> as the chart's data source;
                         // an empty list clears the line.
-                        this.MyGraphLine.ItemsSource = _listeTime.Select(r => new f<DateTime, int>(r.datemaj, r.valeur)).ToList();
+                        this.MyGraphLine.ItemsSource = _listeTime.Select(r => new Tuple<DateTime, int>(r.datemaj, r.valeur)).ToList();
                         if (_typeGraph == EnumTypeGraph.Time)
                         {
                             this.MyGraphLine.Title = "Time Taken";

@@ -207,8 +207,8 @@ namespace NorriNix.controles
                 }
                 if (_dt2 != null)
                 {
-                    this.MyGraphSql.ItemsSource = (from r in _listeSql select new f<DateTime, int>(r.datemaj, r.valeur)).ToList<f<DateTime, int>>();
-                    this.MyGraphSystem.ItemsSource = (from r in _listeSystem select new f<DateTime, int>(r.datemaj, r.valeur)).ToList<f<DateTime, int>>();
+                    this.MyGraphSql.ItemsSource = (from r in _listeSql select new Tuple<DateTime, int>(r.datemaj, r.valeur)).ToList<Tuple<DateTime, int>>();
+                    this.MyGraphSystem.ItemsSource = (from r in _listeSystem select new Tuple<DateTime, int>(r.datemaj, r.valeur)).ToList<Tuple<DateTime, int>>();
                 }
                 busyAnimation.Visibility = System.Windows.Visibility.Hidden;
             }));
