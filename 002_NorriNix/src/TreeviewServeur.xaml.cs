@@ -1008,8 +1008,8 @@ namespace NorriNix
         private void DeleteGroup()
         {
             K_TreeViewItem groupeItem = new K_TreeViewItem((TreeViewItem)treeView1.SelectedItem);
-            // The default group is recognised only by its header text.
-            if (groupeItem.HeaderText == "Default Group")
+            // Group 0 (Uid "0") is the default group.
+            if (groupeItem.TVItem.Uid == "0")
             {
                 ExceptionBox eb = new ExceptionBox(new Exception("You can't delete this group"),true);
                 eb.ShowDialog();
@@ -1027,7 +1027,7 @@ namespace NorriNix
         private void miGroup_Update_Click(object sender, RoutedEventArgs e)
         {
             K_TreeViewItem groupeItem = new K_TreeViewItem((TreeViewItem)treeView1.SelectedItem);
-            if (groupeItem.HeaderText == "Default Group")
+            if (groupeItem.TVItem.Uid == "0")
             {
                 ExceptionBox eb = new ExceptionBox(new Exception("You can't update this group"), true);
                 eb.ShowDialog();
@@ -1260,9 +1260,9 @@ namespace NorriNix
             try
             {
                 DalbelorLL.K_Table table = new DalbelorLL.K_Table(MyContext.GetTable(), MyContext.GetDatabase(), MyContext.GetInstance(), MyContext.GetServer());
-                // The query text is built from table.Nom. This editor also receives server,
-                // instance and database explicitly, unlike the one created in OuvrirScript.
-                string requete = "select top 100 * from " + table.Nom + " (nolock) ";
+                // This editor also receives server, instance and database explicitly, unlike the
+                // one created in OuvrirScript.
+                string requete = "select top 100 * from " + table.Schema + "." + table.Nom + " (nolock) ";
                 #region Ouverture du script avec la requete lancée
 
                 // recuperation du panel à remplir

@@ -186,7 +186,7 @@ namespace NorriNix.controles
                 error.ShowDialog();
             }
             // Info messages from this connection, such as PRINT output, go to the Message pane.
-            maConn.InfoMessage += new System.Data.SqlClient.SqlInfoMessageEventHandler(this.MaConnection_InfoMessage);
+            maConn.InfoMessage += new Microsoft.Data.SqlClient.SqlInfoMessageEventHandler(this.MaConnection_InfoMessage);
             if (this.myServer != null && this.myServer.ConnectionContext != null)
                 LblSession.Content = "SPID " + this.myServer.ConnectionContext.ProcessID.ToString();
 
@@ -544,9 +544,9 @@ namespace NorriNix.controles
         /// Can be raised while a batch runs on the execution thread. AfficherMessage marshals the
         /// call to the dispatcher.
         /// </summary>
-        private void MaConnection_InfoMessage(object sender, System.Data.SqlClient.SqlInfoMessageEventArgs e)
+        private void MaConnection_InfoMessage(object sender, Microsoft.Data.SqlClient.SqlInfoMessageEventArgs e)
         {
-            foreach (System.Data.SqlClient.SqlError err in e.Errors)
+            foreach (Microsoft.Data.SqlClient.SqlError err in e.Errors)
             {
                 string message = err.Message;
                 if (message.StartsWith("\n"))
@@ -707,7 +707,7 @@ namespace NorriNix.controles
                 String id = Guid.NewGuid().ToString();
                 _Document.ContentId = id;
 
-                SqlEditor2 toto = new SqlEditor2(_server, _instance, _database, _contentId);
+                SqlEditor2 toto = new SqlEditor2(_server, _instance, _database, id);
                 toto.Contexte = _server + "/" + _instance;
                 _Document.Content = toto; ;
             }
