@@ -9,7 +9,6 @@ namespace NorriNix.controles
     using System.Windows.Markup;
     using System.Windows.Threading;
     using System.Threading;
-    using ExportToExcelTools;
 
     public partial class AuditBadClusterIndex : UserControl
     {
