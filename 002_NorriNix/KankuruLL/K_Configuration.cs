@@ -1,0 +1,248 @@
+using System;
+using System.IO;
+using Microsoft.Data.SqlClient;
+using Microsoft.Win32;
+
+namespace KankuruLL
+{
+    /// <summary>
+    /// Réglages du poste (registre HKCU\Software\Kankuru) et gestion du repository Kankuru :
+    /// schéma, version et étapes de mise à jour.
+    /// </summary>
+    public static class K_Configuration
+    {
+        private const string CleRegistre = "Software\\Kankuru";
+
+        /// <summary>
+        /// Chaîne de connexion au repository gardée en cache (null = à relire)
+        /// </summary>
+        private static string _connectionString;
+
+        #region registre
+        /// <summary>
+        /// Lit les réglages dans le registre (seulement le registre : appelé avant le contrôle de licence)
+        /// </summary>
+        public static ConfigurationData GetRegistreConfig()
+        {
+            ConfigurationData data = new ConfigurationData();
+            using (RegistryKey cle = Registry.CurrentUser.OpenSubKey(CleRegistre))
+            {
+                data.Instance = LireValeur(cle, "Instance");
+                data.Catalog = LireValeur(cle, "Catalog");
+                data.AuthMode = LireValeur(cle, "AuthMode");
+                data.Uid = LireValeur(cle, "Uid");
+                data.Psw = LireValeur(cle, "Psw");
+                // First lit directement cette valeur pour la mise à jour automatique
+                data.AutoUpdate = LireValeur(cle, "UpdateAuto");
+                data.Theme = LireValeur(cle, "Theme");
+                data.AutoStartDashboard = LireValeur(cle, "AutoStartDashboard");
+                data.AutoCollapseDashboard = LireValeur(cle, "AutoCollapseDashboard");
+                data.EnableHistory = LireValeur(cle, "EnableHistory");
+            }
+            return data;
+        }
+
+        public static void ModifierRegistreConfig(ConfigurationData data)
+        {
+            using (RegistryKey cle = Registry.CurrentUser.CreateSubKey(CleRegistre))
+            {
+                cle.SetValue("Instance", data.Instance);
+                cle.SetValue("Catalog", data.Catalog);
+                cle.SetValue("AuthMode", data.AuthMode);
+                cle.SetValue("Uid", data.Uid);
+                cle.SetValue("Psw", data.Psw);
+                cle.SetValue("UpdateAuto", data.AutoUpdate);
+                cle.SetValue("Theme", data.Theme);
+                cle.SetValue("AutoStartDashboard", data.AutoStartDashboard);
+                cle.SetValue("AutoCollapseDashboard", data.AutoCollapseDashboard);
+                cle.SetValue("EnableHistory", data.EnableHistory);
+            }
+            _connectionString = null;
+        }
+
+        public static bool IsAutoStartDashboard()
+        {
+            return GetRegistreConfig().AutoStartDashboard == "1";
+        }
+
+        /// <summary>
+        /// Entêtes des procédures générées par ScriptProcedures ({0} = table, {1} = date)
+        /// </summary>
+        public static void ChargerHeader(out string list, out string select, out string insert, out string update, out string delete, out string selectTVP)
+        {
+            using (RegistryKey cle = Registry.CurrentUser.OpenSubKey(CleRegistre))
+            {
+                list = LireValeur(cle, "HeaderList");
+                select = LireValeur(cle, "HeaderSelect");
+                insert = LireValeur(cle, "HeaderInsert");
+                update = LireValeur(cle, "HeaderUpdate");
+                delete = LireValeur(cle, "HeaderDelete");
+                selectTVP = LireValeur(cle, "HeaderSelectTVP");
+            }
+        }
+
+        public static void SauvegarderHeader(string list, string select, string insert, string update, string delete)
+        {
+            using (RegistryKey cle = Registry.CurrentUser.CreateSubKey(CleRegistre))
+            {
+                cle.SetValue("HeaderList", list);
+                cle.SetValue("HeaderSelect", select);
+                cle.SetValue("HeaderInsert", insert);
+                cle.SetValue("HeaderUpdate", update);
+                cle.SetValue("HeaderDelete", delete);
+            }
+        }
+
+        private static string LireValeur(RegistryKey cle, string nom)
+        {
+            object valeur = cle?.GetValue(nom);
+            return valeur == null ? string.Empty : valeur.ToString();
+        }
+        #endregion
+
+        #region repository
+        /// <summary>
+        /// Chaîne de connexion au repository, "" tant que l'instance ou la base n'est pas configurée
+        /// </summary>
+        public static string ConnectionString()
+        {
+            if (_connectionString == null)
+            {
+                _connectionString = ConnectionString(GetRegistreConfig());
+            }
+            return _connectionString;
+        }
+
+        internal static string ConnectionString(ConfigurationData data)
+        {
+            if (string.IsNullOrEmpty(data.Instance) || string.IsNullOrEmpty(data.Catalog))
+            {
+                return string.Empty;
+            }
+            // SqlClient chiffre par défaut : le certificat auto-signé des serveurs internes est accepté
+            SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder();
+            csb.DataSource = data.Instance;
+            csb.InitialCatalog = data.Catalog;
+            csb.TrustServerCertificate = true;
+            if (data.AuthMode == "1")
+            {
+                csb.IntegratedSecurity = true;
+            }
+            else
+            {
+                csb.UserID = data.Uid;
+                csb.Password = data.Psw;
+            }
+            return csb.ConnectionString;
+        }
+
+        /// <summary>
+        /// Vide les données gardées en cache
+        /// </summary>
+        public static void ViderCache()
+        {
+            _connectionString = null;
+        }
+
+        /// <summary>
+        /// Vérifie que le repository répond et qu'il contient les tables Kankuru
+        /// </summary>
+        public static bool TesterBaseKankuru(out string msg)
+        {
+            msg = string.Empty;
+            try
+            {
+                if (K_Sql.ScalaireRepository("SELECT OBJECT_ID(N'dbo.k_instances')") == DBNull.Value)
+                {
+                    msg = "The database is not a valid Kankuru Database";
+                    return false;
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                msg = ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Version du repository, "" si elle ne peut pas être lue (First l'appelle sans try)
+        /// </summary>
+        public static string GetVersion()
+        {
+            try
+            {
+                return Convert.ToString(K_Sql.ScalaireRepository("SELECT TOP (1) version FROM dbo.k_version"));
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Script du schéma de base (version 0.7.3.0), exécuté dans une base neuve
+        /// </summary>
+        public static string GetKankuruSchema()
+        {
+            return LireScript("K_Schema");
+        }
+        #endregion
+
+        #region mises à jour du repository
+        public static void ExecuteMAJ_1_0_0_0() { ExecuterEtape("1.0.0.0"); }
+        public static void ExecuteMAJ_1_2_1_0() { ExecuterEtape("1.2.1.0"); }
+        public static void ExecuteMAJ_1_2_8_0() { ExecuterEtape("1.2.8.0"); }
+        public static void ExecuteMAJ_1_3_6_0() { ExecuterEtape("1.3.6.0"); }
+        public static void ExecuteMAJ_1_4_0_0() { ExecuterEtape("1.4.0.0"); }
+        public static void ExecuteMAJ_1_4_1_0() { ExecuterEtape("1.4.1.0"); }
+        public static void ExecuteMAJ_1_4_2_0() { ExecuterEtape("1.4.2.0"); }
+        public static void ExecuteMAJ_1_4_3_0() { ExecuterEtape("1.4.3.0"); }
+        public static void ExecuteMAJ_1_4_4_0() { ExecuterEtape("1.4.4.0"); }
+        public static void ExecuteMAJ_1_4_5_0() { ExecuterEtape("1.4.5.0"); }
+        public static void ExecuteMAJ_1_4_10_0() { ExecuterEtape("1.4.10.0"); }
+
+        /// <summary>
+        /// Script de l'étape (fichier Sql/MAJ_a_b_c_d.sql)
+        /// </summary>
+        internal static string ScriptEtape(string version)
+        {
+            return LireScript("MAJ_" + version.Replace('.', '_'));
+        }
+
+        /// <summary>
+        /// Applique l'étape et enregistre sa version, dans une même transaction
+        /// </summary>
+        private static void ExecuterEtape(string version)
+        {
+            using (SqlConnection conn = new SqlConnection(ConnectionString()))
+            {
+                conn.Open();
+                using (SqlTransaction tr = conn.BeginTransaction())
+                {
+                    using (SqlCommand cmd = new SqlCommand(ScriptEtape(version), conn, tr))
+                    {
+                        cmd.ExecuteNonQuery();
+                    }
+                    using (SqlCommand cmd = new SqlCommand("UPDATE dbo.k_version SET version = @version", conn, tr))
+                    {
+                        cmd.Parameters.Add(K_Sql.Param("@version", version));
+                        cmd.ExecuteNonQuery();
+                    }
+                    tr.Commit();
+                }
+            }
+        }
+
+        private static string LireScript(string nom)
+        {
+            using (Stream flux = typeof(K_Configuration).Assembly.GetManifestResourceStream("KankuruLL.Sql." + nom + ".sql"))
+            using (StreamReader lecteur = new StreamReader(flux))
+            {
+                return lecteur.ReadToEnd();
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Text;
+using Microsoft.Data.SqlClient;
+
+namespace KankuruLL
+{
+    /// <summary>
+    /// Listes du repository et petits outils communs.
+    /// </summary>
+    public static class ToolBox
+    {
+        private static readonly object _verrouLog = new object();
+
+        /// <summary>
+        /// Ajoute l'erreur au journal %LOCALAPPDATA%\Kankuru\kankuruErreur.log
+        /// </summary>
+        public static void LogErreur(Exception e)
+        {
+            // appelé par les gestionnaires d'erreurs : le journal ne doit jamais lever d'exception
+            try
+            {
+                string dossier = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Kankuru");
+                Directory.CreateDirectory(dossier);
+                lock (_verrouLog)
+                {
+                    File.AppendAllText(Path.Combine(dossier, "kankuruErreur.log"), DateTime.Now.ToString() + " - " + e + Environment.NewLine);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Ids des groupes enregistrés, sans le groupe par défaut (0)
+        /// </summary>
+        public static List<int> ListeDesGroupes(out string msgErreur)
+        {
+            msgErreur = string.Empty;
+            try
+            {
+                return ListeIds("SELECT id FROM dbo.k_groupes ORDER BY name");
+            }
+            catch (Exception ex)
+            {
+                msgErreur = ex.Message;
+                return new List<int>();
+            }
+        }
+
+        /// <summary>
+        /// Colonnes id, name et checked ("0") des groupes enregistrés, sans le groupe par défaut
+        /// </summary>
+        public static DataTable ListeDesGroupesLibelle()
+        {
+            return K_Sql.LireRepository("SELECT id, name, '0' AS checked FROM dbo.k_groupes ORDER BY name");
+        }
+
+        /// <summary>
+        /// Colonnes id et name de tous les serveurs
+        /// </summary>
+        public static DataTable ListeDesServeurLibelle()
+        {
+            return K_Sql.LireRepository("SELECT id, name FROM dbo.k_serveurs ORDER BY name");
+        }
+
+        public static List<int> ListeDesServeur()
+        {
+            return ListeIds("SELECT id FROM dbo.k_serveurs ORDER BY name");
+        }
+
+        /// <summary>
+        /// Ids des serveurs rangés par groupe (le groupe par défaut d'abord), puis par nom
+        /// </summary>
+        public static List<int> ListeDesServeurTrieGroupe()
+        {
+            return ListeIds("SELECT s.id FROM dbo.k_serveurs s LEFT JOIN dbo.k_groupes g ON g.id = s.groupe ORDER BY g.name, s.name");
+        }
+
+        /// <summary>
+        /// Colonnes id et Name ("serveur\instance") de toutes les instances
+        /// </summary>
+        public static DataTable GetInstanceListWithServerName()
+        {
+            return K_Sql.LireRepository("SELECT i.id, s.name + N'\\' + i.name AS Name FROM dbo.k_instances i INNER JOIN dbo.k_serveurs s ON s.id = i.k_serveur_id ORDER BY s.name, i.name");
+        }
+
+        /// <summary>
+        /// Assemble les lots d'un script SMO, chacun suivi de GO
+        /// </summary>
+        public static string ConstructeurScript(StringCollection script)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (string lot in script)
+            {
+                sb.AppendLine(lot);
+                sb.AppendLine("GO");
+            }
+            return sb.ToString();
+        }
+
+        internal static List<int> ListeIds(string sql, params SqlParameter[] parametres)
+        {
+            List<int> liste = new List<int>();
+            foreach (DataRow r in K_Sql.LireRepository(sql, parametres).Rows)
+            {
+                liste.Add((int)r[0]);
+            }
+            return liste;
+        }
+    }
+}
