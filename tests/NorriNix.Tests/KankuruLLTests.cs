@@ -67,6 +67,33 @@ namespace NorriNix.Tests
             Assert.True(g.ExisteDeja("Default Group", 0));
         }
 
+        #region jobs
+        [Fact]
+        public void Job_StartComesFromRunDateAndRunTimeWithoutLeadingZeros()
+        {
+            var j = new K_Job { RunDate = "20240105", RunTime = "93005", RunDuration = "0" };
+            Assert.Equal(new DateTime(2024, 1, 5, 9, 30, 5), j.GetDateDebut());
+            j.RunTime = "5";
+            Assert.Equal(new DateTime(2024, 1, 5, 0, 0, 5), j.GetDateDebut());
+        }
+
+        [Fact]
+        public void Job_EndAddsTheDurationAndAZeroDurationLastsOneSecond()
+        {
+            var j = new K_Job { RunDate = "20241231", RunTime = "233000", RunDuration = "11234" };
+            Assert.Equal(new DateTime(2025, 1, 1, 0, 42, 34), j.GetDateFin());
+            j.RunDuration = "0";
+            Assert.Equal(new DateTime(2024, 12, 31, 23, 30, 1), j.GetDateFin());
+        }
+
+        [Fact]
+        public void Job_DureeLibelle_HoursCanPassADay()
+        {
+            Assert.Equal("00:12:34", new K_Job { RunDuration = "1234" }.DureeLibelle());
+            Assert.Equal("100:00:05", new K_Job { RunDuration = "1000005" }.DureeLibelle());
+        }
+        #endregion
+
         #region repository
         private static TSqlScript Parse(string sql)
         {
