@@ -154,5 +154,32 @@ namespace NorriNix.Tests
             string n = Environment.NewLine;
             Assert.Equal("SET ANSI_NULLS ON" + n + "GO" + n + "CREATE VIEW v AS SELECT 1 AS a" + n + "GO" + n, ToolBox.ConstructeurScript(lots));
         }
+
+        [Fact]
+        public void CheckVersion_ReturnsTheVersionReadOrAMessage()
+        {
+            string fichier = Path.GetTempFileName();
+            string adresse = KankuruWeb.CheckVersion.AdresseVersion;
+            try
+            {
+                KankuruWeb.CheckVersion.AdresseVersion = new Uri(fichier).AbsoluteUri;
+                File.WriteAllText(fichier, " 1.4.11.0\n");
+                Assert.Equal("1.4.11.0", KankuruWeb.CheckVersion.GetVersion(out string msg));
+                Assert.Equal("", msg);
+
+                File.WriteAllText(fichier, "<html>maintenance</html>");
+                Assert.Equal("", KankuruWeb.CheckVersion.GetVersion(out msg));
+                Assert.NotEqual("", msg);
+
+                File.Delete(fichier);
+                KankuruWeb.CheckVersion.GetVersion(out msg);
+                Assert.NotEqual("", msg);
+            }
+            finally
+            {
+                KankuruWeb.CheckVersion.AdresseVersion = adresse;
+                File.Delete(fichier);
+            }
+        }
     }
 }
