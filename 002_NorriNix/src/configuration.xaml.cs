@@ -163,6 +163,9 @@ namespace NorriNix
                         K_Configuration.ExecuteMAJ_1_4_1_0();
                         K_Configuration.ExecuteMAJ_1_4_2_0();
                         K_Configuration.ExecuteMAJ_1_4_3_0();
+                        K_Configuration.ExecuteMAJ_1_4_4_0();
+                        K_Configuration.ExecuteMAJ_1_4_5_0();
+                        K_Configuration.ExecuteMAJ_1_4_10_0();
                     }
                     else
                     {

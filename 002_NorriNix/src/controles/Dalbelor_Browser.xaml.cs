@@ -43,7 +43,7 @@ namespace NorriNix.controles
             Thread chargerNews = new Thread(new ThreadStart(AsyncChargerNews));
             // Registered under the content id before starting, so the helper can track this
             // thread.
-            DalbelorHelper.RegisterThread(chargerNews, _contentId);
+            KankuruHelper.RegisterThread(chargerNews, _contentId);
             chargerNews.Start();
         }
 

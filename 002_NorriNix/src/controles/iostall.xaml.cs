@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Data.SqlClient;
 using System.Threading;
+using KankuruLL;
 
 namespace NorriNix.controles
 {
