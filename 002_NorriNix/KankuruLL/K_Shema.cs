@@ -1,9 +1,15 @@
 namespace KankuruLL
 {
     /// <summary>
-    /// Schéma d'une base (ses membres viennent avec l'explorateur de bases).
+    /// Schéma d'une base.
     /// </summary>
     public class K_Shema
     {
+        public string Nom { get; set; }
+
+        public K_Shema(string nom)
+        {
+            Nom = nom;
+        }
     }
 }

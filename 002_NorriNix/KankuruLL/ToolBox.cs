@@ -103,6 +103,24 @@ namespace KankuruLL
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Nom entre crochets, les ] doublés (comme QUOTENAME)
+        /// </summary>
+        internal static string Crochets(string nom)
+        {
+            return "[" + nom.Replace("]", "]]") + "]";
+        }
+
+        /// <summary>
+        /// Sépare "schema.nom" au premier point ; sans point le schéma est vide
+        /// </summary>
+        internal static void SeparerSchema(string schemaNom, out string schema, out string nom)
+        {
+            int point = schemaNom.IndexOf('.');
+            schema = point < 0 ? string.Empty : schemaNom.Substring(0, point);
+            nom = schemaNom.Substring(point + 1);
+        }
+
         internal static List<int> ListeIds(string sql, params SqlParameter[] parametres)
         {
             List<int> liste = new List<int>();
