@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
+using System.Text;
 using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Management.Smo;
 
@@ -151,5 +152,127 @@ namespace KankuruLL
             arguments += instance.AuthMode == 1 ? " -E" : " -U \"" + instance.AuthUser + "\"";
             Process.Start(new ProcessStartInfo("ssms.exe", arguments) { UseShellExecute = true });
         }
+
+        #region droits
+        /// <summary>
+        /// Script des utilisateurs, des rôles et de leurs membres, et des permissions de la base ;
+        /// log donne ce qui manque au script (vide si complet)
+        /// </summary>
+        public string GenererDroits(out string log)
+        {
+            StringBuilder sb = new StringBuilder();
+            StringBuilder manques = new StringBuilder();
+            try
+            {
+                SurBase(d =>
+                {
+                    sb.AppendLine("USE " + ToolBox.Crochets(Nom));
+                    sb.AppendLine("GO");
+                    ScriptingOptions options = new ScriptingOptions { IncludeIfNotExists = true };
+                    foreach (User u in d.Users)
+                    {
+                        if (!u.IsSystemObject)
+                            sb.Append(ToolBox.ConstructeurScript(u.Script(options)));
+                    }
+                    foreach (DatabaseRole r in d.Roles)
+                    {
+                        if (!r.IsFixedRole && r.Name != "public")
+                            sb.Append(ToolBox.ConstructeurScript(r.Script(options)));
+                    }
+                    foreach (DatabaseRole r in d.Roles)
+                    {
+                        foreach (string membre in r.EnumMembers())
+                        {
+                            // dbo est toujours propriétaire de la base
+                            if (membre != "dbo")
+                                sb.AppendLine("ALTER ROLE " + ToolBox.Crochets(r.Name) + " ADD MEMBER " + ToolBox.Crochets(membre));
+                        }
+                    }
+                    sb.AppendLine("GO");
+                    List<PermissionInfo> permissions = new List<PermissionInfo>(d.EnumDatabasePermissions());
+                    permissions.AddRange(d.EnumObjectPermissions());
+                    foreach (PermissionInfo p in permissions)
+                    {
+                        if (p.Grantee == "dbo")
+                            continue;
+                        string texte = TextePermission(p.PermissionState, TypePermission(p), p.ObjectClass, p.ObjectSchema, p.ObjectName, p.ColumnName, p.Grantee);
+                        if (texte == null)
+                            manques.AppendLine(p.PermissionState + " " + TypePermission(p) + " on " + p.ObjectClass + " " + p.ObjectName + " to " + p.Grantee);
+                        else
+                            sb.AppendLine(texte);
+                    }
+                    sb.AppendLine("GO");
+                    return true;
+                });
+            }
+            catch (Exception ex)
+            {
+                manques.AppendLine(ex.Message);
+            }
+            log = manques.ToString();
+            return sb.ToString();
+        }
+
+        private static string TypePermission(PermissionInfo p)
+        {
+            return p is DatabasePermissionInfo ? ((DatabasePermissionInfo)p).PermissionType.ToString() : ((ObjectPermissionInfo)p).PermissionType.ToString();
+        }
+
+        /// <summary>
+        /// GRANT / DENY d'une permission ; null si la classe de l'objet n'est pas scriptée ici
+        /// </summary>
+        internal static string TextePermission(PermissionState etat, string permission, ObjectClass classe, string schema, string nom, string colonne, string beneficiaire)
+        {
+            string cible;
+            switch (classe)
+            {
+                case ObjectClass.Database:
+                    cible = string.Empty;
+                    break;
+                case ObjectClass.ObjectOrColumn:
+                    cible = " ON " + ToolBox.Crochets(schema) + "." + ToolBox.Crochets(nom) + (string.IsNullOrEmpty(colonne) ? string.Empty : " (" + ToolBox.Crochets(colonne) + ")");
+                    break;
+                case ObjectClass.UserDefinedType:
+                    cible = " ON TYPE::" + ToolBox.Crochets(schema) + "." + ToolBox.Crochets(nom);
+                    break;
+                case ObjectClass.XmlNamespace:
+                    cible = " ON XML SCHEMA COLLECTION::" + ToolBox.Crochets(schema) + "." + ToolBox.Crochets(nom);
+                    break;
+                default:
+                    string type = TypeSecurable(classe);
+                    if (type == null)
+                        return null;
+                    cible = " ON " + type + "::" + ToolBox.Crochets(nom);
+                    break;
+            }
+            string texte = (etat == PermissionState.Deny ? "DENY " : etat == PermissionState.Revoke ? "REVOKE " : "GRANT ")
+                + permission + cible + " TO " + ToolBox.Crochets(beneficiaire);
+            return etat == PermissionState.GrantWithGrant ? texte + " WITH GRANT OPTION" : texte;
+        }
+
+        private static string TypeSecurable(ObjectClass classe)
+        {
+            switch (classe)
+            {
+                case ObjectClass.Schema: return "SCHEMA";
+                case ObjectClass.SqlAssembly: return "ASSEMBLY";
+                case ObjectClass.MessageType: return "MESSAGE TYPE";
+                case ObjectClass.ServiceContract: return "CONTRACT";
+                case ObjectClass.Service: return "SERVICE";
+                case ObjectClass.RemoteServiceBinding: return "REMOTE SERVICE BINDING";
+                case ObjectClass.ServiceRoute: return "ROUTE";
+                case ObjectClass.FullTextCatalog: return "FULLTEXT CATALOG";
+                case ObjectClass.FullTextStopList: return "FULLTEXT STOPLIST";
+                case ObjectClass.SearchPropertyList: return "SEARCH PROPERTY LIST";
+                case ObjectClass.SymmetricKey: return "SYMMETRIC KEY";
+                case ObjectClass.AsymmetricKey: return "ASYMMETRIC KEY";
+                case ObjectClass.Certificate: return "CERTIFICATE";
+                case ObjectClass.User: return "USER";
+                case ObjectClass.DatabaseRole: return "ROLE";
+                case ObjectClass.ApplicationRole: return "APPLICATION ROLE";
+                default: return null;
+            }
+        }
+        #endregion
     }
 }

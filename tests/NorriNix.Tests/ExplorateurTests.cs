@@ -1,4 +1,5 @@
 using KankuruLL;
+using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Xunit;
 
@@ -84,6 +85,18 @@ namespace NorriNix.Tests
             Assert.True(error);
             Assert.Equal(new[] { "Log_List", "Log_Insert" }, Procedures(script).Select(p => p.ProcedureReference.Name.BaseIdentifier.Value));
             Assert.Contains("-- [dbo].[Log] : Update not generated, no primary key", script);
+        }
+
+        [Fact]
+        public void Droits_PermissionTextFollowsStateAndSecurableClass()
+        {
+            Assert.Equal("GRANT SELECT ON [Sales].[Order] ([Label]) TO [app] WITH GRANT OPTION",
+                K_DataBase.TextePermission(PermissionState.GrantWithGrant, "SELECT", ObjectClass.ObjectOrColumn, "Sales", "Order", "Label", "app"));
+            Assert.Equal("DENY EXECUTE ON SCHEMA::[Sales] TO [app]",
+                K_DataBase.TextePermission(PermissionState.Deny, "EXECUTE", ObjectClass.Schema, null, "Sales", null, "app"));
+            Assert.Equal("GRANT CONNECT, CREATE TABLE TO [a]]b]",
+                K_DataBase.TextePermission(PermissionState.Grant, "CONNECT, CREATE TABLE", ObjectClass.Database, null, "db", null, "a]b"));
+            Assert.Null(K_DataBase.TextePermission(PermissionState.Grant, "CONNECT", ObjectClass.Endpoint, null, "e", null, "app"));
         }
     }
 }
