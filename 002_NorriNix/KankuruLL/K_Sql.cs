@@ -70,6 +70,20 @@ namespace KankuruLL
             return Lire(sql);
         }
 
+        /// <summary>
+        /// Liste de complétion de l'éditeur : tables, vues et procédures de la base connectée (type_desc de
+        /// sys.objects) puis leurs colonnes (type_desc COLUMNS) ; more donne le schéma ou la table et le type
+        /// </summary>
+        public DataTable k_Intelli()
+        {
+            return Lire("SELECT o.name, o.type_desc, SCHEMA_NAME(o.schema_id) + N'.' + o.name AS more "
+                + "FROM sys.objects o WHERE o.type IN ('U', 'V', 'P') AND o.is_ms_shipped = 0 "
+                + "UNION ALL "
+                + "SELECT c.name, N'COLUMNS', SCHEMA_NAME(o.schema_id) + N'.' + o.name + N' (' + TYPE_NAME(c.user_type_id) + N')' "
+                + "FROM sys.columns c INNER JOIN sys.objects o ON o.object_id = c.object_id WHERE o.type IN ('U', 'V') AND o.is_ms_shipped = 0 "
+                + "ORDER BY name");
+        }
+
         internal DataTable Lire(string sql, params SqlParameter[] parametres)
         {
             DataTable dt = new DataTable();
