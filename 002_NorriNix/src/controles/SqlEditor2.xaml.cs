@@ -285,6 +285,7 @@ namespace NorriNix.controles
             this.OuvrirSqlEditorMessages();
             this.OuvrirSqlEditorQueryHistory();
 
+            chronoRT.Restart();
             dispatcherChronoRT = new DispatcherTimer();
             dispatcherChronoRT.Tick += dispatcherChronoRT_Tick;
             dispatcherChronoRT.Interval = new TimeSpan(0, 0, 1);
@@ -550,7 +551,7 @@ namespace NorriNix.controles
             {
                 string message = err.Message;
                 if (message.StartsWith("\n"))
-                    message = message.Substring(2, message.Length - 2);
+                    message = message.Substring(1);
                 AfficherMessage(message, "#11C9E4FF");
             }
         }
@@ -958,7 +959,7 @@ namespace NorriNix.controles
         }
 
         /// <summary>
-        /// The row count is shown only when the selected tab's content is a DataGrid.
+        /// The row count is shown from the grid of the selected tab's KankuruDataGrid.
         /// </summary>
         private void tabControlResult_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -969,7 +970,7 @@ namespace NorriNix.controles
             {
                 if (ti.IsSelected)
                 {
-                    DataGrid dg = ti.Content as DataGrid;
+                    DataGrid dg = (ti.Content as KankuruDataGrid)?.dg;
                     if(dg != null)
                     this.LblRowCount.Content = dg.Items.Count.ToString() + " rows";
                 }
