@@ -115,7 +115,7 @@ namespace NorriNix.controles
         private void ScrollToSelect(ref ICSharpCode.AvalonEdit.TextEditor te)
         {
             // Counts the newlines before the end of the match to find the line to scroll to.
-            int totalLines = Regex.Matches(te.Text.Substring(0, monIndexOf), Environment.NewLine, RegexOptions.IgnoreCase).Count;
+            int totalLines = Regex.Matches(te.Text.Substring(0, monIndexOf), "\n").Count;
 
             te.ScrollToLine(totalLines);
         }

@@ -47,7 +47,7 @@ namespace NorriNix.controles
             Server server = new Server(cnx.MaConnection);
 
             // without drop
-            Table MaTable = server.Databases[_database].Tables[_tableSS];
+            Table MaTable = server.Databases[_database].Tables[_tableSS, MyContext.GetSchemaTable()];
             StringCollection sTable = MaTable.Script();
             for (int i = 0; i < sTable.Count; i++)
             {
