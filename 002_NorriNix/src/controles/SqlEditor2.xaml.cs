@@ -551,7 +551,7 @@ namespace NorriNix.controles
             {
                 string message = err.Message;
                 if (message.StartsWith("\n"))
-                    message = message.Substring(1);
+                    message = message.Substring(2, message.Length - 2);
                 AfficherMessage(message, "#11C9E4FF");
             }
         }
