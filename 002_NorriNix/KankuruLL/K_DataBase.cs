@@ -114,6 +114,15 @@ namespace KankuruLL
             }
             return liste;
         }
+
+        /// <summary>
+        /// Tables utilisateur ("schema.nom") du filtre de la comparaison des données, toutes cochées (checked modifiable)
+        /// </summary>
+        public DataTable GetListeTableChecked()
+        {
+            return Lire("SELECT SCHEMA_NAME(schema_id) + N'.' + name AS name, CAST(1 AS bit) AS checked FROM sys.tables "
+                + "WHERE is_ms_shipped = 0 ORDER BY name");
+        }
         #endregion
 
         #region mode d'accès

@@ -127,9 +127,7 @@ namespace NorriNix.controles {
                         }
                     }
                 }
-                // Despite the text, this object exists only in the second database: Objet1 is
-                // empty and only Script2 is filled.
-                return new KankuruChart.ObjetCompare { IsExists = true, HasDifference = true, MessageErreur = "This Database Role doesn't exist in the second database", Objet1 = "", Objet2 = r2.Name, Script2 = script2 };
+                return new KankuruChart.ObjetCompare { IsExists = true, HasDifference = true, MessageErreur = "This Database Role doesn't exist in the first database", Objet1 = "", Objet2 = r2.Name, Script2 = script2 };
             }
             // Null means the object was already matched from the first database and must not be
             // added to the results.
@@ -213,7 +211,7 @@ namespace NorriNix.controles {
                         }
                     }
                 }
-                return new KankuruChart.ObjetCompare { IsExists = true, HasDifference = true, MessageErreur = "This Application Role doesn't exist in the second database", Objet1 = "", Objet2 = r2.Name , Script2 = script2 };
+                return new KankuruChart.ObjetCompare { IsExists = true, HasDifference = true, MessageErreur = "This Application Role doesn't exist in the first database", Objet1 = "", Objet2 = r2.Name , Script2 = script2 };
             }
             return null;
         }
@@ -294,7 +292,7 @@ namespace NorriNix.controles {
                         }
                     }
                 }
-                return new KankuruChart.ObjetCompare { IsExists = true, HasDifference = true, MessageErreur = "This Schema doesn't exist in the second database", Objet1 = "", Objet2 = s2.Name , Script2 = script2 };
+                return new KankuruChart.ObjetCompare { IsExists = true, HasDifference = true, MessageErreur = "This Schema doesn't exist in the first database", Objet1 = "", Objet2 = s2.Name , Script2 = script2 };
             }
             return null;
         }

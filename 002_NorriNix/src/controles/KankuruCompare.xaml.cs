@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using KankuruChart;
 using KankuruLL;
 using Microsoft.SqlServer.Management.Smo;
+using Microsoft.SqlServer.Management.Smo.Agent;
 using Microsoft.Win32;
 using Application = System.Windows.Application;
 using Array = System.Array;
@@ -657,6 +658,209 @@ namespace NorriNix.controles
                 KankuruHelper.RegisterThread(t1, _contentId);
                 t1.Start();
             }
+        }
+
+        /// <summary>
+        /// Comparaison (thread t1) : pour chaque catégorie cochée, un titre, les objets de la base 1
+        /// vérifiés dans la base 2, puis ceux qui n'existent que dans la base 2 ; un résumé à la fin.
+        /// </summary>
+        private void Comparer()
+        {
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal,
+                new Action(() => { busyAnimationMain.Visibility = Visibility.Visible; }));
+            _nbDifference = 0;
+            try
+            {
+                Server s1 = monInstance1.GetServer();
+                Server s2 = monInstance2.GetServer();
+                Database d1 = s1.Databases[_base1];
+                Database d2 = s2.Databases[_base2];
+                string instance1 = s1.Name + " / " + _base1;
+                string instance2 = s2.Name + " / " + _base2;
+
+                if (_isTable)
+                {
+                    Titre("Tables", _base1, _base2);
+                    foreach (Table t in d1.Tables)
+                        if (!t.IsSystemObject) AfficherListe(CheckTable(t, d2));
+                    foreach (Table t in d2.Tables)
+                        AfficherSiDifferent(CheckTable2(t));
+                    AvancerProgBar();
+                }
+                if (_isView)
+                {
+                    Titre("Views", _base1, _base2);
+                    foreach (View v in d1.Views)
+                        if (!v.IsSystemObject) AfficherListe(CheckVue(v, d2));
+                    foreach (View v in d2.Views)
+                        if (!v.IsSystemObject) AfficherSiDifferent(CheckVue2(v));
+                    AvancerProgBar();
+                }
+                if (_isSP)
+                {
+                    Titre("Stored Procedures", _base1, _base2);
+                    foreach (StoredProcedure sp in d1.StoredProcedures)
+                        if (!sp.IsSystemObject) AfficherListe(CheckSP(sp, d2));
+                    foreach (StoredProcedure sp in d2.StoredProcedures)
+                        if (!sp.IsSystemObject) AfficherSiDifferent(CheckSP2(sp));
+                    AvancerProgBar();
+                }
+                if (_isUDF)
+                {
+                    Titre("Functions", _base1, _base2);
+                    foreach (UserDefinedFunction f in d1.UserDefinedFunctions)
+                        if (!f.IsSystemObject) AfficherListe(CheckFonction(f, d2));
+                    foreach (UserDefinedFunction f in d2.UserDefinedFunctions)
+                        if (!f.IsSystemObject) AfficherSiDifferent(CheckFonction2(f));
+                    AvancerProgBar();
+                }
+                if (_isDatabaseRole)
+                {
+                    Titre("Database Roles", _base1, _base2);
+                    foreach (DatabaseRole r in d1.Roles)
+                        AfficherListe(CheckDatabaseRole(r, d2));
+                    foreach (DatabaseRole r in d2.Roles)
+                        AfficherSiDifferent(CheckDatabaseRole2(r));
+                    AvancerProgBar();
+                }
+                if (_isApplicationRole)
+                {
+                    Titre("Application Roles", _base1, _base2);
+                    foreach (ApplicationRole r in d1.ApplicationRoles)
+                        AfficherListe(CheckApplicationRole(r, d2));
+                    foreach (ApplicationRole r in d2.ApplicationRoles)
+                        AfficherSiDifferent(CheckApplicationRole2(r));
+                    AvancerProgBar();
+                }
+                if (_isSchema)
+                {
+                    Titre("Schemas", _base1, _base2);
+                    foreach (Schema sc in d1.Schemas)
+                        AfficherListe(CheckSchema(sc, d2));
+                    foreach (Schema sc in d2.Schemas)
+                        AfficherSiDifferent(CheckSchema2(sc));
+                    AvancerProgBar();
+                }
+                if (_isFK)
+                {
+                    Titre("Foreign Keys", _base1, _base2);
+                    foreach (Table t in d1.Tables)
+                        if (!t.IsSystemObject)
+                            foreach (ForeignKey fk in t.ForeignKeys) AfficherListe(CheckFK(t, fk, d2));
+                    foreach (Table t in d2.Tables)
+                        foreach (ForeignKey fk in t.ForeignKeys) AfficherSiDifferent(CheckFK2(t, fk));
+                    AvancerProgBar();
+                }
+                if (_isTrigger)
+                {
+                    Titre("Triggers", _base1, _base2);
+                    foreach (Table t in d1.Tables)
+                        if (!t.IsSystemObject)
+                            foreach (Microsoft.SqlServer.Management.Smo.Trigger tr in t.Triggers) AfficherListe(CheckTrigger(t, tr, d2));
+                    foreach (View v in d1.Views)
+                        if (!v.IsSystemObject)
+                            foreach (Microsoft.SqlServer.Management.Smo.Trigger tr in v.Triggers) AfficherListe(CheckTriggerVue(v, tr, d2));
+                    foreach (Table t in d2.Tables)
+                        foreach (Microsoft.SqlServer.Management.Smo.Trigger tr in t.Triggers) AfficherSiDifferent(CheckTrigger2(t, tr));
+                    foreach (View v in d2.Views)
+                        if (!v.IsSystemObject)
+                            foreach (Microsoft.SqlServer.Management.Smo.Trigger tr in v.Triggers) AfficherSiDifferent(CheckTriggerVue2(v, tr));
+                    AvancerProgBar();
+                }
+                if (_isIndex)
+                {
+                    Titre("Indexes", _base1, _base2);
+                    foreach (Table t in d1.Tables)
+                        if (!t.IsSystemObject)
+                            foreach (Index i in t.Indexes) AfficherListe(CheckIndex(t, i, d2));
+                    foreach (Table t in d2.Tables)
+                        if (!t.IsSystemObject)
+                            foreach (Index i in t.Indexes) AfficherSiDifferent(CheckIndex2(t, i));
+                    AvancerProgBar();
+                }
+                if (_isData)
+                {
+                    // seulement les tables de la base 1 cochées dans le filtre
+                    Titre("Data", _base1, _base2);
+                    foreach (Table t in d1.Tables)
+                        if (!t.IsSystemObject && _listeTableFiltre.Contains(t.Schema + "." + t.Name))
+                            AfficherListe(CheckData(d1, t, d2));
+                    AvancerProgBar();
+                }
+                if (_isInstanceConfig)
+                {
+                    Titre("Instance Configuration", instance1, instance2);
+                    foreach (ConfigProperty cp in s1.Configuration.Properties)
+                        AfficherListe(CheckInstance(cp, s2));
+                    AvancerProgBar();
+                }
+                if (_isJob || _isJobNotification || _isJobSchedule)
+                {
+                    Titre("Jobs", instance1, instance2);
+                    foreach (Job j in s1.JobServer.Jobs)
+                        AfficherListe(CheckJob(j, s2));
+                    foreach (Job j in s2.JobServer.Jobs)
+                        AfficherSiDifferent(CheckJob2(j));
+                    AvancerProgBar();
+                }
+                if (_isAgentAlert)
+                {
+                    Titre("Alerts", instance1, instance2);
+                    foreach (Alert a in s1.JobServer.Alerts)
+                        AfficherListe(CheckJobAlert(a, s2));
+                    foreach (Alert a in s2.JobServer.Alerts)
+                        AfficherSiDifferent(CheckJobAlert2(a));
+                    AvancerProgBar();
+                }
+                if (_isAgentOperator)
+                {
+                    Titre("Operators", instance1, instance2);
+                    foreach (Operator o in s1.JobServer.Operators)
+                        AfficherListe(CheckJobOperator(o, s2));
+                    foreach (Operator o in s2.JobServer.Operators)
+                        AfficherSiDifferent(CheckJobOperator2(o));
+                    AvancerProgBar();
+                }
+                if (_isAgentProxies)
+                {
+                    Titre("Proxies", instance1, instance2);
+                    foreach (ProxyAccount pa in s1.JobServer.ProxyAccounts)
+                        AfficherListe(CheckJobProxy(pa, s2));
+                    foreach (ProxyAccount pa in s2.JobServer.ProxyAccounts)
+                        AfficherSiDifferent(CheckJobProxy2(pa));
+                    AvancerProgBar();
+                }
+
+                s1.ConnectionContext.Disconnect();
+                s2.ConnectionContext.Disconnect();
+
+                // _nbDifference est compté sur le thread UI : le résumé y est lu après les lignes en attente
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal,
+                    new Action(() => Titre("Comparison started " + _startDate + ", ended " + DateTime.Now + " : " + _nbDifference + " difference(s)", _base1, _base2)));
+            }
+            catch (Exception ex) when (!(ex is ThreadAbortException))
+            {
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal,
+                    new Action(() => new ExceptionBox(ex, false).ShowDialog()));
+            }
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal,
+                new Action(() =>
+                {
+                    BuCompare.Content = "Compare";
+                    MyProgBar.Visibility = Visibility.Hidden;
+                    busyAnimationMain.Visibility = Visibility.Hidden;
+                }));
+        }
+
+        private void Titre(string categorie, string objet1, string objet2)
+        {
+            AfficherListe(new ObjetCompare { IsTitre = true, MessageErreur = categorie, Objet1 = objet1, Objet2 = objet2 });
+        }
+
+        // Les vérifications "2" rendent null pour un objet déjà vu dans la base 1
+        private void AfficherSiDifferent(ObjetCompare oc)
+        {
+            if (oc != null) AfficherListe(oc);
         }
 
         private void AfficherListe(ObjetCompare oc)
