@@ -17,7 +17,7 @@ namespace NorriNix
             // The path is built from the user's Personal folder, so the help text shows this
             // user's folder.
             string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal)
-                 , @"KankuruCustomQueries");
+                 , @"DalbelorCustomQueries");
 
             LblHelp1.Text = "For each .sql files in the folder '" + folder + "' a button will be added in this menu.";
 
