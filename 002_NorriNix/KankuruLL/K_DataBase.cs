@@ -274,5 +274,35 @@ namespace KankuruLL
             }
         }
         #endregion
+
+        #region carte des tables
+        /// <summary>
+        /// Place occupée par chaque table (U) ou vue indexée (V) en Ko (reserved, data, index_size, unused),
+        /// avec le nombre de lignes et la part des index (IndexPercent) ; seulement l'espace réservé entre mini et maxi Ko
+        /// </summary>
+        public DataTable GetTableTreeMaps(int mini, int maxi, bool isTable, bool isView)
+        {
+            return Lire(@"WITH tailles AS (
+    SELECT SCHEMA_NAME(o.schema_id) AS schemaname, o.name AS tablename, o.type, o.type_desc,
+        SUM(CASE WHEN p.index_id < 2 THEN p.row_count ELSE 0 END) AS row_count,
+        SUM(p.reserved_page_count) * 8 AS reserved,
+        SUM(CASE WHEN p.index_id < 2 THEN p.in_row_data_page_count + p.lob_used_page_count + p.row_overflow_used_page_count ELSE 0 END) * 8 AS data,
+        SUM(p.used_page_count) * 8 AS used
+    FROM sys.dm_db_partition_stats p
+    INNER JOIN sys.objects o ON o.object_id = p.object_id
+    WHERE o.is_ms_shipped = 0 AND ((o.type = 'U' AND @isTable = 1) OR (o.type = 'V' AND @isView = 1))
+    GROUP BY o.schema_id, o.name, o.type, o.type_desc
+)
+SELECT schemaname, tablename, row_count,
+    CAST(reserved AS decimal(19, 0)) AS reserved, CAST(data AS decimal(19, 0)) AS data,
+    CAST(used - data AS decimal(19, 0)) AS index_size, CAST(reserved - used AS decimal(19, 0)) AS unused,
+    CAST(CASE WHEN reserved = 0 THEN 0 ELSE (used - data) * 100.0 / reserved END AS decimal(5, 2)) AS IndexPercent,
+    RTRIM(type) AS type, type_desc
+FROM tailles
+WHERE reserved BETWEEN @mini AND @maxi
+ORDER BY reserved DESC",
+                K_Sql.Param("@mini", mini), K_Sql.Param("@maxi", maxi), K_Sql.Param("@isTable", isTable), K_Sql.Param("@isView", isView));
+        }
+        #endregion
     }
 }
