@@ -259,5 +259,37 @@ namespace KankuruLL
             return "@" + Regex.Replace(c.Nom, @"\W", "_");
         }
         #endregion
+
+        #region import
+        /// <summary>
+        /// Ajoute les lignes à la table (SqlBulkCopy) : colonnes prises par leur nom si parNom, sinon par position ;
+        /// rend le nombre de lignes importées
+        /// </summary>
+        public int Importer(DataTable dt, bool parNom)
+        {
+            K_Sql k = new K_Sql();
+            k.OuvreConnection(Base().Instance(), DbName);
+            try
+            {
+                using (Microsoft.Data.SqlClient.SqlBulkCopy bc = new Microsoft.Data.SqlClient.SqlBulkCopy(k.MaConn))
+                {
+                    bc.DestinationTableName = ToolBox.Crochets(Schema) + "." + ToolBox.Crochets(Nom);
+                    if (parNom)
+                    {
+                        foreach (DataColumn c in dt.Columns)
+                        {
+                            bc.ColumnMappings.Add(c.ColumnName, c.ColumnName);
+                        }
+                    }
+                    bc.WriteToServer(dt);
+                }
+            }
+            finally
+            {
+                k.FermeConnection();
+            }
+            return dt.Rows.Count;
+        }
+        #endregion
     }
 }

@@ -130,5 +130,41 @@ namespace KankuruLL
             }
             return liste;
         }
+
+        /// <summary>
+        /// Lit un fichier texte délimité : une ligne par enregistrement, champs séparés par separateur (sans guillemets),
+        /// lignes vides ignorées. Avec entete la première ligne donne les noms des colonnes ; un champ vide vaut DBNull.
+        /// Une ligne qui n'a pas le nombre de champs de la première lève une FormatException.
+        /// </summary>
+        public static DataTable LireFichierDelimite(string chemin, string separateur, bool entete)
+        {
+            DataTable dt = new DataTable();
+            int numero = 0;
+            foreach (string ligne in File.ReadAllLines(chemin))
+            {
+                numero++;
+                if (ligne.Length == 0)
+                    continue;
+                string[] champs = ligne.Split(new string[] { separateur }, StringSplitOptions.None);
+                if (dt.Columns.Count == 0)
+                {
+                    foreach (string champ in champs)
+                    {
+                        dt.Columns.Add(entete ? champ : string.Empty);
+                    }
+                    if (entete)
+                        continue;
+                }
+                if (champs.Length != dt.Columns.Count)
+                    throw new FormatException("Line " + numero + " has " + champs.Length + " fields, " + dt.Columns.Count + " expected");
+                DataRow r = dt.NewRow();
+                for (int i = 0; i < champs.Length; i++)
+                {
+                    r[i] = champs[i].Length == 0 ? (object)DBNull.Value : champs[i];
+                }
+                dt.Rows.Add(r);
+            }
+            return dt;
+        }
     }
 }

@@ -34,8 +34,7 @@ namespace NorriNix.controles
         bool _doSP;
         bool _doView;
         /// <summary>
-        /// This is the number of rows the last load listed (not the number selected). It becomes
-        /// the progress bar maximum.
+        /// This is the number of rows the last load listed.
         /// </summary>
         int _nbAMigrer;
 
@@ -185,7 +184,7 @@ namespace NorriNix.controles
             {
                 ProgBar.Visibility = Visibility.Visible;
                 ProgBar.Value = 0;
-                ProgBar.Maximum = _nbAMigrer;
+                ProgBar.Maximum = ((DataTable)param).Rows.Count;
             }));
 
             DataTable ds = (DataTable)param;
@@ -255,6 +254,7 @@ namespace NorriNix.controles
                         oK_Sql.k_SqlLibre("SET SHOWPLAN_TEXT ON;");
                         oK_Sql.k_SqlLibre(Script);
                         oK_Sql.k_SqlLibre("SET SHOWPLAN_TEXT OFF;");
+                        oK_Sql.FermeConnection();
 
                         message = schemaname + "." + objectname + " : Compilation succeeded";
                         color = "#CC92FF82";
@@ -266,7 +266,7 @@ namespace NorriNix.controles
                         warningCount++;
                     }
                 }
-                catch (System.Data.SqlClient.SqlException sqlex)
+                catch (Microsoft.Data.SqlClient.SqlException sqlex)
                 {
                     message = schemaname + "." + objectname + " : " + sqlex.Message;
                     // Up to two levels of inner exception messages are appended, each on its own

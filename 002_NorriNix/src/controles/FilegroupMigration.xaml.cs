@@ -299,7 +299,7 @@ namespace NorriNix.controles
                     //initialise la progress bar
                     ProgBar.Visibility = Visibility.Visible;
                     ProgBar.Value = 0;
-                    ProgBar.Maximum = _nbAMigrer;
+                    ProgBar.Maximum = ((DataTable)param).Rows.Count;
                 }
                 ));
 
@@ -414,7 +414,7 @@ namespace NorriNix.controles
 
                     ListViewItem myLvi = new ListViewItem();
                     Label myLbl = new Label();
-                    myLbl.Content = heure + "\t" + message;
+                    myLbl.Content = heure + "\t_" + message;
                     myLvi.Content = myLbl;
                     myLvi.Background = (SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(couleur);
                     // Inserting at position 0 keeps the newest message at the top of the list.

@@ -277,7 +277,7 @@ namespace NorriNix.controles
             {
                 K_Sql monK_Sql = new K_Sql();
                 monK_Sql.OuvreConnection(_monInstance, _database);
-                System.Data.DataTable dt = monK_Sql.k_IndexUsage(_tableSS);
+                System.Data.DataTable dt = monK_Sql.k_IndexUsage(_schema + "." + _tableSS);
                 monK_Sql.FermeConnection();
 
                 System.Data.DataTable dtHisto;
@@ -355,17 +355,16 @@ namespace NorriNix.controles
                     // The brush's text form, e.g. "#00FFFFFF" for transparent, is what the column
                     // stores.
                     newDr["couleur"] = new SolidColorBrush(Colors.Transparent).ToString();
-                    int user_updates = 0;
-                    int totread = 0;
-                    int user_update_h = 0;
-                    int totread_h = 0;
-                    // Counters outside the Int32 range fail to parse and count as 0 here. DBNull
-                    // deltas count as 0 too, so an index without history never gets the second
+                    long user_updates = 0;
+                    long totread = 0;
+                    long user_update_h = 0;
+                    long totread_h = 0;
+                    // DBNull deltas count as 0, so an index without history never gets the second
                     // colour.
-                    int.TryParse(dr["user_updates"].ToString(), out user_updates);
-                    int.TryParse(dr["totread"].ToString(), out totread);
-                    int.TryParse(newDr["user_updates_h"].ToString(), out user_update_h);
-                    int.TryParse(newDr["totread_h"].ToString(), out totread_h);
+                    long.TryParse(dr["user_updates"].ToString(), out user_updates);
+                    long.TryParse(dr["totread"].ToString(), out totread);
+                    long.TryParse(newDr["user_updates_h"].ToString(), out user_update_h);
+                    long.TryParse(newDr["totread_h"].ToString(), out totread_h);
                     // Red: written to but never read since the counters started. Almond: written
                     // to but not read since the snapshot. Red takes precedence.
                     if (totread == 0 && user_updates > 0)
