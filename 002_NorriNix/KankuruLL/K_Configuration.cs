@@ -244,5 +244,56 @@ namespace KankuruLL
             }
         }
         #endregion
+
+        #region dashboard d'instance
+        /// <summary>
+        /// Enregistre une trace du dashboard d'instance (une liste XML de TempsEntier par compteur)
+        /// </summary>
+        public static void SauvegarderInstanceDashboard(int instanceId, DateTime dateSauvegarde, string bufferCacheHitRatio, string pleLazy, string batchRequests, string compilations,
+            string recompilations, string userConnections, string lockWaits, string pageSplits, string processesBlocked, string checkpointPages, string transactions,
+            string lazyWrites, string ioStallRead, string ioStallWrite)
+        {
+            K_Sql.ExecuterRepository("INSERT INTO dbo.k_instance_dashboard (k_instance_id, dateSauvegarde, buffercachehitratio, plelazy, batchrequests, compilations, recompilations, "
+                + "userconnections, lockwaits, pagesplits, processesblocked, checkpointpages, transactions, lazywrites, iostallread, iostallwrite) "
+                + "VALUES (@instance, @date, @buffercachehitratio, @plelazy, @batchrequests, @compilations, @recompilations, @userconnections, @lockwaits, @pagesplits, "
+                + "@processesblocked, @checkpointpages, @transactions, @lazywrites, @iostallread, @iostallwrite)",
+                K_Sql.Param("@instance", instanceId), K_Sql.ParamDate("@date", dateSauvegarde), K_Sql.Param("@buffercachehitratio", bufferCacheHitRatio),
+                K_Sql.Param("@plelazy", pleLazy), K_Sql.Param("@batchrequests", batchRequests), K_Sql.Param("@compilations", compilations),
+                K_Sql.Param("@recompilations", recompilations), K_Sql.Param("@userconnections", userConnections), K_Sql.Param("@lockwaits", lockWaits),
+                K_Sql.Param("@pagesplits", pageSplits), K_Sql.Param("@processesblocked", processesBlocked), K_Sql.Param("@checkpointpages", checkpointPages),
+                K_Sql.Param("@transactions", transactions), K_Sql.Param("@lazywrites", lazyWrites), K_Sql.Param("@iostallread", ioStallRead),
+                K_Sql.Param("@iostallwrite", ioStallWrite));
+        }
+
+        /// <summary>
+        /// Relit une trace enregistrée, dans l'ordre de SauvegarderInstanceDashboard (textes vides si elle n'existe plus)
+        /// </summary>
+        public static void ChargerInstanceDashboard(int id, out string bufferCacheHitRatio, out string pleLazy, out string batchRequests, out string compilations,
+            out string recompilations, out string userConnections, out string lockWaits, out string pageSplits, out string processesBlocked, out string checkpointPages,
+            out string transactions, out string lazyWrites, out string ioStallRead, out string ioStallWrite)
+        {
+            System.Data.DataTable dt = K_Sql.LireRepository("SELECT buffercachehitratio, plelazy, batchrequests, compilations, recompilations, userconnections, lockwaits, pagesplits, "
+                + "processesblocked, checkpointpages, transactions, lazywrites, iostallread, iostallwrite FROM dbo.k_instance_dashboard WHERE id = @id", K_Sql.Param("@id", id));
+            string[] traces = new string[14];
+            for (int i = 0; i < traces.Length; i++)
+            {
+                traces[i] = dt.Rows.Count > 0 ? dt.Rows[0][i].ToString() : string.Empty;
+            }
+            bufferCacheHitRatio = traces[0];
+            pleLazy = traces[1];
+            batchRequests = traces[2];
+            compilations = traces[3];
+            recompilations = traces[4];
+            userConnections = traces[5];
+            lockWaits = traces[6];
+            pageSplits = traces[7];
+            processesBlocked = traces[8];
+            checkpointPages = traces[9];
+            transactions = traces[10];
+            lazyWrites = traces[11];
+            ioStallRead = traces[12];
+            ioStallWrite = traces[13];
+        }
+        #endregion
     }
 }

@@ -265,5 +265,169 @@ namespace KankuruLL
             return liste;
         }
         #endregion
+
+        #region dashboards
+        /// <summary>
+        /// Compteurs du dashboard d'instance : colonne lue par l'écran, compteur, lecture
+        /// (V = valeur du second relevé, R = variation par seconde entre les deux relevés, % = rapport à la base du compteur)
+        /// </summary>
+        private static readonly string[,] CompteursDashboard =
+        {
+            { "buffercachehitratio", "Buffer cache hit ratio", "%" },
+            { "pagelifeexpectency", "Page life expectancy", "V" },
+            { "batchrequestspersecond", "Batch Requests/sec", "R" },
+            { "compilationspersecond", "SQL Compilations/sec", "R" },
+            { "recompilationspersecond", "SQL Re-Compilations/sec", "R" },
+            { "userconnections", "User Connections", "V" },
+            { "lockwaitspersecond", "Lock Waits/sec", "R" },
+            { "pagesplitspersecond", "Page Splits/sec", "R" },
+            { "processesblocked", "Processes blocked", "V" },
+            { "checkpointpagespersecond", "Checkpoint pages/sec", "R" },
+            { "transactionpersecond", "Transactions/sec", "R" },
+            { "lazywriterpersecond", "Lazy writes/sec", "R" },
+            { "iostallreadpersecond", "io_stall_read_ms", "R" },
+            { "iostallwritepersecond", "io_stall_write_ms", "R" }
+        };
+
+        /// <summary>
+        /// Un relevé des compteurs (valeurs cumulées pour les compteurs /sec et les attentes disque en ms)
+        /// </summary>
+        private const string SqlCompteursDashboard = "SELECT RTRIM(counter_name) AS compteur, cntr_value AS valeur FROM sys.dm_os_performance_counters "
+            + "WHERE (object_name LIKE N'%:Buffer Manager%' AND counter_name IN (N'Buffer cache hit ratio', N'Buffer cache hit ratio base', N'Page life expectancy', N'Checkpoint pages/sec', N'Lazy writes/sec')) "
+            + "OR (object_name LIKE N'%:SQL Statistics%' AND counter_name IN (N'Batch Requests/sec', N'SQL Compilations/sec', N'SQL Re-Compilations/sec')) "
+            + "OR (object_name LIKE N'%:General Statistics%' AND counter_name IN (N'User Connections', N'Processes blocked')) "
+            + "OR (object_name LIKE N'%:Locks%' AND counter_name = N'Lock Waits/sec' AND instance_name = N'_Total') "
+            + "OR (object_name LIKE N'%:Access Methods%' AND counter_name = N'Page Splits/sec') "
+            + "OR (object_name LIKE N'%:Databases%' AND counter_name = N'Transactions/sec' AND instance_name = N'_Total') "
+            + "UNION ALL SELECT N'io_stall_read_ms', SUM(io_stall_read_ms) FROM sys.dm_io_virtual_file_stats(NULL, NULL) "
+            + "UNION ALL SELECT N'io_stall_write_ms', SUM(io_stall_write_ms) FROM sys.dm_io_virtual_file_stats(NULL, NULL)";
+
+        /// <summary>
+        /// Une ligne des 14 compteurs du dashboard d'instance (entiers), les débits calculés sur deux relevés à une seconde d'écart
+        /// </summary>
+        public DataTable GetDashboard(out Exception ex)
+        {
+            ex = null;
+            try
+            {
+                K_Sql k = new K_Sql();
+                k.OuvreConnection(this, "master");
+                try
+                {
+                    Dictionary<string, long> avant = Releve(k.Lire(SqlCompteursDashboard));
+                    System.Diagnostics.Stopwatch chrono = System.Diagnostics.Stopwatch.StartNew();
+                    System.Threading.Thread.Sleep(1000);
+                    Dictionary<string, long> apres = Releve(k.Lire(SqlCompteursDashboard));
+                    return CalculerDashboard(avant, apres, chrono.Elapsed.TotalSeconds);
+                }
+                finally
+                {
+                    k.FermeConnection();
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+
+        private static Dictionary<string, long> Releve(DataTable dt)
+        {
+            Dictionary<string, long> releve = new Dictionary<string, long>();
+            foreach (DataRow r in dt.Rows)
+            {
+                releve[r["compteur"].ToString()] = Convert.ToInt64(r["valeur"]);
+            }
+            return releve;
+        }
+
+        /// <summary>
+        /// Ligne du dashboard à partir de deux relevés pris à secondes d'écart ; un rapport dont la base est nulle vaut 0
+        /// </summary>
+        internal static DataTable CalculerDashboard(Dictionary<string, long> avant, Dictionary<string, long> apres, double secondes)
+        {
+            DataTable dt = new DataTable();
+            for (int i = 0; i < CompteursDashboard.GetLength(0); i++)
+            {
+                dt.Columns.Add(CompteursDashboard[i, 0], typeof(int));
+            }
+            DataRow ligne = dt.NewRow();
+            for (int i = 0; i < CompteursDashboard.GetLength(0); i++)
+            {
+                string compteur = CompteursDashboard[i, 1];
+                double valeur;
+                switch (CompteursDashboard[i, 2])
+                {
+                    case "R":
+                        valeur = (apres[compteur] - avant[compteur]) / secondes;
+                        break;
+                    case "%":
+                        long baseCompteur = apres[compteur + " base"];
+                        valeur = baseCompteur == 0 ? 0 : apres[compteur] * 100.0 / baseCompteur;
+                        break;
+                    default:
+                        valeur = apres[compteur];
+                        break;
+                }
+                ligne[i] = (int)Math.Round(valeur);
+            }
+            dt.Rows.Add(ligne);
+            return dt;
+        }
+
+        /// <summary>
+        /// Traces enregistrées du dashboard de l'instance : id, dateSauvegarde (la plus récente d'abord)
+        /// </summary>
+        public DataTable GetSauvegardeInstanceDashboard(out Exception ex)
+        {
+            ex = null;
+            try
+            {
+                return K_Sql.LireRepository("SELECT id, dateSauvegarde FROM dbo.k_instance_dashboard WHERE k_instance_id = @id ORDER BY dateSauvegarde DESC",
+                    K_Sql.Param("@id", Id));
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Groupes de disponibilité AlwaysOn de l'instance : groupId, groupName (erreur avant SQL Server 2012)
+        /// </summary>
+        public DataTable GetAvalabilityGroup(out Exception ex)
+        {
+            ex = null;
+            try
+            {
+                return K_Sql.LireInstance(this, "master", "SELECT CONVERT(nvarchar(36), group_id) AS groupId, name AS groupName FROM sys.availability_groups ORDER BY name");
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Version de l'instance lue sur elle : version (numéro de build), niveau (RTM, SPn), niveauMaj (CUn, vide si aucune)
+        /// </summary>
+        public DataTable GetNiveauVersion(out Exception ex)
+        {
+            ex = null;
+            try
+            {
+                return K_Sql.LireInstance(this, "master", "SELECT CONVERT(nvarchar(128), SERVERPROPERTY('ProductVersion')) AS version, "
+                    + "CONVERT(nvarchar(128), SERVERPROPERTY('ProductLevel')) AS niveau, ISNULL(CONVERT(nvarchar(128), SERVERPROPERTY('ProductUpdateLevel')), N'') AS niveauMaj");
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+        #endregion
     }
 }
