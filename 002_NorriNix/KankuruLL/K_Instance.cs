@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using KankuruChart;
 using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
@@ -263,6 +267,350 @@ namespace KankuruLL
                 ex = e;
             }
             return liste;
+        }
+        #endregion
+
+        #region profilers live
+        // Chaque relevé rend des compteurs cumulés depuis le démarrage de l'instance : les écrans font la
+        // différence avec le premier relevé ou le précédent.
+
+        /// <summary>
+        /// Procédures stockées du cache, par base et objet ; Cpu et ElapsedTime en ms, noms vides s'ils ne se résolvent pas
+        /// </summary>
+        public List<SPProfiler2> GetLiveSPProfiler2(out Exception ex)
+        {
+            ex = null;
+            List<SPProfiler2> liste = new List<SPProfiler2>();
+            try
+            {
+                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT ps.database_id, ps.object_id, ISNULL(DB_NAME(ps.database_id), N'') AS dbname, "
+                    + "ISNULL(OBJECT_NAME(ps.object_id, ps.database_id), N'') AS objectname, SUM(ps.execution_count) AS execution_count, "
+                    + "SUM(ps.total_worker_time) / 1000 AS cpu, SUM(ps.total_elapsed_time) / 1000 AS elapsed, SUM(ps.total_logical_reads) AS logical_reads, "
+                    + "SUM(ps.total_physical_reads) AS physical_reads, SUM(ps.total_logical_writes) AS logical_writes "
+                    + "FROM sys.dm_exec_procedure_stats ps GROUP BY ps.database_id, ps.object_id");
+                foreach (DataRow r in dt.Rows)
+                {
+                    liste.Add(new SPProfiler2
+                    {
+                        DatabaseId = Convert.ToInt32(r["database_id"]),
+                        ObjectId = Convert.ToInt32(r["object_id"]),
+                        DbName = r["dbname"].ToString(),
+                        ObjectName = r["objectname"].ToString(),
+                        ExecutionCount = Convert.ToInt64(r["execution_count"]),
+                        Cpu = Convert.ToInt64(r["cpu"]),
+                        ElapsedTime = Convert.ToInt64(r["elapsed"]),
+                        LogicalRead = Convert.ToInt64(r["logical_reads"]),
+                        PhysicalRead = Convert.ToInt64(r["physical_reads"]),
+                        LogicalWrite = Convert.ToInt64(r["logical_writes"])
+                    });
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Requêtes du cache par texte de l'instruction et base (dbid du plan) ; Cpu et ElapsedTime en ms,
+        /// UniqueExecutionCount = nombre de plans en cache pour ce texte
+        /// </summary>
+        public List<QueryProfiler> GetLiveQueryProfiler(out Exception ex)
+        {
+            ex = null;
+            List<QueryProfiler> liste = new List<QueryProfiler>();
+            try
+            {
+                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT pa.dbid AS database_id, ISNULL(DB_NAME(pa.dbid), N'') AS dbname, q.query, "
+                    + "SUM(qs.execution_count) AS execution_count, COUNT(DISTINCT qs.plan_handle) AS plans, SUM(qs.total_worker_time) / 1000 AS cpu, "
+                    + "SUM(qs.total_elapsed_time) / 1000 AS elapsed, SUM(qs.total_logical_reads) AS logical_reads, "
+                    + "SUM(qs.total_physical_reads) AS physical_reads, SUM(qs.total_logical_writes) AS logical_writes "
+                    + "FROM sys.dm_exec_query_stats qs CROSS APPLY sys.dm_exec_sql_text(qs.sql_handle) st "
+                    + "CROSS APPLY (SELECT CONVERT(int, a.value) AS dbid FROM sys.dm_exec_plan_attributes(qs.plan_handle) a WHERE a.attribute = N'dbid') pa "
+                    + "CROSS APPLY (SELECT SUBSTRING(st.text, qs.statement_start_offset / 2 + 1, (CASE qs.statement_end_offset WHEN -1 THEN DATALENGTH(st.text) "
+                    + "ELSE qs.statement_end_offset END - qs.statement_start_offset) / 2 + 1) AS query) q "
+                    + "GROUP BY pa.dbid, q.query");
+                foreach (DataRow r in dt.Rows)
+                {
+                    liste.Add(new QueryProfiler
+                    {
+                        DatabaseId = Convert.ToInt32(r["database_id"]),
+                        DbName = r["dbname"].ToString(),
+                        Query = r["query"].ToString(),
+                        ExecutionCount = Convert.ToInt64(r["execution_count"]),
+                        UniqueExecutionCount = Convert.ToInt64(r["plans"]),
+                        Cpu = Convert.ToInt64(r["cpu"]),
+                        ElapsedTime = Convert.ToInt64(r["elapsed"]),
+                        LogicalRead = Convert.ToInt64(r["logical_reads"]),
+                        PhysicalRead = Convert.ToInt64(r["physical_reads"]),
+                        LogicalWrite = Convert.ToInt64(r["logical_writes"])
+                    });
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Attentes de l'instance sauf celles de la liste (texte "'A', 'B', ''") ; Wait, Resource et Signal en secondes
+        /// </summary>
+        public List<WaitProfiler> GetLiveWaitProfiler(out Exception ex, StringBuilder listeIgnore)
+        {
+            ex = null;
+            List<WaitProfiler> liste = new List<WaitProfiler>();
+            try
+            {
+                List<SqlParameter> parametres = ListeIgnore(listeIgnore.ToString()).Select((w, i) => K_Sql.Param("@w" + i, w)).ToList();
+                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT wait_type, waiting_tasks_count, wait_time_ms / 1000.0 AS wait_s, "
+                    + "(wait_time_ms - signal_wait_time_ms) / 1000.0 AS resource_s, signal_wait_time_ms / 1000.0 AS signal_s FROM sys.dm_os_wait_stats"
+                    + (parametres.Count > 0 ? " WHERE wait_type NOT IN (" + string.Join(", ", parametres.Select(p => p.ParameterName)) + ")" : ""),
+                    parametres.ToArray());
+                foreach (DataRow r in dt.Rows)
+                {
+                    liste.Add(new WaitProfiler
+                    {
+                        WaitType = r["wait_type"].ToString(),
+                        Category = CategorieAttente(r["wait_type"].ToString()),
+                        Count = Convert.ToInt64(r["waiting_tasks_count"]),
+                        Wait = Convert.ToDecimal(r["wait_s"]),
+                        Resource = Convert.ToDecimal(r["resource_s"]),
+                        Signal = Convert.ToDecimal(r["signal_s"])
+                    });
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Noms d'une liste SQL de chaînes entre apostrophes ("'A', 'B', ''" donne A, B et la chaîne vide)
+        /// </summary>
+        internal static List<string> ListeIgnore(string texte)
+        {
+            return Regex.Matches(texte, "'((?:[^']|'')*)'").Cast<Match>().Select(m => m.Groups[1].Value.Replace("''", "'")).ToList();
+        }
+
+        // Catégories des attentes, celles du Query Store (sys.query_store_wait_stats) ; "%" final = préfixe.
+        // La première qui convient l'emporte : les exceptions passent avant Service Broker et Replication.
+        private static readonly string[][] Categories =
+        {
+            new[] { "CPU", "SOS_SCHEDULER_YIELD" },
+            new[] { "Worker Thread", "THREADPOOL" },
+            new[] { "Lock", "LCK_M_%" },
+            new[] { "Latch", "LATCH_%" },
+            new[] { "Buffer Latch", "PAGELATCH_%" },
+            new[] { "Buffer IO", "PAGEIOLATCH_%" },
+            new[] { "Compilation", "RESOURCE_SEMAPHORE_QUERY_COMPILE" },
+            new[] { "SQL CLR", "CLR%", "SQLCLR%" },
+            new[] { "Mirroring", "DBMIRROR%" },
+            new[] { "Transaction", "XACT%", "DTC%", "TRAN_MARKLATCH_%", "MSQL_XACT_%", "TRANSACTION_MUTEX" },
+            new[] { "Idle", "SLEEP_%", "LAZYWRITER_SLEEP", "SQLTRACE_BUFFER_FLUSH", "SQLTRACE_INCREMENTAL_FLUSH_SLEEP", "SQLTRACE_WAIT_ENTRIES",
+                "FT_IFTS_SCHEDULER_IDLE_WAIT", "XE_DISPATCHER_WAIT", "REQUEST_FOR_DEADLOCK_SEARCH", "LOGMGR_QUEUE", "ONDEMAND_TASK_QUEUE",
+                "CHECKPOINT_QUEUE", "XE_TIMER_EVENT" },
+            new[] { "Preemptive", "PREEMPTIVE_%" },
+            new[] { "User Wait", "WAITFOR", "WAIT_FOR_RESULTS", "BROKER_RECEIVE_WAITFOR" },
+            new[] { "Service Broker", "BROKER_%" },
+            new[] { "Tran Log IO", "LOGMGR", "LOGBUFFER", "LOGMGR_RESERVE_APPEND", "LOGMGR_FLUSH", "LOGMGR_PMM_LOG", "CHKPT", "WRITELOG" },
+            new[] { "Network IO", "ASYNC_NETWORK_IO", "NET_WAITFOR_PACKET", "PROXY_NETWORK_IO", "EXTERNAL_SCRIPT_NETWORK_IOF" },
+            new[] { "Parallelism", "CXPACKET", "EXCHANGE", "HT%", "BMP%", "BP%" },
+            new[] { "Memory", "RESOURCE_SEMAPHORE", "CMEMTHREAD", "CMEMPARTITIONED", "EE_PMOLOCK", "MEMORY_ALLOCATION_EXT",
+                "RESERVED_MEMORY_ALLOCATION_EXT", "MEMORY_GRANT_UPDATE" },
+            new[] { "Tracing", "TRACEWRITE", "SQLTRACE_LOCK", "SQLTRACE_FILE_BUFFER", "SQLTRACE_FILE_WRITE_IO_COMPLETION",
+                "SQLTRACE_FILE_READ_IO_COMPLETION", "SQLTRACE_PENDING_BUFFER_WRITERS", "SQLTRACE_SHUTDOWN", "QUERY_TRACEOUT", "TRACE_EVTNOTIFF" },
+            new[] { "Full Text Search", "FT_RESTART_CRAWL", "FULLTEXT GATHERER", "MSSEARCH", "FT_METADATA_MUTEX", "FT_IFTSHC_MUTEX",
+                "FT_IFTSISM_MUTEX", "FT_IFTS_RWLOCK", "FT_COMPROWSET_RWLOCK", "FT_MASTER_MERGE", "FT_PROPERTYLIST_CACHE",
+                "FT_MASTER_MERGE_COORDINATOR", "PWAIT_RESOURCE_SEMAPHORE_FT_PARALLEL_QUERY_SYNC" },
+            new[] { "Other Disk IO", "ASYNC_IO_COMPLETION", "IO_COMPLETION", "BACKUPIO", "WRITE_COMPLETION", "IO_QUEUE_LIMIT", "IO_RETRY" },
+            new[] { "Log Rate Governor", "LOG_RATE_GOVERNOR", "POOL_LOG_RATE_GOVERNOR", "HADR_THROTTLE_LOG_RATE_GOVERNOR", "INSTANCE_LOG_RATE_GOVERNOR" },
+            new[] { "Replication", "SE_REPL_%", "REPL_%", "HADR_%", "PWAIT_HADR_%", "REPLICA_WRITES", "FCB_REPLICA_WRITE", "FCB_REPLICA_READ", "PWAIT_HADRSIM" }
+        };
+
+        /// <summary>
+        /// Catégorie d'un type d'attente ("Unknown" hors des listes)
+        /// </summary>
+        internal static string CategorieAttente(string waitType)
+        {
+            foreach (string[] c in Categories)
+            {
+                if (c.Skip(1).Any(n => n.EndsWith("%") ? waitType.StartsWith(n.TrimEnd('%'), StringComparison.Ordinal) : waitType == n))
+                    return c[0];
+            }
+            return "Unknown";
+        }
+
+        /// <summary>
+        /// Latches de l'instance ; Time et MaxTime en ms, Category = premier mot de la classe (BUFFER, ACCESS, LOG...)
+        /// </summary>
+        public List<LatchProfiler> GetLiveLatchProfiler(out Exception ex)
+        {
+            ex = null;
+            List<LatchProfiler> liste = new List<LatchProfiler>();
+            try
+            {
+                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT latch_class, LEFT(latch_class, CHARINDEX(N'_', latch_class + N'_') - 1) AS category, "
+                    + "waiting_requests_count, wait_time_ms, max_wait_time_ms FROM sys.dm_os_latch_stats");
+                foreach (DataRow r in dt.Rows)
+                {
+                    liste.Add(new LatchProfiler
+                    {
+                        Latch = r["latch_class"].ToString(),
+                        Category = r["category"].ToString(),
+                        Count = Convert.ToInt64(r["waiting_requests_count"]),
+                        Time = Convert.ToInt64(r["wait_time_ms"]),
+                        MaxTime = Convert.ToInt64(r["max_wait_time_ms"])
+                    });
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Attentes d'entrées/sorties par fichier (nom logique) et base ; temps en ms
+        /// </summary>
+        public List<IOProfiler> GetLiveIOProfiler(out Exception ex)
+        {
+            ex = null;
+            List<IOProfiler> liste = new List<IOProfiler>();
+            try
+            {
+                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT ISNULL(DB_NAME(vfs.database_id), N'') AS dbname, mf.name AS filename, "
+                    + "vfs.io_stall_read_ms, vfs.num_of_reads, vfs.io_stall_write_ms, vfs.num_of_writes, vfs.io_stall, vfs.num_of_reads + vfs.num_of_writes AS io_count "
+                    + "FROM sys.dm_io_virtual_file_stats(NULL, NULL) vfs "
+                    + "INNER JOIN sys.master_files mf ON mf.database_id = vfs.database_id AND mf.file_id = vfs.file_id");
+                foreach (DataRow r in dt.Rows)
+                {
+                    liste.Add(new IOProfiler
+                    {
+                        DbName = r["dbname"].ToString(),
+                        FileName = r["filename"].ToString(),
+                        IOStallReadMs = Convert.ToInt64(r["io_stall_read_ms"]),
+                        ReadCount = Convert.ToInt64(r["num_of_reads"]),
+                        IOStallWriteMs = Convert.ToInt64(r["io_stall_write_ms"]),
+                        WriteCount = Convert.ToInt64(r["num_of_writes"]),
+                        IOStallMs = Convert.ToInt64(r["io_stall"]),
+                        IOCount = Convert.ToInt64(r["io_count"])
+                    });
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// CPU (ms) des sessions par programme (à défaut, le login ; "(system)" pour les sessions système),
+        /// requêtes en cours comprises
+        /// </summary>
+        public List<ProcessProfiler> GetLiveProcessProfiler(ref Exception ex)
+        {
+            ex = null;
+            List<ProcessProfiler> liste = new List<ProcessProfiler>();
+            try
+            {
+                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT p.name, SUM(p.cpu) AS cpu FROM (SELECT CASE WHEN s.is_user_process = 0 THEN N'(system)' "
+                    + "ELSE ISNULL(NULLIF(s.program_name, N''), s.login_name) END AS name, s.cpu_time + ISNULL(r.cpu, 0) AS cpu "
+                    + "FROM sys.dm_exec_sessions s OUTER APPLY (SELECT SUM(q.cpu_time) AS cpu FROM sys.dm_exec_requests q WHERE q.session_id = s.session_id) r) p "
+                    + "GROUP BY p.name");
+                foreach (DataRow r in dt.Rows)
+                {
+                    liste.Add(new ProcessProfiler { Name = r["name"].ToString(), CPU = Convert.ToDecimal(r["cpu"]) });
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return liste;
+        }
+
+        // Les deux côtés d'un blocage, colonnes préfixées blocked_ et blocking_ ; la session qui bloque peut ne
+        // pas avoir de requête en cours (transaction ouverte) : sa dernière requête et le temps depuis son début.
+        private const string RequeteLocks = "SELECT r.session_id AS blocked_session_id, r.blocking_session_id AS blocked_blocking_session_id, "
+            + "DB_NAME(r.database_id) AS blocked_database, s.login_name AS blocked_login_name, s.host_name AS blocked_host_name, "
+            + "s.program_name AS blocked_program_name, s.client_interface_name AS blocked_client_interface_name, s.login_time AS blocked_login_time, "
+            + "r.total_elapsed_time / 1000.0 AS blocked_duration, r.command AS blocked_command, s.cpu_time AS blocked_cpu, s.reads AS blocked_reads, "
+            + "s.writes AS blocked_writes, t.text AS blocked_query, "
+            + "bs.session_id AS blocking_session_id, ISNULL(br.blocking_session_id, 0) AS blocking_blocking_session_id, "
+            + "DB_NAME(ISNULL(br.database_id, bs.database_id)) AS blocking_database, bs.login_name AS blocking_login_name, bs.host_name AS blocking_host_name, "
+            + "bs.program_name AS blocking_program_name, bs.client_interface_name AS blocking_client_interface_name, bs.login_time AS blocking_login_time, "
+            + "ISNULL(br.total_elapsed_time / 1000.0, DATEDIFF(ss, bs.last_request_start_time, GETDATE())) AS blocking_duration, "
+            + "ISNULL(br.command, N'AWAITING COMMAND') AS blocking_command, bs.cpu_time AS blocking_cpu, bs.reads AS blocking_reads, "
+            + "bs.writes AS blocking_writes, bt.text AS blocking_query "
+            + "FROM sys.dm_exec_requests r INNER JOIN sys.dm_exec_sessions s ON s.session_id = r.session_id "
+            + "INNER JOIN sys.dm_exec_sessions bs ON bs.session_id = r.blocking_session_id "
+            + "LEFT JOIN sys.dm_exec_requests br ON br.session_id = r.blocking_session_id "
+            + "OUTER APPLY (SELECT TOP (1) c.most_recent_sql_handle FROM sys.dm_exec_connections c WHERE c.session_id = r.blocking_session_id) bc "
+            + "OUTER APPLY sys.dm_exec_sql_text(r.sql_handle) t "
+            + "OUTER APPLY sys.dm_exec_sql_text(ISNULL(br.sql_handle, bc.most_recent_sql_handle)) bt "
+            + "WHERE r.blocking_session_id > 0 AND r.blocking_session_id <> r.session_id";
+
+        /// <summary>
+        /// Un relevé des paires bloquée/bloquante, toutes datées de ce relevé
+        /// </summary>
+        public List<LockProfiler> GetLiveLockProfiler(out Exception ex)
+        {
+            ex = null;
+            List<LockProfiler> liste = new List<LockProfiler>();
+            try
+            {
+                liste = LireLocks(K_Sql.LireInstance(this, "master", RequeteLocks), DateTime.Now);
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Paires du relevé, précédées d'une ligne sans session : l'historique compte les blocages d'un relevé
+        /// (lignes de la date moins une), même quand il n'y en a aucun
+        /// </summary>
+        internal static List<LockProfiler> LireLocks(DataTable dt, DateTime date)
+        {
+            List<LockProfiler> liste = new List<LockProfiler> { new LockProfiler { profilerDate = date } };
+            foreach (DataRow r in dt.Rows)
+            {
+                liste.Add(new LockProfiler { profilerDate = date, blockedSession = LireLock(r, "blocked_"), blockingSession = LireLock(r, "blocking_") });
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Une session d'un côté du blocage ; Duration en secondes, BlockingSessionId = 0 si rien ne la bloque
+        /// </summary>
+        private static Lock LireLock(DataRow r, string cote)
+        {
+            return new Lock
+            {
+                SessionId = Convert.ToInt32(r[cote + "session_id"]),
+                BlockingSessionId = Convert.ToInt32(r[cote + "blocking_session_id"]),
+                Database = r[cote + "database"].ToString(),
+                LoginName = r[cote + "login_name"].ToString(),
+                HostName = r[cote + "host_name"].ToString(),
+                ProgramName = r[cote + "program_name"].ToString(),
+                ClientInterfaceName = r[cote + "client_interface_name"].ToString(),
+                StartTime = Convert.ToDateTime(r[cote + "login_time"]),
+                Duration = Convert.ToDouble(r[cote + "duration"]),
+                Command = r[cote + "command"].ToString(),
+                Cpu = Convert.ToInt64(r[cote + "cpu"]),
+                Reads = Convert.ToInt64(r[cote + "reads"]),
+                Writes = Convert.ToInt64(r[cote + "writes"]),
+                Query = r[cote + "query"].ToString()
+            };
         }
         #endregion
     }

@@ -24,7 +24,7 @@ namespace NorriNix
         /// Builds one column per public instance property, typed by the property type, in
         /// reflection order. An empty sequence gives a table with columns and no rows.
         /// </summary>
-        public static System.Data.DataTable ToDataTable<T>(IEnumerable<T> items)
+        public static System.Data.DataTable ToDataTable<T>(this IEnumerable<T> items)
         {
             System.Data.DataTable tb = new System.Data.DataTable(typeof(T).Name);
 
