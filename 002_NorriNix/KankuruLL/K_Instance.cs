@@ -520,7 +520,7 @@ namespace KankuruLL
             List<ProcessProfiler> liste = new List<ProcessProfiler>();
             try
             {
-                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT p.name, SUM(p.cpu) AS cpu FROM (SELECT CASE WHEN s.is_user_process = 0 THEN N'(system)' "
+                DataTable dt = K_Sql.LireInstance(this, "master", "SELECT p.name, SUM(CONVERT(bigint, p.cpu)) AS cpu FROM (SELECT CASE WHEN s.is_user_process = 0 THEN N'(system)' "
                     + "ELSE ISNULL(NULLIF(s.program_name, N''), s.login_name) END AS name, s.cpu_time + ISNULL(r.cpu, 0) AS cpu "
                     + "FROM sys.dm_exec_sessions s OUTER APPLY (SELECT SUM(q.cpu_time) AS cpu FROM sys.dm_exec_requests q WHERE q.session_id = s.session_id) r) p "
                     + "GROUP BY p.name");
