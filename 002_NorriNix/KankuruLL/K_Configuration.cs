@@ -244,5 +244,40 @@ namespace KankuruLL
             }
         }
         #endregion
+
+        #region valeurs par défaut des options de l'instance
+        /// <summary>
+        /// Option sp_configure → "valeurdéfaut|valeurstratégique" (lu par ConfigPropriete)
+        /// </summary>
+        public static System.Collections.Generic.Dictionary<string, string> InstanceConfigDefaultValue()
+        {
+            return DictionnaireConfig(InstanceConfigDefaultValueDt());
+        }
+
+        internal static System.Collections.Generic.Dictionary<string, string> DictionnaireConfig(System.Data.DataTable dt)
+        {
+            System.Collections.Generic.Dictionary<string, string> liste = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (System.Data.DataRow r in dt.Rows)
+            {
+                liste[r[0].ToString()] = r[1] + "|" + r[2];
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Colonnes Name, Default Value et Strategic Value (seule la troisième est enregistrée)
+        /// </summary>
+        public static System.Data.DataTable InstanceConfigDefaultValueDt()
+        {
+            return K_Sql.LireRepository("SELECT name AS [Name], valeurdefaut AS [Default Value], valeurstrategique AS [Strategic Value] "
+                + "FROM dbo.k_instance_config_default ORDER BY name");
+        }
+
+        public static void SauvegarderInstanceConfigDefaultValue(string name, long valeur)
+        {
+            K_Sql.ExecuterRepository("UPDATE dbo.k_instance_config_default SET valeurstrategique = @valeur WHERE name = @name",
+                K_Sql.Param("@valeur", valeur), K_Sql.Param("@name", name));
+        }
+        #endregion
     }
 }
