@@ -171,7 +171,7 @@ namespace NorriNix.controles
             try
             {
                 Server _server = _instanceConsolide.GetServer();
-                _dt2 = KServer.GetCPUFromRing(_instanceConsolide.GetServer());
+                _dt2 = KServer.GetCPUFromRing(_server);
                 _server.ConnectionContext.Disconnect();
             }
             catch (Exception ex1)

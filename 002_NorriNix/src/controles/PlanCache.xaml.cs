@@ -76,7 +76,9 @@ namespace NorriNix.controles
                 K_Serveur ks = new K_Serveur(_contextServer);
                 K_Instance ki = new K_Instance(_contextInstance, ks.Id);
                 // The connection is closed before the rows are processed.
-                ki.GetServer().ConnectionContext.Disconnect();
+                Microsoft.SqlServer.Management.Smo.Server server = ki.GetServer();
+                dtPlan = KMO.KServer.GetPlanCache(server);
+                server.ConnectionContext.Disconnect();
 
                 foreach (DataRow row in dtPlan.Rows)
                 {

@@ -21,9 +21,9 @@ namespace NorriNix.controles
 
         public Top50SP(string pContentId)
         {
-            InitializeComponent();
-
+            // l'id d'abord : la sélection du premier tri lance le chargement pendant InitializeComponent
             this._contentId = pContentId;
+            InitializeComponent();
         }
 
         public void ChargerGrid()
