@@ -364,17 +364,21 @@ namespace KankuruLL
             List<WaitProfiler> liste = new List<WaitProfiler>();
             try
             {
-                List<SqlParameter> parametres = ListeIgnore(listeIgnore.ToString()).Select((w, i) => K_Sql.Param("@w" + i, w)).ToList();
+                List<SqlParameter> parametres = KMO.KServer.ListeNoms(listeIgnore.ToString()).Select((w, i) => K_Sql.Param("@w" + i, w)).ToList();
                 DataTable dt = K_Sql.LireInstance(this, "master", "SELECT wait_type, waiting_tasks_count, wait_time_ms / 1000.0 AS wait_s, "
                     + "(wait_time_ms - signal_wait_time_ms) / 1000.0 AS resource_s, signal_wait_time_ms / 1000.0 AS signal_s FROM sys.dm_os_wait_stats"
                     + (parametres.Count > 0 ? " WHERE wait_type NOT IN (" + string.Join(", ", parametres.Select(p => p.ParameterName)) + ")" : ""),
                     parametres.ToArray());
+                Dictionary<string, string> descriptions = KMO.Resources.WaitTypes.GetWaitsDictionary();
                 foreach (DataRow r in dt.Rows)
                 {
+                    string description;
+                    descriptions.TryGetValue(r["wait_type"].ToString(), out description);
                     liste.Add(new WaitProfiler
                     {
                         WaitType = r["wait_type"].ToString(),
-                        Category = CategorieAttente(r["wait_type"].ToString()),
+                        Description = description ?? string.Empty,
+                        Category = KMO.KServer.CategorieWait(r["wait_type"].ToString()),
                         Count = Convert.ToInt64(r["waiting_tasks_count"]),
                         Wait = Convert.ToDecimal(r["wait_s"]),
                         Resource = Convert.ToDecimal(r["resource_s"]),
@@ -387,62 +391,6 @@ namespace KankuruLL
                 ex = e;
             }
             return liste;
-        }
-
-        /// <summary>
-        /// Noms d'une liste SQL de chaînes entre apostrophes ("'A', 'B', ''" donne A, B et la chaîne vide)
-        /// </summary>
-        internal static List<string> ListeIgnore(string texte)
-        {
-            return Regex.Matches(texte, "'((?:[^']|'')*)'").Cast<Match>().Select(m => m.Groups[1].Value.Replace("''", "'")).ToList();
-        }
-
-        // Catégories des attentes, celles du Query Store (sys.query_store_wait_stats) ; "%" final = préfixe.
-        // La première qui convient l'emporte : les exceptions passent avant Service Broker et Replication.
-        private static readonly string[][] Categories =
-        {
-            new[] { "CPU", "SOS_SCHEDULER_YIELD" },
-            new[] { "Worker Thread", "THREADPOOL" },
-            new[] { "Lock", "LCK_M_%" },
-            new[] { "Latch", "LATCH_%" },
-            new[] { "Buffer Latch", "PAGELATCH_%" },
-            new[] { "Buffer IO", "PAGEIOLATCH_%" },
-            new[] { "Compilation", "RESOURCE_SEMAPHORE_QUERY_COMPILE" },
-            new[] { "SQL CLR", "CLR%", "SQLCLR%" },
-            new[] { "Mirroring", "DBMIRROR%" },
-            new[] { "Transaction", "XACT%", "DTC%", "TRAN_MARKLATCH_%", "MSQL_XACT_%", "TRANSACTION_MUTEX" },
-            new[] { "Idle", "SLEEP_%", "LAZYWRITER_SLEEP", "SQLTRACE_BUFFER_FLUSH", "SQLTRACE_INCREMENTAL_FLUSH_SLEEP", "SQLTRACE_WAIT_ENTRIES",
-                "FT_IFTS_SCHEDULER_IDLE_WAIT", "XE_DISPATCHER_WAIT", "REQUEST_FOR_DEADLOCK_SEARCH", "LOGMGR_QUEUE", "ONDEMAND_TASK_QUEUE",
-                "CHECKPOINT_QUEUE", "XE_TIMER_EVENT" },
-            new[] { "Preemptive", "PREEMPTIVE_%" },
-            new[] { "User Wait", "WAITFOR", "WAIT_FOR_RESULTS", "BROKER_RECEIVE_WAITFOR" },
-            new[] { "Service Broker", "BROKER_%" },
-            new[] { "Tran Log IO", "LOGMGR", "LOGBUFFER", "LOGMGR_RESERVE_APPEND", "LOGMGR_FLUSH", "LOGMGR_PMM_LOG", "CHKPT", "WRITELOG" },
-            new[] { "Network IO", "ASYNC_NETWORK_IO", "NET_WAITFOR_PACKET", "PROXY_NETWORK_IO", "EXTERNAL_SCRIPT_NETWORK_IOF" },
-            new[] { "Parallelism", "CXPACKET", "EXCHANGE", "HT%", "BMP%", "BP%" },
-            new[] { "Memory", "RESOURCE_SEMAPHORE", "CMEMTHREAD", "CMEMPARTITIONED", "EE_PMOLOCK", "MEMORY_ALLOCATION_EXT",
-                "RESERVED_MEMORY_ALLOCATION_EXT", "MEMORY_GRANT_UPDATE" },
-            new[] { "Tracing", "TRACEWRITE", "SQLTRACE_LOCK", "SQLTRACE_FILE_BUFFER", "SQLTRACE_FILE_WRITE_IO_COMPLETION",
-                "SQLTRACE_FILE_READ_IO_COMPLETION", "SQLTRACE_PENDING_BUFFER_WRITERS", "SQLTRACE_SHUTDOWN", "QUERY_TRACEOUT", "TRACE_EVTNOTIFF" },
-            new[] { "Full Text Search", "FT_RESTART_CRAWL", "FULLTEXT GATHERER", "MSSEARCH", "FT_METADATA_MUTEX", "FT_IFTSHC_MUTEX",
-                "FT_IFTSISM_MUTEX", "FT_IFTS_RWLOCK", "FT_COMPROWSET_RWLOCK", "FT_MASTER_MERGE", "FT_PROPERTYLIST_CACHE",
-                "FT_MASTER_MERGE_COORDINATOR", "PWAIT_RESOURCE_SEMAPHORE_FT_PARALLEL_QUERY_SYNC" },
-            new[] { "Other Disk IO", "ASYNC_IO_COMPLETION", "IO_COMPLETION", "BACKUPIO", "WRITE_COMPLETION", "IO_QUEUE_LIMIT", "IO_RETRY" },
-            new[] { "Log Rate Governor", "LOG_RATE_GOVERNOR", "POOL_LOG_RATE_GOVERNOR", "HADR_THROTTLE_LOG_RATE_GOVERNOR", "INSTANCE_LOG_RATE_GOVERNOR" },
-            new[] { "Replication", "SE_REPL_%", "REPL_%", "HADR_%", "PWAIT_HADR_%", "REPLICA_WRITES", "FCB_REPLICA_WRITE", "FCB_REPLICA_READ", "PWAIT_HADRSIM" }
-        };
-
-        /// <summary>
-        /// Catégorie d'un type d'attente ("Unknown" hors des listes)
-        /// </summary>
-        internal static string CategorieAttente(string waitType)
-        {
-            foreach (string[] c in Categories)
-            {
-                if (c.Skip(1).Any(n => n.EndsWith("%") ? waitType.StartsWith(n.TrimEnd('%'), StringComparison.Ordinal) : waitType == n))
-                    return c[0];
-            }
-            return "Unknown";
         }
 
         /// <summary>

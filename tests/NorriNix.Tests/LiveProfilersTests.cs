@@ -31,32 +31,6 @@ namespace NorriNix.Tests
             Assert.NotNull(refEx);
         }
 
-        [Fact]
-        public void WaitIgnoreList_QuotedNamesOfTheScreensTextBecomeValues()
-        {
-            Assert.Equal(new[] { "A", "B_C", "" }, K_Instance.ListeIgnore("'A', 'B_C', ''"));
-            Assert.Equal(new[] { "" }, K_Instance.ListeIgnore("''"));
-            Assert.Equal(new[] { "O'Brien" }, K_Instance.ListeIgnore("'O''Brien'"));
-            Assert.Empty(K_Instance.ListeIgnore(""));
-        }
-
-        [Theory]
-        [InlineData("LCK_M_X", "Lock")]
-        [InlineData("PAGEIOLATCH_SH", "Buffer IO")]
-        [InlineData("PAGELATCH_EX", "Buffer Latch")]
-        [InlineData("LOGMGR_QUEUE", "Idle")]
-        [InlineData("WRITELOG", "Tran Log IO")]
-        [InlineData("CXPACKET", "Parallelism")]
-        [InlineData("BROKER_RECEIVE_WAITFOR", "User Wait")]
-        [InlineData("BROKER_TASK_STOP", "Service Broker")]
-        [InlineData("HADR_THROTTLE_LOG_RATE_GOVERNOR", "Log Rate Governor")]
-        [InlineData("HADR_SYNC_COMMIT", "Replication")]
-        [InlineData("NEW_WAIT_TYPE", "Unknown")]
-        public void WaitCategory_ExactNamesPrefixesAndExceptionsBeforeTheirPrefix(string waitType, string categorie)
-        {
-            Assert.Equal(categorie, K_Instance.CategorieAttente(waitType));
-        }
-
         private static readonly string[] ColonnesLock = { "session_id", "blocking_session_id", "database", "login_name", "host_name", "program_name",
             "client_interface_name", "login_time", "duration", "command", "cpu", "reads", "writes", "query" };
 
