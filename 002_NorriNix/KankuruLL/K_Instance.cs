@@ -265,5 +265,367 @@ namespace KankuruLL
             return liste;
         }
         #endregion
+
+        #region journaux de l'instance
+        /// <summary>
+        /// Requête sur une base de l'instance ; en cas d'erreur, table vide et erreur dans ex
+        /// </summary>
+        private DataTable LireOuErreur(string database, string sql, out Exception ex, params SqlParameter[] parametres)
+        {
+            ex = null;
+            try
+            {
+                return K_Sql.LireInstance(this, database, sql, parametres);
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Lignes d'un fichier du journal d'erreurs (0 = courant, 1..n = archives) entre deux dates : LogDate, ProcessInfo, Text.
+        /// Sans informationnel, les messages "This is an informational message only" sont écartés
+        /// </summary>
+        public DataTable GetErrorLog2(out Exception ex, DateTime debut, DateTime fin, int fichier, bool informationnel)
+        {
+            return LireOuErreur("master", "SET NOCOUNT ON; "
+                + "CREATE TABLE #log (LogDate datetime, ProcessInfo nvarchar(100), Text nvarchar(max)); "
+                + "INSERT INTO #log EXEC master.dbo.xp_readerrorlog @fichier, 1, NULL, NULL, @debut, @fin; "
+                + "SELECT LogDate, ProcessInfo, Text FROM #log WHERE @informationnel = 1 OR Text NOT LIKE N'%informational message%' ORDER BY LogDate DESC; "
+                + "DROP TABLE #log;", out ex,
+                K_Sql.Param("@fichier", fichier), K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin), K_Sql.Param("@informationnel", informationnel));
+        }
+
+        /// <summary>
+        /// Journal de Database Mail (msdb) entre deux dates, avec le mail concerné s'il y en a un
+        /// </summary>
+        public DataTable GetDatabaseMailErrorLog(out Exception ex, DateTime debut, DateTime fin)
+        {
+            return LireOuErreur("msdb", "SELECT l.log_date AS [Log Date], l.event_type AS [Event Type], l.description AS [Description], "
+                + "i.recipients AS [Recipients], i.subject AS [Subject], i.sent_status AS [Sent Status], l.process_id AS [Process Id], l.mailitem_id AS [Mail Item Id] "
+                + "FROM dbo.sysmail_event_log l LEFT JOIN dbo.sysmail_allitems i ON i.mailitem_id = l.mailitem_id "
+                + "WHERE l.log_date BETWEEN @debut AND @fin ORDER BY l.log_date DESC", out ex,
+                K_Sql.ParamDate("@debut", debut), K_Sql.ParamDate("@fin", fin));
+        }
+
+        /// <summary>
+        /// Événements de la trace par défaut entre deux dates (tous les fichiers log_n.trc du dossier de la trace)
+        /// </summary>
+        public DataTable GetDefaultTrace(out Exception ex, DateTime debut, DateTime fin)
+        {
+            return LireOuErreur("master", "DECLARE @path nvarchar(260); "
+                + "SELECT @path = path FROM sys.traces WHERE is_default = 1; "
+                // ...\log_123.trc devient ...\log.trc : la lecture commence au plus ancien fichier
+                + "SET @path = REVERSE(SUBSTRING(REVERSE(@path), CHARINDEX(N'_', REVERSE(@path)) + 1, 260)) + N'.trc'; "
+                + "SELECT t.StartTime AS [Start Time], e.name AS [Event], c.name AS [Category], t.DatabaseName AS [Database], t.ObjectName AS [Object], "
+                + "t.LoginName AS [Login], t.HostName AS [Host], t.ApplicationName AS [Application], t.SPID, CAST(t.TextData AS nvarchar(max)) AS [Text] "
+                + "FROM sys.fn_trace_gettable(@path, DEFAULT) t "
+                + "INNER JOIN sys.trace_events e ON e.trace_event_id = t.EventClass "
+                + "INNER JOIN sys.trace_categories c ON c.category_id = e.category_id "
+                + "WHERE t.StartTime BETWEEN @debut AND @fin ORDER BY t.StartTime DESC", out ex,
+                K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin));
+        }
+        #endregion
+
+        #region jobs
+        /// <summary>
+        /// Exécutions des jobs (msdb) entre deux dates, une ligne par étape et une par job (Step Id 0) ;
+        /// __DurationSec = durée en secondes. erreurs : seulement les exécutions en échec
+        /// </summary>
+        public DataTable GetJobHistory2(out Exception ex, DateTime debut, DateTime fin, bool erreurs)
+        {
+            return LireOuErreur("msdb", "SELECT dbo.agent_datetime(h.run_date, h.run_time) AS [Run Date], j.name AS [Job], h.step_id AS [Step Id], h.step_name AS [Step], "
+                + "CASE h.run_status WHEN 0 THEN 'Failed' WHEN 1 THEN 'Succeeded' WHEN 2 THEN 'Retry' WHEN 3 THEN 'Canceled' WHEN 4 THEN 'In Progress' END AS [Status], "
+                + "CAST(h.run_duration / 10000 AS varchar(10)) + ':' + RIGHT('0' + CAST(h.run_duration / 100 % 100 AS varchar(2)), 2) + ':' "
+                + "+ RIGHT('0' + CAST(h.run_duration % 100 AS varchar(2)), 2) AS [Duration], "
+                + "h.message AS [Message], h.retries_attempted AS [Retries], h.server AS [Server], "
+                + "h.run_duration / 10000 * 3600 + h.run_duration / 100 % 100 * 60 + h.run_duration % 100 AS __DurationSec "
+                + "FROM dbo.sysjobhistory h INNER JOIN dbo.sysjobs j ON j.job_id = h.job_id "
+                + "WHERE dbo.agent_datetime(h.run_date, h.run_time) BETWEEN @debut AND @fin AND (@erreurs = 0 OR h.run_status = 0) "
+                + "ORDER BY [Run Date] DESC, j.name, h.step_id", out ex,
+                K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin), K_Sql.Param("@erreurs", erreurs));
+        }
+
+        /// <summary>
+        /// Catégories de jobs (msdb) : category_id, name
+        /// </summary>
+        public DataTable GetJobCategory(out Exception ex)
+        {
+            return LireOuErreur("msdb", "SELECT category_id, name FROM dbo.syscategories WHERE category_class = 1 ORDER BY name", out ex);
+        }
+
+        /// <summary>
+        /// Une exécution d'étape par K_Job, rangées par job puis étape, pour les catégories données ("1, 3, 7").
+        /// sansHistorique : un job sans exécution dans la période donne une ligne sans RunDate par étape
+        /// </summary>
+        public List<K_Job> GetJobHistory(out Exception ex, DateTime debut, DateTime fin, bool sansHistorique, string categories)
+        {
+            DataTable dt = LireOuErreur("msdb", "SELECT CAST(j.job_id AS nvarchar(36)) AS job_id, j.name AS job_name, c.name AS category_name, j.enabled, "
+                + "sc.frequence, sc.debut, st.step_id, st.step_name, h.run_date, h.run_time, h.run_duration, h.run_status, h.message "
+                + "FROM dbo.sysjobs j "
+                + "INNER JOIN dbo.syscategories c ON c.category_id = j.category_id "
+                + "INNER JOIN dbo.sysjobsteps st ON st.job_id = j.job_id "
+                + "OUTER APPLY (SELECT TOP (1) CASE s.freq_type WHEN 1 THEN 'Once' WHEN 4 THEN 'Daily' WHEN 8 THEN 'Weekly' WHEN 16 THEN 'Monthly' "
+                + "WHEN 32 THEN 'Monthly relative' WHEN 64 THEN 'When SQL Server Agent starts' WHEN 128 THEN 'When the computer is idle' END AS frequence, "
+                + "CONVERT(varchar(10), CONVERT(date, CONVERT(char(8), s.active_start_date)), 120) AS debut "
+                + "FROM dbo.sysjobschedules js INNER JOIN dbo.sysschedules s ON s.schedule_id = js.schedule_id "
+                + "WHERE js.job_id = j.job_id AND s.enabled = 1 ORDER BY s.schedule_id) sc "
+                + "LEFT JOIN dbo.sysjobhistory h ON h.job_id = j.job_id AND h.step_id = st.step_id "
+                + "AND dbo.agent_datetime(h.run_date, h.run_time) BETWEEN @debut AND @fin "
+                + "WHERE CHARINDEX(N', ' + CAST(j.category_id AS nvarchar(10)) + N',', N', ' + @categories + N',') > 0 "
+                + "AND (h.instance_id IS NOT NULL OR (@sansHistorique = 1 AND NOT EXISTS (SELECT 1 FROM dbo.sysjobhistory h2 "
+                + "WHERE h2.job_id = j.job_id AND dbo.agent_datetime(h2.run_date, h2.run_time) BETWEEN @debut AND @fin))) "
+                + "ORDER BY j.name, j.job_id, st.step_id, h.run_date, h.run_time", out ex,
+                K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin), K_Sql.Param("@sansHistorique", sansHistorique), K_Sql.Param("@categories", categories));
+            return Jobs(dt);
+        }
+
+        /// <summary>
+        /// Lignes de GetJobHistory en K_Job (un run absent donne RunDate "")
+        /// </summary>
+        internal static List<K_Job> Jobs(DataTable dt)
+        {
+            List<K_Job> liste = new List<K_Job>();
+            foreach (DataRow r in dt.Rows)
+            {
+                liste.Add(new K_Job
+                {
+                    JobId = r["job_id"].ToString(),
+                    JobName = r["job_name"].ToString(),
+                    CategoryName = r["category_name"].ToString(),
+                    ProgFrequence = r["frequence"].ToString(),
+                    ProgDebut = r["debut"].ToString(),
+                    StepId = r["step_id"].ToString(),
+                    StepName = r["step_name"].ToString(),
+                    IsEnabled = r["enabled"].ToString(),
+                    RunDate = r["run_date"].ToString(),
+                    RunTime = r["run_time"].ToString(),
+                    RunDuration = r["run_duration"].ToString(),
+                    RunStatus = r["run_status"].ToString(),
+                    Message = r["message"].ToString()
+                });
+            }
+            return liste;
+        }
+        #endregion
+
+        #region replication
+        /// <summary>
+        /// Bases de distribution de l'instance
+        /// </summary>
+        public List<string> GetDistributionDB(out Exception ex)
+        {
+            List<string> liste = new List<string>();
+            foreach (DataRow r in LireOuErreur("master", "SELECT name FROM sys.databases WHERE is_distributor = 1 ORDER BY name", out ex).Rows)
+            {
+                liste.Add(r["name"].ToString());
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Serveur de distribution déclaré sur l'instance, "" s'il n'y en a pas
+        /// </summary>
+        public string GetDistributor(out Exception ex)
+        {
+            DataTable dt = LireOuErreur("master", "SELECT data_source FROM sys.servers WHERE is_distributor = 1", out ex);
+            return dt.Rows.Count > 0 ? dt.Rows[0]["data_source"].ToString() : string.Empty;
+        }
+
+        /// <summary>
+        /// Même requête sur chaque base de distribution, résultats mis bout à bout
+        /// </summary>
+        private DataTable LireDistributions(out Exception ex, Func<string, DataTable> lire)
+        {
+            DataTable dt = new DataTable();
+            List<string> bases = GetDistributionDB(out ex);
+            try
+            {
+                foreach (string db in bases)
+                {
+                    dt.Merge(lire(db));
+                }
+            }
+            catch (Exception e)
+            {
+                ex = e;
+            }
+            return dt;
+        }
+
+        /// <summary>
+        /// Noms des abonnés : MSreplservers depuis SQL Server 2017, sinon les serveurs liés du distributeur
+        /// </summary>
+        private const string SqlAbonnes = "SET NOCOUNT ON; "
+            + "DECLARE @srv TABLE (id int, name sysname); "
+            + "IF OBJECT_ID(N'dbo.MSreplservers') IS NOT NULL INSERT INTO @srv EXEC (N'SELECT srvid, srvname FROM dbo.MSreplservers') "
+            + "ELSE INSERT INTO @srv SELECT server_id, name FROM sys.servers; ";
+
+        /// <summary>
+        /// Abonnements de chaque base de distribution : commandes en attente (Undelivered) et livrées (Delivered)
+        /// </summary>
+        public DataTable GetReplication(out Exception ex)
+        {
+            return LireDistributions(out ex, db => K_Sql.LireInstance(this, db, SqlAbonnes
+                + "SELECT DB_NAME() AS [Distribution Database], a.publisher_db AS [Publisher Database], a.publication AS [Publication], "
+                + "ISNULL(s.name, CAST(a.subscriber_id AS nvarchar(10))) AS [Subscriber], a.subscriber_db AS [Database], "
+                + "SUM(st.UndelivCmdsInDistDB) AS [Undelivered], SUM(st.DelivCmdsInDistDB) AS [Delivered] "
+                + "FROM dbo.MSdistribution_status st "
+                + "INNER JOIN dbo.MSdistribution_agents a ON a.id = st.agent_id "
+                + "LEFT JOIN @srv s ON s.id = a.subscriber_id "
+                + "GROUP BY a.publisher_db, a.publication, s.name, a.subscriber_id, a.subscriber_db"));
+        }
+
+        /// <summary>
+        /// Articles d'un abonnement : commandes en attente (Commands Count) et livrées
+        /// </summary>
+        public DataTable GetReplicationArticles(string abonne, string database, out Exception ex)
+        {
+            return LireDistributions(out ex, db => K_Sql.LireInstance(this, db, SqlAbonnes
+                + "SELECT a.publisher_db AS [Publisher Database], a.publication AS [Publication], ar.article AS [Article], "
+                + "ar.source_owner + N'.' + ar.source_object AS [Source], st.UndelivCmdsInDistDB AS [Commands Count], st.DelivCmdsInDistDB AS [Delivered] "
+                + "FROM dbo.MSdistribution_status st "
+                + "INNER JOIN dbo.MSdistribution_agents a ON a.id = st.agent_id "
+                + "LEFT JOIN @srv s ON s.id = a.subscriber_id "
+                + "LEFT JOIN dbo.MSarticles ar ON ar.article_id = st.article_id AND ar.publisher_id = a.publisher_id AND ar.publisher_db = a.publisher_db "
+                + "WHERE ISNULL(s.name, CAST(a.subscriber_id AS nvarchar(10))) = @abonne AND a.subscriber_db = @database",
+                K_Sql.Param("@abonne", abonne), K_Sql.Param("@database", database)));
+        }
+
+        /// <summary>
+        /// Transactions gardées par chaque base de distribution, par base publiée (Transactions Count)
+        /// </summary>
+        public DataTable GetReplicationTransactions(out Exception ex)
+        {
+            return LireDistributions(out ex, db => K_Sql.LireInstance(this, db,
+                "SELECT DB_NAME() AS [Distribution Database], p.publisher_db AS [Publisher Database], COUNT(*) AS [Transactions Count], "
+                + "MIN(t.entry_time) AS [Oldest Entry], MAX(t.entry_time) AS [Newest Entry] "
+                + "FROM dbo.MSrepl_transactions t INNER JOIN dbo.MSpublisher_databases p ON p.id = t.publisher_database_id "
+                + "GROUP BY p.publisher_db"));
+        }
+
+        /// <summary>
+        /// Erreurs des agents des dernières 24 heures, les 1000 plus récentes par base de distribution
+        /// </summary>
+        public DataTable GetReplicationError(out Exception ex)
+        {
+            return LireDistributions(out ex, db => K_Sql.LireInstance(this, db,
+                "SELECT TOP (1000) e.time, DB_NAME() AS [Distribution Database], e.source_name AS [Source], e.error_code AS [Error Code], e.error_text AS [Error Text] "
+                + "FROM dbo.MSrepl_errors e WHERE e.time >= DATEADD(hour, -24, GETDATE()) ORDER BY e.time DESC"));
+        }
+
+        /// <summary>
+        /// Débit et latence moyens de distribution par heure (entiers) : dt, Average Delivery Rate, Average Delivery Latency
+        /// </summary>
+        public DataTable GetReplicationStats(out Exception ex, DateTime debut, DateTime fin, string distribution)
+        {
+            return LireOuErreur(distribution, "SELECT DATEADD(hour, DATEDIFF(hour, 0, h.time), 0) AS dt, "
+                + "CAST(AVG(h.delivery_rate) AS int) AS [Average Delivery Rate], CAST(AVG(CAST(h.delivery_latency AS bigint)) AS int) AS [Average Delivery Latency] "
+                + "FROM dbo.MSdistribution_history h WHERE h.time BETWEEN @debut AND @fin "
+                + "GROUP BY DATEADD(hour, DATEDIFF(hour, 0, h.time), 0) ORDER BY dt", out ex,
+                K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin));
+        }
+        #endregion
+
+        #region timeline
+        /// <summary>
+        /// Événements de la période, par date : ceux saisis dans le repository (1), les erreurs du journal (2), les exécutions de jobs (3).
+        /// ex garde la dernière erreur ; les autres sources sont rendues
+        /// </summary>
+        public List<K_Timeline> GetTimeline(out Exception ex, DateTime debut, DateTime fin, bool mesEvenements, bool journal, bool jobs)
+        {
+            ex = null;
+            Exception e;
+            List<K_Timeline> liste = new List<K_Timeline>();
+            if (mesEvenements)
+            {
+                try
+                {
+                    foreach (DataRow r in K_Sql.LireRepository(K_Timeline.Selection + "WHERE k_instance_id = @id AND datedebut <= @fin "
+                        + "AND (CASE WHEN isduration = 1 THEN datefin ELSE datedebut END) >= @debut",
+                        K_Sql.Param("@id", Id), K_Sql.ParamDate("@debut", debut), K_Sql.ParamDate("@fin", fin)).Rows)
+                    {
+                        liste.Add(new K_Timeline(r));
+                    }
+                }
+                catch (Exception er)
+                {
+                    ex = er;
+                }
+            }
+            if (journal)
+            {
+                DataTable archives = LireOuErreur("master", "SET NOCOUNT ON; "
+                    + "CREATE TABLE #archives ([Archive #] int, [Date] datetime, [Log File Size (Byte)] bigint); "
+                    + "INSERT INTO #archives EXEC master.dbo.xp_enumerrorlogs; "
+                    + "SELECT [Archive #], [Date] FROM #archives; DROP TABLE #archives;", out e);
+                ex = e ?? ex;
+                foreach (int fichier in FichiersJournal(archives, debut))
+                {
+                    liste.AddRange(EvenementsJournal(GetErrorLog2(out e, debut, fin, fichier, false)));
+                    ex = e ?? ex;
+                }
+            }
+            if (jobs)
+            {
+                liste.AddRange(EvenementsJobs(GetJobHistory2(out e, debut, fin, false)));
+                ex = e ?? ex;
+            }
+            liste.Sort((a, b) => a.DateDebut.CompareTo(b.DateDebut));
+            return liste;
+        }
+
+        /// <summary>
+        /// Fichiers du journal à lire depuis debut : le courant (0) et les archives écrites depuis (colonnes de xp_enumerrorlogs)
+        /// </summary>
+        internal static List<int> FichiersJournal(DataTable archives, DateTime debut)
+        {
+            List<int> fichiers = new List<int> { 0 };
+            foreach (DataRow r in archives.Rows)
+            {
+                int numero = Convert.ToInt32(r["Archive #"]);
+                if (numero > 0 && Convert.ToDateTime(r["Date"]) >= debut)
+                {
+                    fichiers.Add(numero);
+                }
+            }
+            return fichiers;
+        }
+
+        /// <summary>
+        /// Lignes du journal d'erreurs en événements rouges ponctuels
+        /// </summary>
+        internal static List<K_Timeline> EvenementsJournal(DataTable log)
+        {
+            List<K_Timeline> liste = new List<K_Timeline>();
+            foreach (DataRow r in log.Rows)
+            {
+                DateTime date = (DateTime)r["LogDate"];
+                liste.Add(new K_Timeline { EventType = 2, DateDebut = date, DateFin = date, Titre = r["Text"].ToString(),
+                    Description = r["Text"].ToString(), CreatedBy = r["ProcessInfo"].ToString() });
+            }
+            return liste;
+        }
+
+        /// <summary>
+        /// Exécutions de job (Step Id 0 de GetJobHistory2) en événements bleus qui durent le temps du job
+        /// </summary>
+        internal static List<K_Timeline> EvenementsJobs(DataTable historique)
+        {
+            List<K_Timeline> liste = new List<K_Timeline>();
+            foreach (DataRow r in historique.Rows)
+            {
+                if (Convert.ToInt32(r["Step Id"]) == 0)
+                {
+                    DateTime date = (DateTime)r["Run Date"];
+                    liste.Add(new K_Timeline { EventType = 3, DateDebut = date, DateFin = date.AddSeconds(Convert.ToInt32(r["__DurationSec"])),
+                        IsDuration = true, Titre = r["Job"].ToString(), Description = r["Message"].ToString(), CreatedBy = r["Status"].ToString() });
+                }
+            }
+            return liste;
+        }
+        #endregion
     }
 }

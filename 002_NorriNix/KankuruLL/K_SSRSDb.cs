@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using Microsoft.Data.SqlClient;
 
 namespace KankuruLL
 {
@@ -60,6 +61,98 @@ namespace KankuruLL
             catch (Exception ex)
             {
                 message = ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// Requête sur la base SSRS
+        /// </summary>
+        private DataTable LireBaseSSRS(string sql, params SqlParameter[] parametres)
+        {
+            if (_instance == null)
+            {
+                _instance = new K_Instance(_instanceId);
+            }
+            return K_Sql.LireInstance(_instance, _nomDb, sql, parametres);
+        }
+
+        /// <summary>
+        /// Exécutions de rapports entre deux dates : LogDate, name, status, reportaction, username ;
+        /// sansErreur : seulement les exécutions réussies (rsSuccess)
+        /// </summary>
+        public DataTable GetSSRSLog(DateTime debut, DateTime fin, out Exception ex, bool sansErreur)
+        {
+            ex = null;
+            try
+            {
+                return LireBaseSSRS("SELECT e.TimeStart AS LogDate, c.Name AS name, e.Status AS status, "
+                    + "CASE e.ReportAction WHEN 1 THEN 'Render' WHEN 2 THEN 'BookmarkNavigation' WHEN 3 THEN 'DocumentMapNavigation' WHEN 4 THEN 'DrillThrough' "
+                    + "WHEN 5 THEN 'FindString' WHEN 6 THEN 'GetDocumentMap' WHEN 7 THEN 'Toggle' WHEN 8 THEN 'Sort' WHEN 9 THEN 'Execute' WHEN 10 THEN 'RenderEdit' "
+                    + "ELSE CAST(e.ReportAction AS varchar(10)) END AS reportaction, e.UserName AS username "
+                    + "FROM dbo.ExecutionLogStorage e LEFT JOIN dbo.Catalog c ON c.ItemID = e.ReportID "
+                    + "WHERE e.TimeStart BETWEEN @debut AND @fin AND (@sansErreur = 0 OR e.Status = 'rsSuccess') ORDER BY e.TimeStart DESC",
+                    K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin), K_Sql.Param("@sansErreur", sansErreur));
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Rapports du catalogue : itemID, Name, path
+        /// </summary>
+        public DataTable GetListeRapport(out Exception ex)
+        {
+            ex = null;
+            try
+            {
+                return LireBaseSSRS("SELECT ItemID AS itemID, Name, Path AS path FROM dbo.Catalog WHERE Type = 2 ORDER BY Name, Path");
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Durée (ms) de chaque exécution du rapport entre deux dates : TimeStart, duration
+        /// </summary>
+        public DataTable GetRapportExecutionDuration(out Exception ex, DateTime debut, DateTime fin, string rapportId)
+        {
+            ex = null;
+            try
+            {
+                return LireBaseSSRS("SELECT TimeStart, DATEDIFF(millisecond, TimeStart, TimeEnd) AS duration FROM dbo.ExecutionLogStorage "
+                    + "WHERE ReportID = @rapport AND TimeStart BETWEEN @debut AND @fin ORDER BY TimeStart",
+                    K_Sql.Param("@rapport", new Guid(rapportId)), K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin));
+            }
+            catch (Exception e)
+            {
+                ex = e;
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Nombre d'exécutions du rapport par heure entre deux dates : TimeStart, nb ; message = "" sans erreur
+        /// </summary>
+        public DataTable GetRapportExecutionCount(out string message, DateTime debut, DateTime fin, string rapportId)
+        {
+            message = string.Empty;
+            try
+            {
+                return LireBaseSSRS("SELECT DATEADD(hour, DATEDIFF(hour, 0, TimeStart), 0) AS TimeStart, COUNT(*) AS nb FROM dbo.ExecutionLogStorage "
+                    + "WHERE ReportID = @rapport AND TimeStart BETWEEN @debut AND @fin "
+                    + "GROUP BY DATEADD(hour, DATEDIFF(hour, 0, TimeStart), 0) ORDER BY 1",
+                    K_Sql.Param("@rapport", new Guid(rapportId)), K_Sql.Param("@debut", debut), K_Sql.Param("@fin", fin));
+            }
+            catch (Exception e)
+            {
+                message = e.Message;
+                return new DataTable();
             }
         }
     }

@@ -28,22 +28,36 @@ namespace KankuruLL
 
         public K_Timeline(int id)
         {
-            DataTable dt = K_Sql.LireRepository("SELECT id, k_instance_id, eventtype, datedebut, datefin, isduration, titre, description, createdby, updatedby "
-                + "FROM dbo.k_timeline WHERE id = @id", K_Sql.Param("@id", id));
+            DataTable dt = K_Sql.LireRepository(Selection + "WHERE id = @id", K_Sql.Param("@id", id));
             if (dt.Rows.Count > 0)
             {
-                DataRow r = dt.Rows[0];
-                Id = (int)r["id"];
-                InstanceId = (int)r["k_instance_id"];
-                EventType = (int)r["eventtype"];
-                DateDebut = (DateTime)r["datedebut"];
-                DateFin = (DateTime)r["datefin"];
-                IsDuration = (bool)r["isduration"];
-                Titre = r["titre"].ToString();
-                Description = r["description"].ToString();
-                CreatedBy = r["createdby"].ToString();
-                UpdatedBy = r["updatedby"].ToString();
+                Charger(dt.Rows[0]);
             }
+        }
+
+        /// <summary>
+        /// Colonnes lues par Charger, suivies de la clause WHERE de l'appelant
+        /// </summary>
+        internal const string Selection = "SELECT id, k_instance_id, eventtype, datedebut, datefin, isduration, titre, description, createdby, updatedby "
+            + "FROM dbo.k_timeline ";
+
+        internal K_Timeline(DataRow r)
+        {
+            Charger(r);
+        }
+
+        private void Charger(DataRow r)
+        {
+            Id = (int)r["id"];
+            InstanceId = (int)r["k_instance_id"];
+            EventType = (int)r["eventtype"];
+            DateDebut = (DateTime)r["datedebut"];
+            DateFin = (DateTime)r["datefin"];
+            IsDuration = (bool)r["isduration"];
+            Titre = r["titre"].ToString();
+            Description = r["description"].ToString();
+            CreatedBy = r["createdby"].ToString();
+            UpdatedBy = r["updatedby"].ToString();
         }
 
         public void Creer(out Exception ex)

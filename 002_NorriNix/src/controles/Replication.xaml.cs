@@ -84,6 +84,8 @@ namespace NorriNix.controles
             InitGraph();
 
             FixerValeurDefaut();
+
+            kdg.RowSelect += new EventHandler(kdg_RowSelect);
         }
 
         /// <summary>
