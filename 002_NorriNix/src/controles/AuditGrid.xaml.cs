@@ -9,20 +9,23 @@ namespace NorriNix.controles
     using System.Windows.Threading;
 
     /// <summary>
-    /// Audit de la base sélectionnée (K_Sql.k_Audit_TableWithoutPK)
+    /// Audit de la base sélectionnée : une requête K_Sql.k_Audit_... dans une grille (voir Audits.cs)
     /// </summary>
-    public partial class AuditTableWithoutPK : UserControl
+    public partial class AuditGrid : UserControl
     {
+        readonly Func<K_Sql, DataTable> _requete;
         bool _isContextLoaded = false;
         string _contentId;
         string _contexteServer = string.Empty;
         string _contexteInstance = string.Empty;
         string _contexteDb = string.Empty;
 
-        public AuditTableWithoutPK(string pContenId)
+        public AuditGrid(string pContenId, string description, Func<K_Sql, DataTable> requete)
         {
             this.InitializeComponent();
             _contentId = pContenId;
+            label1.Content = description;
+            _requete = requete;
         }
 
         public void ChargerGrid()
@@ -86,7 +89,7 @@ namespace NorriNix.controles
             K_Instance instance = new K_Instance(_contexteInstance, server.Id);
             K_Sql sql = new K_Sql();
             sql.OuvreConnection(instance, _contexteDb);
-            DataTable dt = sql.k_Audit_TableWithoutPK();
+            DataTable dt = _requete(sql);
             sql.FermeConnection();
             return dt;
         }
