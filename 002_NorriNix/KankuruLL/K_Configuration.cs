@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
@@ -242,6 +243,102 @@ namespace KankuruLL
             {
                 return lecteur.ReadToEnd();
             }
+        }
+        #endregion
+
+        #region dashboard
+        /// <summary>
+        /// Ids des réglages du dashboard (table k_dashboard_config) : négatifs = checks actifs,
+        /// centaines = un check (1xx journal SQL, 2xx jobs, … 10xx fichiers, 11xx jours d'historique)
+        /// </summary>
+        public enum dashboardEnum
+        {
+            StatutActif = -1, ErrorActif = -2, JobActif = -3, LockActif = -4, PleActif = -5,
+            CpuActif = -6, DiskActif = -7, SSRSActif = -8, BackupActif = -9, FileActif = -10,
+            StatutHeure = 1, StatutMinute = 2, StatutSeconde = 3,
+            ErrorHeure = 101, ErrorMinute = 102, ErrorSeconde = 103,
+            ErrorFromJours = 104, ErrorFromHeures = 105, ErrorFromMinutes = 106, ErrorFromSeconds = 107,
+            ErrorInformational = 110, ErrorDatabaseMail = 111, ErrorReplication = 112,
+            JobHeure = 201, JobMinute = 202, JobSeconde = 203,
+            LockHeure = 301, LockMinute = 302, LockSeconde = 303, SessionDuration = 304,
+            PLEHeure = 401, PLEMinute = 402, PLESeconde = 403, PLESeuil = 404, PLESmart = 405,
+            CPUHeure = 501, CPUMinute = 502, CPUSeconde = 503, CPUSeuil = 504,
+            DiskHeure = 601, DiskMinute = 602, DiskSeconde = 603, DiskSeuil = 604, DiskSeuilPer = 605,
+            SSRSHeure = 701, SSRSMinute = 702, SSRSSeconde = 703, SSRSFromDays = 704, SSRSFromHeure = 705, SSRSFromMinute = 706,
+            BackupHeure = 801, BackupMinute = 802, BackupSeconde = 803,
+            BackupFromJour = 804, BackupFromHeure = 805, BackupFromMinute = 806, BackupIsSystemDB = 807,
+            PastilleLook = 901,
+            // le seuil des fichiers (en %) est relu sous l'id 1005
+            FileHeure = 1001, FileMinute = 1002, FileSeconde = 1003, FileSeuil = 1005,
+            CpuHistoryDays = 1101, DiskHistoryDays = 1102, FilesHistoryDays = 1103, PleHistoryDays = 1104
+        }
+
+        /// <summary>
+        /// Réglages globaux du dashboard : colonnes id et valeur (texte)
+        /// </summary>
+        public static DataTable DashboardGetConfig()
+        {
+            return K_Sql.LireRepository("SELECT id, valeur FROM dbo.k_dashboard_config ORDER BY id");
+        }
+
+        /// <summary>
+        /// Réglages propres à une instance : colonnes id et valeur (vide si NULL)
+        /// </summary>
+        public static DataTable DashboardGetConfigSpec(int instanceId, out string msgError)
+        {
+            msgError = string.Empty;
+            try
+            {
+                return K_Sql.LireRepository("SELECT id, ISNULL(valeur, N'') AS valeur FROM dbo.k_dashboard_config_instance WHERE k_instance_id = @instance ORDER BY id",
+                    K_Sql.Param("@instance", instanceId));
+            }
+            catch (Exception ex)
+            {
+                msgError = ex.Message;
+                return new DataTable();
+            }
+        }
+
+        /// <summary>
+        /// Enregistre (ajoute ou remplace) un réglage global du dashboard
+        /// </summary>
+        public static void SauvegarderConfigurationDashboard(int id, int valeur)
+        {
+            K_Sql.ExecuterRepository("UPDATE dbo.k_dashboard_config SET valeur = @valeur WHERE id = @id; "
+                + "IF @@ROWCOUNT = 0 INSERT INTO dbo.k_dashboard_config (id, valeur) VALUES (@id, @valeur);",
+                K_Sql.Param("@id", id), K_Sql.Param("@valeur", valeur.ToString()));
+        }
+        #endregion
+
+        #region messages ignorés du journal SQL
+        /// <summary>
+        /// Messages à ignorer : id, instanceid (0 = toutes les instances), discardmessage
+        /// </summary>
+        public static DataTable LoadDiscardMessage()
+        {
+            return K_Sql.LireRepository("SELECT id, instanceid, discardmessage FROM dbo.k_discard_messages ORDER BY discardmessage");
+        }
+
+        public static DataTable SelectDiscardMessage(int id)
+        {
+            return K_Sql.LireRepository("SELECT id, instanceid, discardmessage FROM dbo.k_discard_messages WHERE id = @id", K_Sql.Param("@id", id));
+        }
+
+        public static void AddDiscardMessage(int instanceId, string message)
+        {
+            K_Sql.ExecuterRepository("INSERT INTO dbo.k_discard_messages (instanceid, discardmessage) VALUES (@instance, @message)",
+                K_Sql.Param("@instance", instanceId), K_Sql.Param("@message", message));
+        }
+
+        public static void UpdateDiscardMessage(int id, int instanceId, string message)
+        {
+            K_Sql.ExecuterRepository("UPDATE dbo.k_discard_messages SET instanceid = @instance, discardmessage = @message WHERE id = @id",
+                K_Sql.Param("@instance", instanceId), K_Sql.Param("@message", message), K_Sql.Param("@id", id));
+        }
+
+        public static void DeleteDiscardMessage(int id)
+        {
+            K_Sql.ExecuterRepository("DELETE FROM dbo.k_discard_messages WHERE id = @id", K_Sql.Param("@id", id));
         }
         #endregion
     }

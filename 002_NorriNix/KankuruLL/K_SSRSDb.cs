@@ -62,5 +62,29 @@ namespace KankuruLL
                 message = ex.Message;
             }
         }
+
+        /// <summary>
+        /// Exécutions de rapports en échec (Status différent de rsSuccess) depuis GETDATE() - depuis ; colonnes LogDate, Texte
+        /// </summary>
+        public DataTable GetSsrsDashboardLog(TimeSpan depuis, out string message)
+        {
+            message = string.Empty;
+            try
+            {
+                if (_instance == null)
+                {
+                    _instance = new K_Instance(_instanceId);
+                }
+                return K_Sql.LireInstance(_instance, _nomDb, "SELECT e.TimeStart AS LogDate, ISNULL(c.Path, N'') + N' : ' + e.Status AS Texte "
+                    + "FROM dbo.ExecutionLogStorage e LEFT JOIN dbo.Catalog c ON c.ItemID = e.ReportID "
+                    + "WHERE e.Status <> N'rsSuccess' AND e.TimeStart >= DATEADD(SECOND, -@secondes, GETDATE()) ORDER BY e.TimeStart DESC",
+                    K_Sql.Param("@secondes", (int)depuis.TotalSeconds));
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+                return new DataTable();
+            }
+        }
     }
 }

@@ -130,5 +130,44 @@ namespace KankuruLL
             }
             return liste;
         }
+
+        #region dashboard
+        /// <summary>
+        /// Date jusqu'à laquelle le journal SQL de chaque instance est lu (clé 'statutErrorLog')
+        /// </summary>
+        public static Dictionary<int, DateTime> GetDashboardErrorDejaLu()
+        {
+            return GetDashboardDejaLu("statutErrorLog");
+        }
+
+        public static Dictionary<int, DateTime> GetDashboardJobDejaLu()
+        {
+            return GetDashboardDejaLu("statutJobError");
+        }
+
+        public static Dictionary<int, DateTime> GetDashboardSSRSDejaLu()
+        {
+            return GetDashboardDejaLu("statutSSRSError");
+        }
+
+        /// <summary>
+        /// Marques "déjà lu" d'une clé par instance ; vide si le repository ne répond pas (threads du dashboard)
+        /// </summary>
+        private static Dictionary<int, DateTime> GetDashboardDejaLu(string cle)
+        {
+            Dictionary<int, DateTime> dejaLu = new Dictionary<int, DateTime>();
+            try
+            {
+                foreach (DataRow r in K_Sql.LireRepository("SELECT k_instance_id, datelu FROM dbo.k_dashboard_dejalu WHERE cle = @cle", K_Sql.Param("@cle", cle)).Rows)
+                {
+                    dejaLu[(int)r["k_instance_id"]] = (DateTime)r["datelu"];
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return dejaLu;
+        }
+        #endregion
     }
 }
