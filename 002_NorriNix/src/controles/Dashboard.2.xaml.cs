@@ -447,6 +447,14 @@ namespace NorriNix.controles
             }
         }
         /// <summary>
+        /// Forme des checks sans marque "déjà lu" ni second message
+        /// </summary>
+        private void AfficherStatut(int idInstance, string colonneStatut, string colonneMessage, string colonneOrdre, string _statut, string _message, int _ordre, string _complement, string colonneMAJ, string colonneNB)
+        {
+            AfficherStatut(idInstance, colonneStatut, colonneMessage, colonneOrdre, _statut, _message, _ordre, _complement, colonneMAJ, colonneNB, string.Empty, string.Empty, string.Empty);
+        }
+
+        /// <summary>
         /// Each tick first checks that the sheet is still open and shuts everything down if it is
         /// not.
         /// </summary>

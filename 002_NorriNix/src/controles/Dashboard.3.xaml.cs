@@ -142,7 +142,7 @@ namespace NorriNix.controles
             int ordre;
 
             long valeurInit = 0;
-            bool isActif = statutActif;
+            bool isActif = pleActif;
             int PLESeuil_ = PLESeuil;
             int PleSmartThreshold_ = PleSmartThreshold;
             int value_in_use = 0;
@@ -1128,6 +1128,30 @@ namespace NorriNix.controles
             tTimeDowntime = new System.Threading.Thread(UpdateDowntimeList);
             KankuruHelper.RegisterThread(tTimeDowntime, _contentId);
             tTimeDowntime.Start();
+        }
+
+        /// <summary>
+        /// Relit les instances en arrêt prévu maintenant ; si le repository ne répond pas, la liste
+        /// précédente est gardée
+        /// </summary>
+        private void UpdateDowntimeList()
+        {
+            if (isUpdateDowntimeInProgress)
+            {
+                return;
+            }
+            isUpdateDowntimeInProgress = true;
+            Exception ex;
+            List<int> liste = K_Dashboard_Downtime.GetActiveDowntimeInstances(out ex);
+            if (ex == null)
+            {
+                ListDowntime = liste;
+            }
+            else
+            {
+                ManageError(ex);
+            }
+            isUpdateDowntimeInProgress = false;
         }
     }
 }

@@ -17,6 +17,11 @@ namespace NorriNix.controles
         /// </summary>
         private void ChargerConfiguration()
         {
+            // Options du poste : repli des lignes sans erreur et historique
+            ConfigurationData options = K_Configuration.GetRegistreConfig();
+            isAutoCollapse = options.AutoCollapseDashboard == "1";
+            isHistoriser = options.EnableHistory == "1";
+
             // Each row is one setting: "id" names it, "valeur" holds it as text. Ids not listed
             // below are ignored. If an id appears twice, the later row wins.
             foreach (DataRow rwo in K_Configuration.DashboardGetConfig().Rows)
@@ -186,11 +191,15 @@ namespace NorriNix.controles
                         Int32.TryParse(rwo["valeur"].ToString(), out errorFromSeconde);
                         break;
                     case "110":
-                        // The box is only ever ticked here, never cleared. A value other than "1"
-                        // leaves the box as it was, while the field still takes the parsed number.
+                        // The box is ticked for "1" and cleared for any other value, so it shows
+                        // what is saved back on OK; the field takes the parsed number.
                         if (rwo["valeur"].ToString() == "1")
                         {
                             CheckInformationalMessage.IsChecked = true;
+                        }
+                        else
+                        {
+                            CheckInformationalMessage.IsChecked = false;
                         }
                         Int32.TryParse(rwo["valeur"].ToString(), out errorIsInformationalMessage);
                         break;
@@ -199,12 +208,20 @@ namespace NorriNix.controles
                         {
                             CheckDatabaseMailLog.IsChecked = true;
                         }
+                        else
+                        {
+                            CheckDatabaseMailLog.IsChecked = false;
+                        }
                         Int32.TryParse(rwo["valeur"].ToString(), out errorIsDatabaseMail);
                         break;
                     case "112":
                         if (rwo["valeur"].ToString() == "1")
                         {
                             CheckWithReplication.IsChecked = true;
+                        }
+                        else
+                        {
+                            CheckWithReplication.IsChecked = false;
                         }
                         Int32.TryParse(rwo["valeur"].ToString(), out errorWithReplication);
                         break;
@@ -256,6 +273,10 @@ namespace NorriNix.controles
                         if (rwo["valeur"].ToString() == "1")
                         {
                             CheckPleSmartThreshold.IsChecked = true;
+                        }
+                        else
+                        {
+                            CheckPleSmartThreshold.IsChecked = false;
                         }
                         Int32.TryParse(rwo["valeur"].ToString(), out PleSmartThreshold);
                         break;
@@ -344,8 +365,8 @@ namespace NorriNix.controles
                         Int32.TryParse(rwo["valeur"].ToString(), out BackupFromMinute);
                         break;
                     case "807":
-                        // Unlike ids 110 to 112 and 405, this box is also cleared when the value
-                        // is not "1".
+                        // As for ids 110 to 112 and 405, this box is cleared when the value is
+                        // not "1".
                         if (rwo["valeur"].ToString() == "1")
                         {
                             CheckBackupSystem.IsChecked = true;

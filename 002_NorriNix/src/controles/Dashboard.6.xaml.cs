@@ -415,7 +415,7 @@ namespace NorriNix.controles
                 if (layDoc != null)
                 {
                     LayoutDocument ld = new LayoutDocument();
-                    ld.Title = "SSRS Logs" + " - " + s.Name + "\\" + i.Name;
+                    ld.Title = "SSRS Usage" + " - " + s.Name + "\\" + i.Name;
                     ld.IconSource = MyContext.GetImageGroupe(s.Groupe);
                     layDoc.Children.Add(ld);
                     ld.IsActive = true;

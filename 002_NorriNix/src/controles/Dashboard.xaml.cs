@@ -241,8 +241,8 @@ namespace NorriNix.controles
             ChoixImages();
             ChoixColonne();
             UpdateDowntimeList();
-            // The auto-start flag is only stored here, after all loads have been started. The
-            // instance load itself runs asynchronously and may still be in progress.
+            // The auto-start flag is stored here, after all loads have been started. The instance
+            // load runs asynchronously and reads it on the UI thread once the grid is filled.
             isAutoStart = pAuto;
         }
         /// <summary>
@@ -527,7 +527,16 @@ namespace NorriNix.controles
             SSRSDejaLue = ToolBox.GetDashboardSSRSDejaLu();
             // ItemsSource is switched on the UI thread, after the table has been fully built on
             // the background thread.
-            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => { dataGridConn.ItemsSource = dtModel.DefaultView; }));
+            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
+            {
+                dataGridConn.ItemsSource = dtModel.DefaultView;
+                // Démarrage automatique : une seule fois, quand les instances sont chargées
+                if (isAutoStart && isFirstCallForAutoStart)
+                {
+                    isFirstCallForAutoStart = false;
+                    GoGoGo();
+                }
+            }));
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => { busyAnimation.Visibility = Visibility.Collapsed; }));
 
         }
