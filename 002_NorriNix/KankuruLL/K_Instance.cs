@@ -320,7 +320,7 @@ namespace KankuruLL
                 + "WHERE event_type = N'error' AND log_date >= @debut; "
                 + "IF @repl = 1 AND DB_ID(N'distribution') IS NOT NULL INSERT INTO #erreurs (LogDate, texte) "
                 + "EXEC sp_executesql N'SELECT time, N''Replication : '' + error_text FROM distribution.dbo.MSrepl_errors WHERE time >= @debut', N'@debut datetime', @debut; "
-                + "SELECT LogDate, texte FROM #erreurs WHERE 1 = 1" + filtre + " ORDER BY LogDate DESC;", out message, parametres.ToArray());
+                + "SELECT LogDate, texte FROM #erreurs WHERE LogDate >= @debut" + filtre + " ORDER BY LogDate DESC;", out message, parametres.ToArray());
         }
 
         /// <summary>
@@ -346,7 +346,7 @@ namespace KankuruLL
             return LireDashboard("SELECT r.session_id, r.blocking_session_id, r.start_time, ISNULL(t.text, N'') AS query "
                 + "FROM sys.dm_exec_requests r INNER JOIN sys.dm_exec_sessions s ON s.session_id = r.session_id "
                 + "OUTER APPLY sys.dm_exec_sql_text(r.sql_handle) t "
-                + "WHERE s.is_user_process = 1 AND r.session_id <> @@SPID AND r.start_time <= DATEADD(MINUTE, -@duree, GETDATE())" + filtre
+                + "WHERE s.is_user_process = 1 AND r.start_time <= DATEADD(MINUTE, -@duree, GETDATE()) AND r.session_id <> @@SPID" + filtre
                 + " ORDER BY r.start_time", out message, parametres.ToArray());
         }
 
