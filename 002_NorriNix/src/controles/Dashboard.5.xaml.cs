@@ -635,9 +635,6 @@ namespace NorriNix.controles
             }
         }
 
-        /// <summary>
-        /// The IdCard receives its own new GUID, separate from the document's ContentId.
-        /// </summary>
         private void MenuInstanceIdCard_Click(object sender, RoutedEventArgs e)
         {
             MenuItem itemSelect = e.OriginalSource as MenuItem;
@@ -657,7 +654,7 @@ namespace NorriNix.controles
                     documentPane.Children.Add(_layoutDoc);
                     _layoutDoc.IsActive = true;
                     string contentID = Guid.NewGuid().ToString();
-                    IdCard _dba = new IdCard(serveur.Name, instance.Name,Guid.NewGuid().ToString());
+                    IdCard _dba = new IdCard(serveur.Name, instance.Name, contentID);
                     _layoutDoc.Content = _dba;
                     _layoutDoc.ContentId = contentID;
                     // Loading happens after the control is placed in the document.

@@ -228,7 +228,9 @@ namespace NorriNix.controles
                     layDoc.Children.Add(ld);
                     ld.IsActive = true;
 
-                    LiveSession c = new LiveSession(s.Name, i.Name, System.Guid.NewGuid().ToString());
+                    string guid = System.Guid.NewGuid().ToString();
+                    ld.ContentId = guid;
+                    LiveSession c = new LiveSession(s.Name, i.Name, guid);
                     ld.Content = c;
                     c.ChargerGrid();
                 }
