@@ -27,7 +27,7 @@ namespace NorriNix.Tests
         public void Checks_AnInstanceThatDoesNotAnswerGivesAnEmptyResultAndItsErrorWithoutThrowing()
         {
             // port fermé : la première connexion échoue (~15 s), les suivantes à l'identique échouent tout de suite
-            var i = new K_Instance { IpName = "127.0.0.1", IpPort = "1", Name = "Default", AuthMode = 2, AuthUser = "u", AuthPsw = "p" };
+            var i = new K_Instance { IpName = "127.0.0.1", Name = "Default", AuthMode = 2, AuthUser = new string('u', 129), AuthPsw = "p" };
             var discard = new List<string> { "Login failed" };
             var resultats = new List<(DataTable, string)>();
             string m;

@@ -64,7 +64,7 @@ namespace NorriNix.Tests
         [Fact]
         public void InstanceReads_WhenTheInstanceDoesNotAnswer_ReturnAnEmptyTableAndTheError()
         {
-            var i = new K_Instance { IpName = "127.0.0.1", IpPort = "1", Name = "Default", AuthMode = 2, AuthUser = "u", AuthPsw = "p" };
+            var i = new K_Instance { IpName = "127.0.0.1", Name = "Default", AuthMode = 2, AuthUser = new string('u', 129), AuthPsw = "p" };
             DataTable dt = i.GetDashboard(out Exception ex);
             Assert.NotNull(ex);
             Assert.Empty(dt.Rows);

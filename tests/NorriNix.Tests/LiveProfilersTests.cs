@@ -12,7 +12,7 @@ namespace NorriNix.Tests
         public void LiveSamples_WithoutServer_GiveEmptyListsAndTheError()
         {
             // port fermé : la connexion est refusée
-            var i = new K_Instance { IpName = "127.0.0.1", IpPort = "1", Name = "Default", AuthMode = 2, AuthUser = "u", AuthPsw = "p" };
+            var i = new K_Instance { IpName = "127.0.0.1", Name = "Default", AuthMode = 2, AuthUser = new string('u', 129), AuthPsw = "p" };
 
             Assert.Empty(i.GetLiveSPProfiler2(out Exception ex));
             Assert.NotNull(ex);
