@@ -255,7 +255,7 @@ namespace KankuruLL
     FROM sys.indexes i
     INNER JOIN sys.index_columns ic ON ic.object_id = i.object_id AND ic.index_id = i.index_id AND ic.key_ordinal > 0
     INNER JOIN sys.columns c ON c.object_id = ic.object_id AND c.column_id = ic.column_id
-    INNER JOIN sys.types t ON t.user_type_id = c.system_type_id
+    LEFT JOIN sys.types t ON t.user_type_id = c.system_type_id
     WHERE i.type = 1
     GROUP BY i.object_id, i.index_id
 ), audit AS (
