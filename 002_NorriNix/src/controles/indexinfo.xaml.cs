@@ -227,7 +227,7 @@ namespace NorriNix.controles
             K_Sql monK_Sql = new K_Sql();
             monK_Sql.OuvreConnection();
 
-            DateTime lastdate = monK_Sql.k_IndexUsageHistoryLastStat(_server, _instance, _database, _tableSS);
+            DateTime lastdate = monK_Sql.k_IndexUsageHistoryLastStat(_server, _instance, _database, _schema + "." + _tableSS);
             // MinValue means no snapshot exists yet. The label then keeps its current content.
             if (lastdate != DateTime.MinValue)
             {
@@ -283,7 +283,7 @@ namespace NorriNix.controles
                 System.Data.DataTable dtHisto;
                 K_Sql monK_Sql2 = new K_Sql();
                 monK_Sql2.OuvreConnection();
-                dtHisto = monK_Sql2.k_IndexUsageHistory(_server, _instance, _database, _tableSS);
+                dtHisto = monK_Sql2.k_IndexUsageHistory(_server, _instance, _database, _schema + "." + _tableSS);
                 monK_Sql2.FermeConnection();
 
                 System.Data.DataTable dt2 = new System.Data.DataTable();
@@ -382,12 +382,12 @@ namespace NorriNix.controles
                 // The snapshot is replaced only after dt2 was built from the old one. Delete then
                 // insert leaves one row per index, holding the current counters.
                 monK_Sql2.OuvreConnection();
-                monK_Sql2.K_IndexUsageHistory_Delete(_server, _instance, _database, _tableSS);
+                monK_Sql2.K_IndexUsageHistory_Delete(_server, _instance, _database, _schema + "." + _tableSS);
 
                 foreach (System.Data.DataRow dr in dt.Rows) // UserTableUsageStat
                 {
                     monK_Sql2.K_IndexUsageHistory_Insert(
-                        _server, _instance, _database, _tableSS
+                        _server, _instance, _database, _schema + "." + _tableSS
                         , dr["indexname"].ToString()
                         , dr["user_updates"].ToString()
                         , dr["system_updates"].ToString()
