@@ -37,6 +37,9 @@ namespace NorriNix.controles
         {
             // colonnes techniques
             if (e.PropertyName.StartsWith("__")) { e.Cancel = true; }
+            // un nom comme "Size (MB)" n'est pas un chemin de binding : la cellule lit la ligne par son indexeur
+            DataGridBoundColumn colonne = e.Column as DataGridBoundColumn;
+            if (colonne != null) { colonne.Binding = new System.Windows.Data.Binding("[" + e.PropertyName + "]"); }
         }
 
         private void dg_LoadingRow(object sender, DataGridRowEventArgs e)
