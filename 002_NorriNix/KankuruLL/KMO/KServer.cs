@@ -58,7 +58,7 @@ namespace KMO
         public static DataTable GetLoginStats(Server serveur)
         {
             return Lire(serveur, "SELECT s.login_name AS [Login], COUNT(*) AS [Sessions], SUM(CASE WHEN s.status = N'running' THEN 1 ELSE 0 END) AS [Running], "
-                + "SUM(s.cpu_time) AS [CPU Time (ms)], SUM(s.logical_reads) AS [Logical Reads], SUM(s.reads) AS [Reads], SUM(s.writes) AS [Writes], "
+                + "SUM(CONVERT(bigint, s.cpu_time)) AS [CPU Time (ms)], SUM(s.logical_reads) AS [Logical Reads], SUM(s.reads) AS [Reads], SUM(s.writes) AS [Writes], "
                 + "SUM(s.memory_usage) * 8 AS [Memory (KB)], MIN(s.login_time) AS [First Login], MAX(s.last_request_end_time) AS [Last Request] "
                 + "FROM sys.dm_exec_sessions s WHERE s.is_user_process = 1 "
                 + "GROUP BY s.login_name ORDER BY [CPU Time (ms)] DESC");
