@@ -767,6 +767,7 @@ namespace NorriNix.controles
             {
                 databaseName = ComboDb.SelectedItem.ToString();
                 Thread t = new Thread(AsyncChargerGridStats);
+                KankuruHelper.RegisterThread(t, _contentId);
                 t.Start();
             }
 
