@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Data.SqlClient;
@@ -340,8 +341,6 @@ namespace NorriNix.controles
             try
             {
                 Table t2;
-                // When the table is missing from the second database, IsExists is left unset,
-                // unlike the other "doesn't exist" results.
                 if ((t2 = d2.Tables[t1.Name, t1.Schema]) != null)
                     if (KMO.KTable.CompareDataLight(t1, t2))
                         return new ObjetCompare()
@@ -364,6 +363,7 @@ namespace NorriNix.controles
                 else
                     return new ObjetCompare()
                     {
+                        IsExists = true,
                         HasDifference = true,
                         MessageErreur = "This Table doesn't exist in the second Database",
                         Objet1 = t1.Schema + "." + t1.Name,
@@ -497,6 +497,112 @@ namespace NorriNix.controles
                 };
             }
 
+        }
+
+        /// <summary>
+        /// Compares an object of the first side with o2, the object of the same name (and schema)
+        /// that the caller found on the second side, or null: synonyms, user-defined types and
+        /// aggregates, users and logins. Name case, then the script, with passwords taken out
+        /// because a login is scripted with a new random one each time. lieu is "database" or
+        /// "server".
+        /// </summary>
+        private ObjetCompare CheckObjet(ScriptNameObjectBase o1, ScriptNameObjectBase o2, List<string> listeVerifie, string type, string lieu)
+        {
+            // Recorded before scripting, so CheckObjet2 skips this object even when scripting it
+            // throws.
+            string nom1 = NomObjet(o1);
+            listeVerifie.Add(nom1);
+
+            StringCollection col1 = new StringCollection();
+            StringCollection col2 = new StringCollection();
+
+            try
+            {
+                col1 = SupprimerPassword(((IScriptable)o1).Script(_so));
+                if (o2 == null)
+                    return new ObjetCompare() { IsExists = true, HasDifference = true, MessageErreur = "This " + type + " doesn't exist in the second " + lieu, Objet1 = nom1, Objet2 = "", Type = type, Script1 = col1 };
+
+                col2 = SupprimerPassword(((IScriptable)o2).Script(_so));
+                if (!_ignoreCaseSensitive && HasDifferenceInName(o1.Name, o2.Name))
+                    return new ObjetCompare() { HasDifference = true, MessageErreur = "Case Difference", Objet1 = nom1, Objet2 = NomObjet(o2), Type = type, Script1 = col1, Script2 = col2 };
+
+                if (HasDifferenceInScript(col1, col2))
+                    return new ObjetCompare() { HasDifference = true, MessageErreur = "Script Difference", Objet1 = nom1, Objet2 = NomObjet(o2), Type = type, Script1 = col1, Script2 = col2 };
+
+                return new ObjetCompare() { HasDifference = false, MessageErreur = "OK", Objet1 = nom1, Objet2 = NomObjet(o2), Type = type, Script1 = col1, Script2 = col2 };
+            }
+            catch (Exception ee)
+            {
+                return new ObjetCompare() { HasException = true, HasDifference = true, MessageErreur = "Error : " + ee.Message, Objet1 = nom1, Objet2 = "", Script1 = col1, Script2 = col2 };
+            }
+        }
+
+        /// <summary>
+        /// Returns a row only for an object of the second side that CheckObjet never recorded,
+        /// null otherwise.
+        /// </summary>
+        private ObjetCompare CheckObjet2(ScriptNameObjectBase o2, List<string> listeVerifie, string type, string lieu)
+        {
+            if (!listeVerifie.Contains(NomObjet(o2), _sc2))
+            {
+                StringCollection col2 = new StringCollection();
+                try
+                {
+                    col2 = SupprimerPassword(((IScriptable)o2).Script(_so));
+                }
+                catch (Exception exc)
+                {
+                    col2.Add(exc.Message);
+                    if (exc.InnerException != null)
+                    {
+                        col2.Add(exc.InnerException.Message);
+                        if (exc.InnerException.InnerException != null)
+                            col2.Add(exc.InnerException.InnerException.Message);
+                    }
+                }
+
+                return new ObjetCompare() { IsExists = true, HasDifference = true, MessageErreur = "This " + type + " doesn't exist in the first " + lieu, Objet1 = "", Objet2 = NomObjet(o2), Script2 = col2 };
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// "schema.name" for an object of a schema, the name alone otherwise.
+        /// </summary>
+        private static string NomObjet(ScriptNameObjectBase o)
+        {
+            ScriptSchemaObjectBase oSchema = o as ScriptSchemaObjectBase;
+            return oSchema != null ? oSchema.Schema + "." + oSchema.Name : o.Name;
+        }
+
+        /// <summary>
+        /// Compares one option of the first database with the option of the same name of the
+        /// second, as CheckInstance compares the configuration values.
+        /// </summary>
+        private ObjetCompare CheckDatabaseOption(Property p1, Database d2)
+        {
+            StringCollection col1 = new StringCollection();
+            StringCollection col2 = new StringCollection();
+
+            try
+            {
+                col1.Add(p1.Name + " : " + Convert.ToString(p1.Value));
+                PropertyCollection options2 = d2.DatabaseOptions.Properties;
+                if (!options2.Contains(p1.Name))
+                    return new ObjetCompare() { IsExists = true, HasDifference = true, MessageErreur = "This option doesn't exist in the second database", Objet1 = p1.Name, Objet2 = "", Script1 = col1 };
+
+                Property p2 = options2[p1.Name];
+                col2.Add(p2.Name + " : " + Convert.ToString(p2.Value));
+                if (!Equals(p1.Value, p2.Value))
+                    return new ObjetCompare() { HasDifference = true, MessageErreur = "Value Difference", Objet1 = p1.Name, Objet2 = p2.Name, Script1 = col1, Script2 = col2 };
+
+                return new ObjetCompare() { HasDifference = false, MessageErreur = "OK", Objet1 = p1.Name, Objet2 = p2.Name, Script1 = col1, Script2 = col2 };
+            }
+            catch (Exception exc1)
+            {
+                return new ObjetCompare() { HasException = true, HasDifference = true, MessageErreur = "Error : " + exc1.Message, Objet1 = p1.Name, Objet2 = "", Script1 = col1 };
+            }
         }
 
         /// <summary>

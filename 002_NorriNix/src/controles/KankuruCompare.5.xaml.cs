@@ -539,13 +539,16 @@ namespace NorriNix.controles
 
         /// <summary>
         /// This edits the "checked" column of each row view behind the combo, so the change reaches
-        /// the underlying table rather than only the display.
+        /// the underlying table rather than only the display, and the filter list that the
+        /// compare reads, whose item check boxes exist only once the drop-down has been opened.
         /// </summary>
         private void CBDataTableFiltreCheckAll_Click(object sender, RoutedEventArgs e)
         {
             foreach (DataRowView drv in ComboBoxTableFiltre.Items)
             {
                 drv["checked"] = true;
+                if (!_listeTableFiltre.Contains(drv["name"].ToString()))
+                    _listeTableFiltre.Add(drv["name"].ToString());
             }
         }
 
@@ -554,6 +557,7 @@ namespace NorriNix.controles
             foreach (DataRowView drv in ComboBoxTableFiltre.Items)
             {
                 drv["checked"] = false;
+                _listeTableFiltre.Remove(drv["name"].ToString());
             }
         }
 

@@ -319,12 +319,12 @@ namespace NorriNix.controles
             {
                 foreach (ComboBoxItem cbi in ComboDb1.Items)
                 {
-                    if (cbi.Tag.ToString() == this._base2)
+                    if (cbi.Tag.ToString() == this._base1)
                         cbi.IsSelected = true;
                 }
                 foreach (ComboBoxItem cbi in ComboDb2.Items)
                 {
-                    if (cbi.Tag.ToString() == this._base1)
+                    if (cbi.Tag.ToString() == this._base2)
                         cbi.IsSelected = true;
                 }
             }
@@ -714,6 +714,15 @@ namespace NorriNix.controles
                         if (!f.IsSystemObject) AfficherSiDifferent(CheckFonction2(f));
                     AvancerProgBar();
                 }
+                if (_isSynonym)
+                {
+                    Titre("Synonyms", _base1, _base2);
+                    foreach (Synonym sy in d1.Synonyms)
+                        AfficherListe(CheckObjet(sy, d2.Synonyms[sy.Name, sy.Schema], _listeSynonymesVerifie, "Synonym", "database"));
+                    foreach (Synonym sy in d2.Synonyms)
+                        AfficherSiDifferent(CheckObjet2(sy, _listeSynonymesVerifie, "Synonym", "database"));
+                    AvancerProgBar();
+                }
                 if (_isDatabaseRole)
                 {
                     Titre("Database Roles", _base1, _base2);
@@ -730,6 +739,15 @@ namespace NorriNix.controles
                         AfficherListe(CheckApplicationRole(r, d2));
                     foreach (ApplicationRole r in d2.ApplicationRoles)
                         AfficherSiDifferent(CheckApplicationRole2(r));
+                    AvancerProgBar();
+                }
+                if (_isUser)
+                {
+                    Titre("Users", _base1, _base2);
+                    foreach (User u in d1.Users)
+                        if (!u.IsSystemObject) AfficherListe(CheckObjet(u, d2.Users[u.Name], _listeUserVerifie, "User", "database"));
+                    foreach (User u in d2.Users)
+                        if (!u.IsSystemObject) AfficherSiDifferent(CheckObjet2(u, _listeUserVerifie, "User", "database"));
                     AvancerProgBar();
                 }
                 if (_isSchema)
@@ -778,6 +796,33 @@ namespace NorriNix.controles
                             foreach (Index i in t.Indexes) AfficherSiDifferent(CheckIndex2(t, i));
                     AvancerProgBar();
                 }
+                if (_isUserDefinedDataType)
+                {
+                    Titre("User-Defined Data Types", _base1, _base2);
+                    foreach (UserDefinedDataType ut in d1.UserDefinedDataTypes)
+                        AfficherListe(CheckObjet(ut, d2.UserDefinedDataTypes[ut.Name, ut.Schema], _listeUserDefinedDataTypesVerifie, "User-Defined Data Type", "database"));
+                    foreach (UserDefinedDataType ut in d2.UserDefinedDataTypes)
+                        AfficherSiDifferent(CheckObjet2(ut, _listeUserDefinedDataTypesVerifie, "User-Defined Data Type", "database"));
+                    AvancerProgBar();
+                }
+                if (_isUserDefinedTableType)
+                {
+                    Titre("User-Defined Table Types", _base1, _base2);
+                    foreach (UserDefinedTableType tt in d1.UserDefinedTableTypes)
+                        AfficherListe(CheckObjet(tt, d2.UserDefinedTableTypes[tt.Name, tt.Schema], _listeUserDefinedTableTypesVerifie, "User-Defined Table Type", "database"));
+                    foreach (UserDefinedTableType tt in d2.UserDefinedTableTypes)
+                        AfficherSiDifferent(CheckObjet2(tt, _listeUserDefinedTableTypesVerifie, "User-Defined Table Type", "database"));
+                    AvancerProgBar();
+                }
+                if (_isUserDefinedAggregate)
+                {
+                    Titre("User-Defined Aggregates", _base1, _base2);
+                    foreach (UserDefinedAggregate ua in d1.UserDefinedAggregates)
+                        AfficherListe(CheckObjet(ua, d2.UserDefinedAggregates[ua.Name, ua.Schema], _listeUserDefinedAggregatesVerifie, "User-Defined Aggregate", "database"));
+                    foreach (UserDefinedAggregate ua in d2.UserDefinedAggregates)
+                        AfficherSiDifferent(CheckObjet2(ua, _listeUserDefinedAggregatesVerifie, "User-Defined Aggregate", "database"));
+                    AvancerProgBar();
+                }
                 if (_isData)
                 {
                     // seulement les tables de la base 1 cochées dans le filtre
@@ -787,11 +832,27 @@ namespace NorriNix.controles
                             AfficherListe(CheckData(d1, t, d2));
                     AvancerProgBar();
                 }
+                if (_isDatabaseOption)
+                {
+                    Titre("Database Options", _base1, _base2);
+                    foreach (Property p in d1.DatabaseOptions.Properties)
+                        AfficherListe(CheckDatabaseOption(p, d2));
+                    AvancerProgBar();
+                }
                 if (_isInstanceConfig)
                 {
                     Titre("Instance Configuration", instance1, instance2);
                     foreach (ConfigProperty cp in s1.Configuration.Properties)
                         AfficherListe(CheckInstance(cp, s2));
+                    AvancerProgBar();
+                }
+                if (_isLogin)
+                {
+                    Titre("Logins", instance1, instance2);
+                    foreach (Login l in s1.Logins)
+                        AfficherListe(CheckObjet(l, s2.Logins[l.Name], _listeLoginVerifie, "Login", "server"));
+                    foreach (Login l in s2.Logins)
+                        AfficherSiDifferent(CheckObjet2(l, _listeLoginVerifie, "Login", "server"));
                     AvancerProgBar();
                 }
                 if (_isJob || _isJobNotification || _isJobSchedule)
