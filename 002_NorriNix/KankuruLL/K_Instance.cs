@@ -782,6 +782,8 @@ namespace KankuruLL
             if (journal)
             {
                 DataTable archives = LireOuErreur("master", "SET NOCOUNT ON; "
+                    // the Date column is month/day/year text, whatever the login's language
+                    + "SET DATEFORMAT mdy; "
                     + "CREATE TABLE #archives ([Archive #] int, [Date] datetime, [Log File Size (Byte)] bigint); "
                     + "INSERT INTO #archives EXEC master.dbo.xp_enumerrorlogs; "
                     + "SELECT [Archive #], [Date] FROM #archives; DROP TABLE #archives;", out e);

@@ -436,9 +436,9 @@ ORDER BY last_execution_time, schemaname, procedurename");
     FROM sys.sql_modules m INNER JOIN sys.objects o ON o.object_id = m.object_id
     WHERE o.is_ms_shipped = 0
 ), noms AS (
-    SELECT N'Database' AS kind, UPPER(name) AS name FROM sys.databases WHERE name <> N'tempdb'
+    SELECT N'Database' AS kind, UPPER(name) COLLATE DATABASE_DEFAULT AS name FROM sys.databases WHERE name <> N'tempdb'
     UNION ALL
-    SELECT N'Linked server', UPPER(name) FROM sys.servers WHERE is_linked = 1
+    SELECT N'Linked server', UPPER(name) COLLATE DATABASE_DEFAULT FROM sys.servers WHERE is_linked = 1
 ), trouves AS (
     SELECT md.schemaname, md.objectname, md.type_desc, n.kind, n.name AS found, md.def,
         CASE WHEN p.pos1 > 0 THEN p.pos1 ELSE p.pos2 END AS pos

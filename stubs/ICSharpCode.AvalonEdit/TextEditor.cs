@@ -23,6 +23,8 @@ namespace ICSharpCode.AvalonEdit
             AcceptsTab = true;
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            // The selection stays shown while the Find dialog has the focus.
+            IsInactiveSelectionHighlightEnabled = true;
             TextArea = new TextArea(this);
             // Handled events too: the TextBox has already inserted the text when these run.
             AddHandler(TextCompositionManager.TextInputEvent, new TextCompositionEventHandler(OnTextEntered), true);

@@ -205,7 +205,7 @@ namespace NorriNix.controles
         private int tooltipMaxWidth = 650;
 
         private double _hauteurLigne = 20;
-        private double _hauteurLigneMini;
+        private double _hauteurLigneMini = 6;
 
         List<KankuruChart.ConfigSpecInstance> _listeConfigSpecInstance = new List<KankuruChart.ConfigSpecInstance>();
         List<K_Dashboard_SauvegardeHistorique> _listeAHistoriser = new List<K_Dashboard_SauvegardeHistorique>();

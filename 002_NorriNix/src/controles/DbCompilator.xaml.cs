@@ -212,6 +212,7 @@ namespace NorriNix.controles
                 // Only the Stored Procedure and View cases fill Script.
                 string Script = "";
                 bool isOpenQuery = false;
+                KankuruLL.K_Sql oK_Sql = new K_Sql();
 
                 try
                 {
@@ -247,7 +248,6 @@ namespace NorriNix.controles
                     if (!isOpenQuery)
                     {
 
-                        KankuruLL.K_Sql oK_Sql = new K_Sql();
                         oK_Sql.OuvreConnection(oKInstance,oDatabase.Name);
                         // SET SHOWPLAN_TEXT must be the only statement in its batch, so the three
                         // statements are sent as separate calls.
@@ -268,6 +268,10 @@ namespace NorriNix.controles
                 }
                 catch (Microsoft.Data.SqlClient.SqlException sqlex)
                 {
+                    // A failing statement leaves the connection open: closed here too, or the pool
+                    // runs dry on a database with many failing objects.
+                    if (oK_Sql.MaConn != null)
+                        oK_Sql.FermeConnection();
                     message = schemaname + "." + objectname + " : " + sqlex.Message;
                     // Up to two levels of inner exception messages are appended, each on its own
                     // tab-indented line.

@@ -265,7 +265,7 @@ namespace NorriNix.controles
             int s = int.Parse(t[t.Length - 1]);
             int m = t.Length > 1 ? int.Parse(t[t.Length - 2]) : 0;
             int h = t.Length > 2 ? int.Parse(t[0]) : 0;
-            if (dispatcherTimer != null)
+            if (dispatcherTimer != null && dispatcherTimer.IsEnabled)
             {
                 dispatcherTimer.Interval = new TimeSpan(h, m, s);
                 // Stop then Start restarts the countdown with the new interval from now.

@@ -283,8 +283,8 @@ namespace NorriNix.controles
                 ,Blocking_ProgramName = r.blockingSession.ProgramName
                 ,Blocked_ClientInterface = r.blockedSession.ClientInterfaceName
                 ,Blocking_ClientInterface = r.blockingSession.ClientInterfaceName
-                ,Blocked_CommandTime_Milisec = r.blockedSession.Duration
-                ,Blocking_CommandTime_Milisec = r.blockingSession.Duration
+                ,Blocked_CommandTime_Milisec = r.blockedSession.Duration * 1000
+                ,Blocking_CommandTime_Milisec = r.blockingSession.Duration * 1000
                 ,Blocked_LogonTime = r.blockedSession.StartTime
                 ,Blocking_LogonTime = r.blockingSession.StartTime
                 ,Blocked_Command = r.blockedSession.Command

@@ -236,9 +236,9 @@ namespace NorriNix.controles
             int second = int.Parse(t[t.Length - 1]);
             int minute = t.Length > 1 ? int.Parse(t[t.Length - 2]) : 0;
             int hour = t.Length > 2 ? int.Parse(t[t.Length - 3]) : 0;
-            // Before the first Run the value is only stored and applied when Run creates the
-            // timer. Restarting makes the new interval count from now.
-            if (dispatcherTimer != null)
+            // Before the first Run, or after Pause, the value is only stored and applied when Run
+            // creates the timer. Restarting makes the new interval count from now.
+            if (dispatcherTimer != null && dispatcherTimer.IsEnabled)
             {
                 dispatcherTimer.Interval = new TimeSpan(hour, minute, second);
                 dispatcherTimer.Stop();

@@ -289,8 +289,8 @@ namespace NorriNix.controles
                 return;
             }
 
-            // le nouveau délai compte à partir de maintenant ; avant le premier Run, Run le prendra
-            if (dispatcherTimer != null)
+            // le nouveau délai compte à partir de maintenant ; avant le premier Run ou après Pause, Run le prendra
+            if (dispatcherTimer != null && dispatcherTimer.IsEnabled)
             {
                 dispatcherTimer.Interval = Delai();
                 dispatcherTimer.Stop();

@@ -340,7 +340,7 @@ namespace NorriNix.controles
             }
             // Only an already running timer is updated. Otherwise the value is used at the next
             // Run.
-            if (dispatcherTimer != null)
+            if (dispatcherTimer != null && dispatcherTimer.IsEnabled)
             {
                 var vals = _waitForDelay.Split(':');
                 var Hours = int.Parse(vals[0]);

@@ -332,9 +332,9 @@ namespace NorriNix.controles
             int minute = count > 1 ? int.Parse(spliterDelai[count - 2]) : 0;
             int second = int.Parse(spliterDelai[count - 1]);
 
-            // Stop and Start make the new interval count from now. Before the first Run there is
-            // no timer, and the value is used when Run builds it.
-            if (dispatcherTimer != null)
+            // Stop and Start make the new interval count from now. Before the first Run, or after
+            // Pause, no timer runs, and the value is used when Run builds one.
+            if (dispatcherTimer != null && dispatcherTimer.IsEnabled)
             {
                 dispatcherTimer.Interval = new TimeSpan(hour, minute, second);
                 dispatcherTimer.Stop();
