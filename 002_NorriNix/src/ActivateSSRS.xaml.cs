@@ -225,7 +225,12 @@ namespace NorriNix
             foreach (string nomDb in this.maListeSelection)
             {
                 K_SSRSDb monDBSSRS = new K_SSRSDb(this.monInstance.Id, nomDb);
-                monDBSSRS.Creer(out _message);
+                string _messageDb;
+                monDBSSRS.Creer(out _messageDb);
+                if (!string.IsNullOrEmpty(_messageDb))
+                {
+                    _message += _messageDb + " ";
+                }
             }
             if (_message != string.Empty)
             {
