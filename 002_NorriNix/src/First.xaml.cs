@@ -10,6 +10,8 @@ namespace NorriNix
     /// </summary>
     public partial class First : Window
     {
+        private bool majLancee = false;
+
         public First()
         {
             InitializeComponent();
@@ -232,9 +234,13 @@ namespace NorriNix
                     {
                     }
                     // Runs synchronously on this background thread. When an update is found, the
-                    // updater is started and a close of this window is queued, but this method
-                    // still goes on to the database and GUI steps.
+                    // updater is started and a close of this window is queued, and this method
+                    // stops before the database and GUI steps.
                     VerifierVersion();
+                    if (majLancee)
+                    {
+                        return;
+                    }
                 }
             }
             
@@ -332,6 +338,7 @@ namespace NorriNix
                     psInfo.FileName = "KankuruGUpdater.exe";
                     psInfo.Arguments = v;
                     System.Diagnostics.Process.Start(psInfo);
+                    majLancee = true;
 
                     this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                     {
