@@ -31,7 +31,7 @@ namespace NorriNix
             PropertyInfo[] props = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance);
             foreach (PropertyInfo prop in props)
             {
-                System.Data.DataColumn dc = new System.Data.DataColumn(prop.Name, prop.PropertyType);
+                System.Data.DataColumn dc = new System.Data.DataColumn(prop.Name, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
                 tb.Columns.Add(dc);
             }
             foreach (T item in items)
@@ -48,6 +48,9 @@ namespace NorriNix
             return tb;
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public static BitmapSource loadBitmap(System.Drawing.Bitmap source)
         {
             BitmapSource result = null;
@@ -55,8 +58,16 @@ namespace NorriNix
             {
                 // On failure, the error is logged and null is returned, so callers must handle a
                 // null result.
-                result = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(source.GetHbitmap(),
-                                                                                      IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                IntPtr hBitmap = source.GetHbitmap();
+                try
+                {
+                    result = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
+                                                                                          IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                }
+                finally
+                {
+                    DeleteObject(hBitmap);
+                }
             }
             catch (Exception e)
             {
@@ -90,10 +101,10 @@ namespace NorriNix
         {
             MainWindow mw = MyContext.GetMainWindow();
 
-            // Any thread that is neither running nor unstarted counts as dead, which includes
-            // blocked, sleeping or waiting threads. ToList takes a snapshot so the list can be
+            // Only threads that are stopped or aborted count as dead; blocked, sleeping, waiting
+            // or background threads are kept. ToList takes a snapshot so the list can be
             // changed inside the loop.
-            foreach (ThreadContext thread in mw.ActiveThreads.Where(a => a.ThreadInfo.ThreadState != ThreadState.Running && a.ThreadInfo.ThreadState != ThreadState.Unstarted).ToList())
+            foreach (ThreadContext thread in mw.ActiveThreads.Where(a => (a.ThreadInfo.ThreadState & (ThreadState.Stopped | ThreadState.Aborted)) != 0).ToList())
             {
                 mw.ActiveThreads.Remove(thread);
             }
