@@ -117,6 +117,12 @@ namespace NorriNix
         {
             if (datePickerMin.IsEnabled)
             {
+                if (!datePickerMin.SelectedDate.HasValue)
+                {
+                    ExceptionBox __dbox = new ExceptionBox(new Exception("Start date is requisite !"), true);
+                    __dbox.ShowDialog();
+                    return;
+                }
                 // The date comes at midnight, so adding the picker's hours and minutes gives the
                 // time. For example, 14 and 30 give 14:30 on the chosen date.
                 this._dateDebut = datePickerMin.SelectedDate.Value.AddHours(timePickerMin.getHeure()).AddMinutes(timePickerMin.getMinute());
