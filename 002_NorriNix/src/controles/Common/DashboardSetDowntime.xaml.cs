@@ -76,10 +76,11 @@ namespace NorriNix.controles.Common
 
         private void BuSet_OnClick(object sender, RoutedEventArgs e)
         {
-            // DateTime.Parse reads the current culture and throws on text it cannot read, so an
+            // DateTime.TryParse reads the current culture and rejects text it cannot read, so an
             // edited field that fails to parse stops the save and leaves the popup open.
-            DateTime dtFrom = DateTime.Parse(TxtFrom.Text);
-            DateTime dtTo = DateTime.Parse(TxtTo.Text);
+            DateTime dtFrom, dtTo;
+            if (!DateTime.TryParse(TxtFrom.Text, out dtFrom) || !DateTime.TryParse(TxtTo.Text, out dtTo))
+                return;
             // The window is saved as parsed, with no check here that the end follows the start.
             K_Dashboard_Downtime.SetDowntime(instanceId, dtFrom, dtTo);
             modalPopupDowntime.HideModalContent();
