@@ -155,6 +155,7 @@ namespace NorriNix.controles.Common
                 // Runs even when the save threw, so the form always goes back to add mode with the
                 // server and message cleared.
                 BuAddDiscard.Content = "Add";
+                HiddenDiscard.Text = string.Empty;
                 ComboDiscardInstances.SelectedIndex = -1;
                 TxtDiscardMessage.Text = string.Empty;
             }
