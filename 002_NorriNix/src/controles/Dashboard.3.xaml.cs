@@ -202,7 +202,7 @@ namespace NorriNix.controles
                         // scaled by value_in_use over 4096; for example value_in_use 16384 gives
                         // (16384 * 300) / 4096 = 1200. Integer division truncates, so a
                         // value_in_use of 0 or a missing row gives a threshold of 0.
-                        PLESeuil_ = (value_in_use * 300) / 4096;
+                        PLESeuil_ = (int)(((long)value_in_use * 300) / 4096);
                     }
 
                     // A higher page life expectancy is better, so only a value above the threshold
@@ -302,8 +302,8 @@ namespace NorriNix.controles
                 DataTable dt = i.GetCpu(out message);
                 if (message == "")
                 {
-                    // Rows[0] throws when the table is empty rather than returning null.
-                    if (dt.Rows[0] != null)
+                    // Rows[0] throws when the table is empty, so the count is checked first.
+                    if (dt.Rows.Count > 0 && dt.Rows[0] != null)
                     {
                         int.TryParse(dt.Rows[0]["cpu"].ToString(), out CPU);
                         int.TryParse(dt.Rows[0]["system_cpu"].ToString(), out CPUSystem);
