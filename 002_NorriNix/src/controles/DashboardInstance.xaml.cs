@@ -307,6 +307,9 @@ namespace NorriNix.controles
                 return;
             }
 
+            // The lists are changed on the UI thread, where the charts and the save also read them.
+            this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            {
             //Impact faible sur les accès disque si les pages en buffer sont moins sollicitées
             listBuffer.Add(new KankuruChart.TempsEntier(DateTime.Now, int.Parse(dt.Rows[0]["buffercachehitratio"].ToString())));
             // Each sample is appended with the local time of this poll, then the list is capped
@@ -380,6 +383,7 @@ namespace NorriNix.controles
             listIoStallWritePer.Add(new KankuruChart.TempsEntier(DateTime.Now, int.Parse(dt.Rows[0]["iostallwritepersecond"].ToString())));
             PurgeListe(ref listIoStallWritePer);
             this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { MyGraph14.ItemsSource = listIoStallWritePer.Select(r => new Tuple<DateTime, int>(r.datemaj, r.valeur)).ToList(); }));
+            }));
 
             isLoading = false;
         }
@@ -413,9 +417,10 @@ namespace NorriNix.controles
         {
             //une fois au démarrage
             System.Threading.Thread tTime = new System.Threading.Thread(new System.Threading.ThreadStart(ChargerGraph));
-            // The first load starts at once, so the charts do not wait a full interval for their
-            // first point.
-            tTime.Start();
+            // The first load starts at once unless one is still running, so the charts do not
+            // wait a full interval for their first point.
+            if (!isLoading)
+                tTime.Start();
 
             //On met en place le timer 
             dispatcherTimer = new System.Windows.Threading.DispatcherTimer();
@@ -551,6 +556,17 @@ namespace NorriNix.controles
                 return;
             }
 
+            int h, m, s;
+            int.TryParse(TxtStatusHeure.Text, out h);
+            int.TryParse(TxtStatusMinute.Text, out m);
+            int.TryParse(TxtStatusSeconde.Text, out s);
+            if (new TimeSpan(h, m, s) == TimeSpan.Zero)
+            {
+                LblConfigErreur.Content = "The interval must be greater than zero !";
+                LblConfigErreur.Visibility = Visibility.Visible;
+                return;
+            }
+
             // The label is hidden only once all four fields pass, so an earlier error stays
             // visible while any field is still invalid.
             LblConfigErreur.Visibility = Visibility.Hidden;
@@ -576,7 +592,7 @@ namespace NorriNix.controles
         }
 
         /// <summary>
-        /// Accepts text only when it parses to a non-zero int or is exactly "0". Empty or all-blank
+        /// Accepts text only when it parses to a positive int or is exactly "0". Empty or all-blank
         /// text counts as "0" and passes, and the later TryParse then yields 0. Text such as "abc",
         /// "00", " 0 " or a number beyond the int range parses to 0 without being "0", so it is
         /// rejected. On rejection the error label is shown as a side effect.
@@ -588,7 +604,7 @@ namespace NorriNix.controles
 
             int myInt = int.MinValue;
             int.TryParse(valeur, out myInt);
-            if (myInt == 0 && valeur != "0")
+            if ((myInt == 0 && valeur != "0") || myInt < 0)
             {
                 retour = false;
                 LblConfigErreur.Content = "All parameters must be numeric !";
