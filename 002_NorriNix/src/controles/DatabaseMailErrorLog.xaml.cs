@@ -70,6 +70,8 @@ namespace NorriNix.controles
         /// </summary>
         public void ChargerGrid()
         {
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+                return;
             ChargerContexte();
             CalculPlageDate();
             System.Threading.Thread t = new System.Threading.Thread(AsyncChargerGrid);
