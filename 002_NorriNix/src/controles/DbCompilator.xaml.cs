@@ -301,6 +301,12 @@ namespace NorriNix.controles
                     _ErrorList.Rows.Add(new object[] { _type, row["schemaname"].ToString(), row["objectname"].ToString() });
 
                 }
+                catch (Exception ex)
+                {
+                    color = "#FF9D8C";
+                    message = "ERROR ON " + schemaname + "." + objectname + " : " + ex.Message;
+                    errorCount++;
+                }
 
                 compteur++;
                 AfficherResult(_type, DateTime.Now.ToString(), message, color);
