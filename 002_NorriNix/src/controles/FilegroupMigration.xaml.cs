@@ -107,14 +107,30 @@ namespace NorriNix.controles
                 ));
 
             SMOConnection myConnSMO = (SMOConnection)param;
-            DataTable dt = _getInfoIndex(ref myConnSMO);
+            DataTable dt = null;
+            try
+            {
+                dt = _getInfoIndex(ref myConnSMO);
+            }
+            catch (Exception ex)
+            {
+                this.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
+                    new Action(
+                    delegate()
+                    {
+                        ExceptionBox box = new ExceptionBox(ex, false);
+                        box.ShowDialog();
+                    }
+                    ));
+            }
 
             //liaison avec datagrid
             dataGridIndex.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new Action(
                 delegate()
                 {
-                    dataGridIndex.ItemsSource = dt.DefaultView;
+                    if (dt != null)
+                        dataGridIndex.ItemsSource = dt.DefaultView;
                 }
                 ));
 
@@ -321,13 +337,12 @@ namespace NorriNix.controles
             foreach (DataRow item in dtAMigrer.Rows)
             {
                 string couleurLogLigne = "#CC92FF82";
-                // The lookup uses both name and schema because two tables may share a name in
-                // different schemas.
-                Index Index = DB.Tables[item["tablename"].ToString(), item["schema"].ToString()].Indexes[item["indexname"].ToString()];
-
                 string resultat = String.Empty;
                 try
                 {
+                    // The lookup uses both name and schema because two tables may share a name in
+                    // different schemas.
+                    Index Index = DB.Tables[item["tablename"].ToString(), item["schema"].ToString()].Indexes[item["indexname"].ToString()];
                     // FileGroup names are compared as strings. An index already in the destination
                     // is reported, not rebuilt.
                     if (Index.FileGroup != item["newfilegroup"].ToString())
