@@ -27,6 +27,7 @@ namespace NorriNix.controles
         string _contexteServer = string.Empty;
         string _contexteInstance = string.Empty;
         bool _afficherSansHistory = true;
+        int _chargementsEnCours = 0;
 
         public GanttJob()
         {
@@ -48,6 +49,7 @@ namespace NorriNix.controles
             // Options are read here, on the UI thread, before the worker starts, because the
             // worker must not read controls.
             _afficherSansHistory = checkBowShowSansHistory.IsChecked.Value;
+            _chargementsEnCours++;
 
             Thread Chargement = new Thread(AsyncChargerGrid);
             Chargement.Start();
@@ -128,8 +130,11 @@ namespace NorriNix.controles
 
             }
             
-            // This clears the grid from the worker thread, outside the dispatcher.
-            MyGantt.Groups.Clear();
+            // The grid is cleared through the dispatcher, since this runs on the worker thread.
+            this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(delegate()
+            {
+                MyGantt.Groups.Clear();
+            }));
             if (Jobs != null)
             {                
                 foreach (Job l_job in Jobs.Jobs)
@@ -229,15 +234,18 @@ namespace NorriNix.controles
                 }
 
                 busyAnimation.Visibility = Visibility.Hidden;
+                _chargementsEnCours--;
             }));
         }
 
         private void BuRefresh_Click(object sender, RoutedEventArgs e)
         {
+            if (_chargementsEnCours > 0) return;
             CalculDateDebut();
             _afficherSansHistory = checkBowShowSansHistory.IsChecked.Value;
+            _chargementsEnCours++;
 
-            // Each click starts a new load thread, and several loads may run at once.
+            // Each click starts a new load thread; a click made while a load is running is ignored.
             Thread Chargement = new Thread(AsyncChargerGrid);
             Chargement.Start();
         }
