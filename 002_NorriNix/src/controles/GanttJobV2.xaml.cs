@@ -72,6 +72,13 @@ namespace NorriNix.controles
 
         public void ChargerGrid()
         {
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+            {
+                ExceptionBox box = new ExceptionBox(new Exception("Start date and end date must be set."), true);
+                box.ShowDialog();
+                return;
+            }
+
             CalculPlageDate();
 
             // An equal start and end is rejected too, so the range is never empty.
@@ -124,12 +131,15 @@ namespace NorriNix.controles
                 return;
             }
 
-            ListGroupe.Clear();
+            List<SCADAServis.Controls.GanttGroup> listeGroupe = new List<SCADAServis.Controls.GanttGroup>();
+            DateTime dateDebut = _dateDebut;
+            DateTime dateFin = _dateFin;
 
             // Recuperation des informations en base
             K_Serveur server = new K_Serveur(_contexteServer);
             K_Instance serverInstance = new K_Instance(_contexteInstance, server.Id);
-            maListeJob = serverInstance.GetJobHistory(out _ex, _dateDebut, _dateFin, _afficherSansHistory, ListeCategoryToString());
+            List<K_Job> listeJob = serverInstance.GetJobHistory(out _ex, dateDebut, dateFin, _afficherSansHistory, ListeCategoryToString());
+            maListeJob = listeJob;
 
             if (_ex != null)
             {
@@ -148,7 +158,7 @@ namespace NorriNix.controles
             SCADAServis.Controls.GanttRow curRow = new SCADAServis.Controls.GanttRow();
             // Rows are grouped by comparing each record with the previous one, so the list must
             // arrive ordered by job and then by step. If it isn't, one job yields several groups.
-            foreach (K_Job item in maListeJob)
+            foreach (K_Job item in listeJob)
             {
                 if (jobId != item.JobId)
                 {
@@ -158,7 +168,7 @@ namespace NorriNix.controles
                         + Environment.NewLine + "Category : " + item.CategoryName
                         + Environment.NewLine + "Frequency : " + item.ProgFrequence
                         + Environment.NewLine + "Since : " + item.ProgDebut;
-                    ListGroupe.Add(curGroup);
+                    listeGroupe.Add(curGroup);
                 }
 
                 // A new row also starts when only the job changes, so two jobs whose step ids
@@ -210,17 +220,17 @@ namespace NorriNix.controles
 
                 curRow.Items.Add(timeItem);
             }
-            MyGantt.Groups = ListGroupe;
-            MyGantt.Start = _dateDebut;
-            MyGantt.End = _dateFin;
-
-            maListeJob.Clear();
+            listeJob.Clear();
             lock(this)
             {
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)delegate
                 {
                     try
                     {
+                        ListGroupe = listeGroupe;
+                        MyGantt.Groups = listeGroupe;
+                        MyGantt.Start = dateDebut;
+                        MyGantt.End = dateFin;
                         MyGantt.Refresh();
 
                     }
