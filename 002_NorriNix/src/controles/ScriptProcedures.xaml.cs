@@ -84,6 +84,18 @@ namespace NorriNix.controles
             // SingleOrDefault gives null when no database has the context name and throws if two
             // share it.
             K_DataBase dbs = ins.GetListeDatabase(out exc).Where(da => da.Nom == _database).SingleOrDefault();
+            if (dbs == null)
+            {
+                Exception err = exc ?? new Exception("Database " + _database + " not found.");
+                this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(
+                delegate()
+                {
+                    busyAnimation.Visibility = Visibility.Hidden;
+                    ExceptionBox box = new ExceptionBox(err, false);
+                    box.ShowDialog();
+                }));
+                return;
+            }
             List<K_Table> listeTable = dbs.GetListeTable(out exc);
 
             this.Dispatcher.BeginInvoke(DispatcherPriority.Normal,new Action(
