@@ -321,8 +321,9 @@ namespace NorriNix.controles
                 dispatcherChronoRT.Stop();
             chronoRT.Stop();
             chrono.Stop();
-            // Requires ConnecterBase to have run, since myServer is set only there.
-            this.myServer.ConnectionContext.Cancel();
+            // Skipped until ConnecterBase has run, since myServer is set only there.
+            if (this.myServer != null)
+                this.myServer.ConnectionContext.Cancel();
         }
 
         /// <summary>
