@@ -91,11 +91,27 @@ namespace NorriNix.controles
                 );
 
             KankuruLL.SMOConnection myConn = (KankuruLL.SMOConnection)param;
-            System.Data.DataTable dt = _getInfoIndex(ref myConn);
+            System.Data.DataTable dt = null;
+
+            try
+            {
+                dt = _getInfoIndex(ref myConn);
+            }
+            catch (Exception ex)
+            {
+                this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
+                {
+                    ExceptionBox exbox = new ExceptionBox(ex, false);
+                    exbox.ShowDialog();
+                }));
+            }
 
             dataGridInfo.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
             {
-                dataGridInfo.ItemsSource = dt.DefaultView;
+                if (dt != null)
+                {
+                    dataGridInfo.ItemsSource = dt.DefaultView;
+                }
             }));
 
             busyAnimation.Dispatcher.BeginInvoke(
