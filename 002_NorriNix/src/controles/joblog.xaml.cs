@@ -69,6 +69,8 @@ namespace NorriNix.controles
         public void ChargerGrid()
         {
             ChargerContexte();
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+                return;
             CalculPlageDate();
 
             // Range and checkbox are read here on the UI thread because the worker thread does not
