@@ -183,8 +183,16 @@ namespace NorriNix.controles
             Exception myException = null;
             // Runs on the worker thread and reads the fields that ChargerTimeline filled before
             // starting the thread, so the range and filters must be set before Start().
-            // myException is returned here but is not read again in this method.
+            // myException holds the last source that failed; it is shown, and the events the other
+            // sources gave are still drawn.
             List<K_Timeline> laListe = lInstanceContexte.GetTimeline(out myException, this._dateDebut, this._dateFin, this._isMyEvent, this._isLogEvent, this._isJobEvent);
+            if (myException != null)
+            {
+                this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                {
+                    FaireUneExceptionUtilisateur(myException, false);
+                }));
+            }
 
             List<TimelineEvent> maListe = new List<TimelineEvent>();
             int index = 0;
