@@ -53,6 +53,8 @@ namespace NorriNix.controles
         public void ChargerGrid()
         {
             ChargerContexte();
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+                return;
             CalculPlageDate();
             Thread t = new Thread(AsyncChargerGrid);
             KankuruHelper.RegisterThread(t, _contentId);

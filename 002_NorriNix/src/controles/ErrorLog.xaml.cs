@@ -83,6 +83,8 @@ namespace NorriNix.controles
         public void ChargerGrid()
         {
             ChargerContexte();
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+                return;
             CalculPlageDate();
 
             _isInformationMessage = CBInformationMessage.IsChecked.Value;

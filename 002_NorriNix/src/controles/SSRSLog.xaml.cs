@@ -61,6 +61,8 @@ namespace NorriNix.controles
         public void ChargerGrid()
         {
             ChargerContexte();
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+                return;
             CalculPlageDate();
             // Equal start and end are rejected as well.
             if (this._dateFin <= this._dateDebut)

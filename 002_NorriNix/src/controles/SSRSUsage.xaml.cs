@@ -405,8 +405,9 @@ namespace NorriNix.controles
         private void ChargerGraph()
         {
             ListBoxItem _select = listBoxCatalog.SelectedItem as ListBoxItem;
-            // Null while the catalogue is empty or being cleared; nothing is loaded then.
-            if (_select != null)
+            // Null while the catalogue is empty or being cleared; nothing is loaded then, nor while
+            // a date picker is empty.
+            if (_select != null && datePickerMin.SelectedDate.HasValue && datePickerMax.SelectedDate.HasValue)
             {
                 // Set on the UI thread before the workers start, because both workers read
                 // _rapportID when they run.

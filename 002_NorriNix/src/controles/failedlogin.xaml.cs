@@ -62,6 +62,8 @@ namespace NorriNix.controles
         public void ChargerGrid()
         {
             ChargerContexte();
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+                return;
             CalculPlageDate();
 
             // The list is rebuilt from the checkboxes on every load. Without the clear, a file

@@ -134,6 +134,8 @@ namespace NorriNix.controles
         private void ChargerTimeline()
         {
             // Récupération des parametres
+            if (!datePickerMin.SelectedDate.HasValue || !datePickerMax.SelectedDate.HasValue)
+                return;
             CalculPlageDate();
             this._isMyEvent = CBMyEvent.IsChecked.Value;
             this._isLogEvent = CBLogEvent.IsChecked.Value;
