@@ -695,9 +695,10 @@ namespace NorriNix.controles
             Int32.TryParse(valeur, out i);
             // Failure is detected by a result of 0 from text that is not exactly "0". For example,
             // "abc" is rejected. But "00" or " 0" with inner spaces also parse to 0 and are
-            // rejected, while "-5" or "+5" pass. Text that is not trimmed yet parses, such as "
-            // 7", passes too, because TryParse allows surrounding spaces.
-            if (i == 0 && valeur != "0")
+            // rejected, and so is a negative number such as "-5", while "+5" passes. Text that is
+            // not trimmed yet parses, such as " 7", passes too, because TryParse allows
+            // surrounding spaces.
+            if ((i == 0 && valeur != "0") || i < 0)
             {
                 fgResult = false;
                 LblConfigErreur.Content = "All parameters must be numeric !";
