@@ -2,7 +2,7 @@
 namespace Xceed.Wpf.Toolkit
 {
     /// <summary>
-    /// Helper.cs and Dashboard.5.xaml.cs import this namespace and use nothing from it; a
+    /// Helper.cs and Dashboard.SaveOptionsMenus.xaml.cs import this namespace and use nothing from it; a
     /// namespace exists only through a type.
     /// </summary>
     internal static class NamespaceHolder
