@@ -136,8 +136,8 @@ namespace NorriNix.controles
 
             if (error != null)
             {
-                ExceptionBox toto = new ExceptionBox(error, false);
-                toto.ShowDialog();
+                ExceptionBox box = new ExceptionBox(error, false);
+                box.ShowDialog();
                 return;
             }
             else
@@ -709,9 +709,9 @@ namespace NorriNix.controles
                 String id = Guid.NewGuid().ToString();
                 _Document.ContentId = id;
 
-                SqlEditor2 toto = new SqlEditor2(_server, _instance, _database, id);
-                toto.Contexte = _server + "/" + _instance;
-                _Document.Content = toto; ;
+                SqlEditor2 editeur = new SqlEditor2(_server, _instance, _database, id);
+                editeur.Contexte = _server + "/" + _instance;
+                _Document.Content = editeur;
             }
         }
 
@@ -1001,11 +1001,11 @@ namespace NorriNix.controles
             ListIntelliComplet = new List<IntellItem>();
             foreach (DataRow row in _DT.Rows)
             {
-                IntellItem toto = new IntellItem();
-                toto.Name = row["name"].ToString();
-                toto.TypeDesc = row["type_desc"].ToString();
-                toto.MoreInfo = row["more"].ToString();
-                ListIntelliComplet.Add(toto);
+                IntellItem item = new IntellItem();
+                item.Name = row["name"].ToString();
+                item.TypeDesc = row["type_desc"].ToString();
+                item.MoreInfo = row["more"].ToString();
+                ListIntelliComplet.Add(item);
             }
 
             this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(delegate()
