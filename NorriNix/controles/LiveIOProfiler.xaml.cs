@@ -100,8 +100,13 @@ namespace NorriNix.controles
             { 
                this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate
                { 
-                   ExceptionBox winExceptionBox = new ExceptionBox(ex, false);
-                   winExceptionBox.ShowDialog();
+                   // Pausing aborts the worker thread, and that abort must not pop up an error
+                   // dialog.
+                   if (ex.GetType().Name != "ThreadAbortException")
+                   {
+                       ExceptionBox winExceptionBox = new ExceptionBox(ex, false);
+                       winExceptionBox.ShowDialog();
+                   }
                });
             }
 

@@ -84,8 +84,13 @@ namespace NorriNix.controles
             {
                 this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(delegate
                 {
-                    ExceptionBox exbox = new ExceptionBox(ex, false);
-                    exbox.ShowDialog();
+                    // Pausing aborts the worker thread, and that abort must not pop up an error
+                    // dialog.
+                    if (ex.GetType().Name != "ThreadAbortException")
+                    {
+                        ExceptionBox exbox = new ExceptionBox(ex, false);
+                        exbox.ShowDialog();
+                    }
                 }));
             }
 

@@ -89,8 +89,13 @@ namespace NorriNix.controles
                 this.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                 new Action(delegate()
                 {
-                    ExceptionBox ex2 = new ExceptionBox(ex, false);
-                    ex2.ShowDialog();
+                    // Pausing aborts the worker thread, and that abort must not pop up an error
+                    // dialog.
+                    if (ex.GetType().Name != "ThreadAbortException")
+                    {
+                        ExceptionBox ex2 = new ExceptionBox(ex, false);
+                        ex2.ShowDialog();
+                    }
                 }));
             }
 

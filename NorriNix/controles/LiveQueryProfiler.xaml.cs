@@ -107,8 +107,13 @@ namespace NorriNix.controles
             {
                 Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
-                    ExceptionBox ebox = new ExceptionBox(ex, false);
-                    ebox.ShowDialog();
+                    // Pausing aborts the worker thread, and that abort must not pop up an error
+                    // dialog.
+                    if (ex.GetType().Name != "ThreadAbortException")
+                    {
+                        ExceptionBox ebox = new ExceptionBox(ex, false);
+                        ebox.ShowDialog();
+                    }
                 }));
             }
 
