@@ -455,15 +455,14 @@ namespace NorriNix
             DalbelorLL.K_Serveur serveur = new DalbelorLL.K_Serveur(kDatabasesItem.GetKGrandParent().TVItem.ToolTip.ToString());
             DalbelorLL.K_Instance instance = new DalbelorLL.K_Instance(kDatabasesItem.HeaderText, serveur.Id);
             this.instance = instance;
-            // The worker thread reads this.instance, and every queued callback reads
-            // itemCollection when it runs on the UI thread, not when it is queued. Both fields
-            // must keep pointing at this load until its last callback has run.
+            // The worker and its queued callbacks are handed this instance and this folder, so a
+            // second folder selected while this one loads keeps its own children and count.
             this.itemCollection = itemInstance;
             try
             {
                 // The try covers only creating and starting the thread. Failures while loading are
                 // reported by the worker itself.
-                Thread t = new Thread(ChargerListeDatabaseAsync);
+                Thread t = new Thread(() => ChargerListeDatabaseAsync(instance, itemInstance));
                 DalbelorHelper.RegisterThread(t, "treeviewserver");
                 t.Start();
             }
@@ -476,7 +475,7 @@ namespace NorriNix
             // queued dispatcher callbacks run.
             this.itemCollection.IsExpanded = true;
         }
-        private void ChargerListeDatabaseAsync()
+        private void ChargerListeDatabaseAsync(DalbelorLL.K_Instance instance, TreeViewItem itemCollection)
         {
             // affichage de l'animation en attendant le résultat
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -487,7 +486,7 @@ namespace NorriNix
             }));
             List<DalbelorLL.K_DataBase> listeDb = null;
             Exception _ex = null;
-            listeDb = this.instance.GetListeDatabase(out _ex);
+            listeDb = instance.GetListeDatabase(out _ex);
             // The error dialog is queued, but the method goes on. listeDb is checked for null
             // before use, and a null list leaves the header without a count.
             if (_ex != null)
@@ -508,7 +507,7 @@ namespace NorriNix
                         
                         foreach (DalbelorLL.K_DataBase db in listeDb)
                         {
-                            ChargerDatabaseTree(db.Nom, db.InfoComplementaire);
+                            ChargerDatabaseTree(db.Nom, db.InfoComplementaire, itemCollection);
                         }
                     }
                     catch (Exception ex)
@@ -535,7 +534,7 @@ namespace NorriNix
         /// The item is built inside the dispatcher callback because TreeViewItem objects must be
         /// created on the UI thread before they are added to the tree.
         /// </summary>
-        private void ChargerDatabaseTree(string nom, string infoComplementaire)
+        private void ChargerDatabaseTree(string nom, string infoComplementaire, TreeViewItem itemCollection)
         {
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
@@ -582,7 +581,8 @@ namespace NorriNix
             this.itemCollection = itemTables;
             try
             {
-                Thread t = new Thread(ChargerListeTablesAsync);
+                DalbelorLL.K_DataBase db = this.db;
+                Thread t = new Thread(() => ChargerListeTablesAsync(db, itemTables));
                 DalbelorHelper.RegisterThread(t, "treeviewserver");
                 t.Start();
             }
@@ -593,7 +593,7 @@ namespace NorriNix
             }
             this.itemCollection.IsExpanded = true;
         }
-        private void ChargerListeTablesAsync()
+        private void ChargerListeTablesAsync(DalbelorLL.K_DataBase db, TreeViewItem itemCollection)
         {
             // affichage de l'animation en attendant le résultat
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -619,7 +619,7 @@ namespace NorriNix
             {
                 foreach (DalbelorLL.K_Table t in listeTable)
                 {
-                    ChargerTableTree(t.Schema, t.Nom);
+                    ChargerTableTree(t.Schema, t.Nom, itemCollection);
                 }
             }
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -629,7 +629,7 @@ namespace NorriNix
             }));
         }
 
-        private void ChargerTableTree(string schema, string nom)
+        private void ChargerTableTree(string schema, string nom, TreeViewItem itemCollection)
         {
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
@@ -667,7 +667,8 @@ namespace NorriNix
             this.itemCollection = itemVues;
             try
             {
-                Thread t = new Thread(ChargerListeVuesAsync);
+                DalbelorLL.K_DataBase db = this.db;
+                Thread t = new Thread(() => ChargerListeVuesAsync(db, itemVues));
                 DalbelorHelper.RegisterThread(t, "treeviewserver");
                 t.Start();
             }
@@ -678,7 +679,7 @@ namespace NorriNix
             }
             this.itemCollection.IsExpanded = true;
         }
-        private void ChargerListeVuesAsync()
+        private void ChargerListeVuesAsync(DalbelorLL.K_DataBase db, TreeViewItem itemCollection)
         {
             // affichage de l'animation en attendant le résultat
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -703,7 +704,7 @@ namespace NorriNix
             {
                 foreach (DalbelorLL.K_Vue t in listeVue)
                 {
-                    ChargerVueTree(t.Schema,t.Nom);
+                    ChargerVueTree(t.Schema,t.Nom, itemCollection);
                 }
             }
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -713,7 +714,7 @@ namespace NorriNix
             }));
         }
 
-        private void ChargerVueTree(string schema, string nom)
+        private void ChargerVueTree(string schema, string nom, TreeViewItem itemCollection)
         {
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
@@ -738,7 +739,8 @@ namespace NorriNix
             this.itemCollection = itemSP;
             try
             {
-                Thread t = new Thread(ChargerListeSPAsync);
+                DalbelorLL.K_DataBase db = this.db;
+                Thread t = new Thread(() => ChargerListeSPAsync(db, itemSP));
                 DalbelorHelper.RegisterThread(t, "treeviewserver");
                 t.Start();
             }
@@ -749,7 +751,7 @@ namespace NorriNix
             }
             this.itemCollection.IsExpanded = true;
         }
-        private void ChargerListeSPAsync()
+        private void ChargerListeSPAsync(DalbelorLL.K_DataBase db, TreeViewItem itemCollection)
         {
             // affichage de l'animation en attendant le résultat
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -774,7 +776,7 @@ namespace NorriNix
             {
                 foreach (DalbelorLL.K_SP t in listeSP)
                 {
-                    ChargerSPTree(t.Schema, t.Nom);
+                    ChargerSPTree(t.Schema, t.Nom, itemCollection);
                 }
             }
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -784,7 +786,7 @@ namespace NorriNix
             }));
         }
 
-        private void ChargerSPTree(string schema, string nom)
+        private void ChargerSPTree(string schema, string nom, TreeViewItem itemCollection)
         {
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
@@ -813,7 +815,8 @@ namespace NorriNix
             this.itemCollection = itemColonnes;
             try
             {
-                Thread t = new Thread(ChargerListeColonnesAsync);
+                DalbelorLL.K_Table table = this.table;
+                Thread t = new Thread(() => ChargerListeColonnesAsync(table, itemColonnes));
                 DalbelorHelper.RegisterThread(t, "treeviewserver");
                 t.Start();
             }
@@ -824,7 +827,7 @@ namespace NorriNix
             }
             this.itemCollection.IsExpanded = true;
         }
-        private void ChargerListeColonnesAsync()
+        private void ChargerListeColonnesAsync(DalbelorLL.K_Table table, TreeViewItem itemCollection)
         {
             // affichage de l'animation en attendant le résultat
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -838,7 +841,7 @@ namespace NorriNix
             {
                 foreach (DalbelorLL.K_Colonne c in listeColonne)
                 {
-                    ChargerColonneTree(c.Nom, c.TypeLit);
+                    ChargerColonneTree(c.Nom, c.TypeLit, itemCollection);
                 }
 
             }
@@ -848,7 +851,7 @@ namespace NorriNix
                 busyAnimation.Visibility = Visibility.Hidden;
             }));
         }
-        private void ChargerColonneTree(string nom, string type)
+        private void ChargerColonneTree(string nom, string type, TreeViewItem itemCollection)
         {
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
@@ -877,7 +880,8 @@ namespace NorriNix
             this.itemCollection = itemIndexs;
             try
             {
-                Thread t = new Thread(ChargerListeIndexAsync);
+                DalbelorLL.K_Table table = this.table;
+                Thread t = new Thread(() => ChargerListeIndexAsync(table, itemIndexs));
                 DalbelorHelper.RegisterThread(t, "treeviewserver");
                 t.Start();
             }
@@ -888,7 +892,7 @@ namespace NorriNix
             }
             this.itemCollection.IsExpanded = true;
         }
-        private void ChargerListeIndexAsync()
+        private void ChargerListeIndexAsync(DalbelorLL.K_Table table, TreeViewItem itemCollection)
         {
             // affichage de l'animation en attendant le résultat
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
@@ -902,7 +906,7 @@ namespace NorriNix
             {
                 foreach (DalbelorLL.K_Index c in listeIndex)
                 {
-                    ChargerIndexTree(c.Nom, c.TypeKey);
+                    ChargerIndexTree(c.Nom, c.TypeKey, itemCollection);
                 }
 
             }
@@ -912,7 +916,7 @@ namespace NorriNix
                 busyAnimation.Visibility = Visibility.Hidden;
             }));
         }
-        private void ChargerIndexTree(string nom, Microsoft.SqlServer.Management.Smo.IndexKeyType type)
+        private void ChargerIndexTree(string nom, Microsoft.SqlServer.Management.Smo.IndexKeyType type, TreeViewItem itemCollection)
         {
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                 {
