@@ -367,9 +367,10 @@ namespace NorriNix.controles
             // dispatcher.
             busyAnimation.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => { busyAnimation.Visibility = Visibility.Visible; }));
 
-            // A fresh table is built on every load and bound to the grid only at the end. The grid
-            // therefore keeps showing the previous rows until the new table is complete.
-            dtModel = new DataTable();
+            // A fresh table and instance list are built on every load and handed to the grid and
+            // the checks only at the end. The grid therefore keeps showing the previous rows until
+            // the new table is complete, and two loads at once never mix their rows.
+            DataTable dtModel = new DataTable();
             dtModel.Columns.Add("id");
             dtModel.Columns.Add("name");
             dtModel.Columns.Add("configSpec");
@@ -447,7 +448,7 @@ namespace NorriNix.controles
             dtModel.Columns.Add("tooltipSize");
             dtModel.Columns.Add("tooltipMaxWidth");
 
-            ListeDesInstances.Clear();
+            List<K_Instance> ListeDesInstances = new List<K_Instance>();
 
             List<int> lstServ = ToolBox.ListeDesServeurTrieGroupe();
             foreach (int idServ in lstServ)
@@ -529,6 +530,8 @@ namespace NorriNix.controles
             // the background thread.
             this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
             {
+                this.dtModel = dtModel;
+                this.ListeDesInstances = ListeDesInstances;
                 dataGridConn.ItemsSource = dtModel.DefaultView;
                 // Démarrage automatique : une seule fois, quand les instances sont chargées
                 if (isAutoStart && isFirstCallForAutoStart)
