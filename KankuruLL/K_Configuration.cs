@@ -82,7 +82,7 @@ namespace KankuruLL
             }
         }
 
-        public static void SauvegarderHeader(string list, string select, string insert, string update, string delete)
+        public static void SauvegarderHeader(string list, string select, string insert, string update, string delete, string selectTVP)
         {
             using (RegistryKey cle = Registry.CurrentUser.CreateSubKey(CleRegistre))
             {
@@ -91,6 +91,7 @@ namespace KankuruLL
                 cle.SetValue("HeaderInsert", insert);
                 cle.SetValue("HeaderUpdate", update);
                 cle.SetValue("HeaderDelete", delete);
+                cle.SetValue("HeaderSelectTVP", selectTVP);
             }
         }
 

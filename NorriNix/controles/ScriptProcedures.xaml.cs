@@ -270,8 +270,7 @@ namespace NorriNix.controles
         {
             try
             {
-                // Five headers are passed here; the Select TVP header is not among them.
-                K_Configuration.SauvegarderHeader(TxtHeaderList.Text, TxtHeaderSelect.Text, TxtHeaderInsert.Text, TxtHeaderUpdate.Text, TxtHeaderDelete.Text);
+                K_Configuration.SauvegarderHeader(TxtHeaderList.Text, TxtHeaderSelect.Text, TxtHeaderInsert.Text, TxtHeaderUpdate.Text, TxtHeaderDelete.Text, TxtHeaderSelectTVP.Text);
                 ExceptionBox exc = new ExceptionBox(new Exception("Headers saved"), true);
                 exc.ShowDialog();
             }
